@@ -1,0 +1,4 @@
+namespace CodeSigner.Windows.Files
+{
+    public sealed record StagingRecoveryReceipt(int RemovedAttemptCount, int SkippedAttemptCount);
+}
