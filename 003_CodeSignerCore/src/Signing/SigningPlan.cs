@@ -500,11 +500,11 @@ public sealed class SigningPlan
         // downgraded dual request on a PE image can't occur, so only non-PE subjects take the
         // single values.
         Engine = subject.Capability == SigningCapability.PeImageDualCapable
-            ? SigningEngine.LimitedDual
-            : SigningEngine.WindowsSIPSingle;
+            ? SigningEngine.PeImage
+            : SigningEngine.WindowsSip;
         Verification = subject.Capability == SigningCapability.PeImageDualCapable
-            ? SigningVerification.PeImageDual
-            : SigningVerification.WindowsSIPSingle;
+            ? SigningVerification.PeImage
+            : SigningVerification.WindowsSip;
         ExistingSignatures = existingSignatures;
     }
 

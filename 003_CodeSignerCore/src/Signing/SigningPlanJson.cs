@@ -46,6 +46,7 @@ public static class SigningPlanJson
         WriteSubject(writer, plan.Subject);
         WriteExistingSignatures(writer, plan.ExistingSignatures);
         writer.WriteEndObject();
+        writer.Flush();
 
         return Encoding.UTF8.GetString(bufferWriter.WrittenSpan);
     }

@@ -44,10 +44,10 @@ public sealed class WorkerProcessSession:IAsyncDisposable{private const uint Wor
     public async Task<WorkerSessionResult> SendAsync(WorkerRequest request,TimeSpan timeout,Action<WorkerProgress>? onProgress,CancellationToken cancellationToken){await sendGate.WaitAsync(cancellationToken).ConfigureAwait(false);try{ThrowIfUnavailable();using var timeoutSource=new CancellationTokenSource(timeout);using var operation=CancellationTokenSource.CreateLinkedTokenSource(cancellationToken,timeoutSource.Token);
         WorkerSessionResult? result=null;
         IOException? ambiguousFailure=null;
-        try{await Protocol.WriteJsonLineAsync(process.StandardInput,request,operation.Token).ConfigureAwait(false);
+        try{await WorkerProtocol.WriteJsonLineAsync(process.StandardInput,request,operation.Token).ConfigureAwait(false);
             // Messages with neither progress nor a response are skipped, and the first response
             // ends the loop. Progress callbacks run inline, so a slow callback delays reading.
-            while(true){operation.Token.ThrowIfCancellationRequested();var message=await Protocol.ReadSessionMessageAsync(process.StandardOutput,operation.Token).ConfigureAwait(false);if(message.Progress is not null){onProgress?.Invoke(message.Progress);continue;}if(message.Response is not null){result=new(message.Response,process.Id);break;}}}
+            while(true){operation.Token.ThrowIfCancellationRequested();var message=await WorkerProtocol.ReadSessionMessageAsync(process.StandardOutput,operation.Token).ConfigureAwait(false);if(message.Progress is not null){onProgress?.Invoke(message.Progress);continue;}if(message.Response is not null){result=new(message.Response,process.Id);break;}}}
         catch(OperationCanceledException)when(!cancellationToken.IsCancellationRequested){try{job.Terminate(WorkerFailureExitCode);}catch(Exception){}await TerminateAsync().ConfigureAwait(false);throw new WorkerProcessTimeoutException(stderrCapture.Snapshot());}
         catch(WorkerInvalidMessageException){try{job.Terminate(WorkerFailureExitCode);}catch(Exception){}throw new WorkerProcessCrashedException(GetExitCode(),stderrCapture.Snapshot());}
         catch(WorkerEndOfStreamException){ambiguousFailure=new WorkerProcessCrashedException(GetExitCode(),stderrCapture.Snapshot());}
