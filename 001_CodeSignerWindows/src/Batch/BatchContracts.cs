@@ -48,3 +48,46 @@ public static class BatchItemStateMachine
         _ => false
     };
 }
+
+/// <summary>The outcome code of one batch item, as its receipt carries it.</summary>
+public enum BatchResultCode
+{
+    Published,
+    AlreadySigned,
+    Cancelled,
+    CleanupFailed,
+    StagingCleanupFailed,
+    DestinationCollision,
+    OutputCollision,
+    OutputSaveFailed,
+    WriteOperationFailed,
+    OriginalChanged,
+    SourceChangedDuringProcessing,
+    InvalidSigningPlan,
+    PolicyRejected,
+    NeedsMetadata,
+    UnsupportedFileType,
+    UnsupportedFormat,
+    ProviderUnavailable,
+    TimestampUnavailable,
+    Signing,
+    VerificationFailed,
+    Operation,
+    Launch,
+    WorkerLaunchFailed,
+    WorkerCrashed,
+    WorkerTimedOut,
+    WorkerFailure,
+    WorkerProtocolFailure,
+    MisleadingWorkerSuccess,
+    FatalWorkerTermination,
+}
+
+/// <summary>The signing phase that a worker reports while it works on one item.</summary>
+public enum BatchWorkerPhase { SigningPrimary, SigningSecondary, Verifying }
+
+/// <summary>Starts one worker session for a batch run.</summary>
+public interface IBatchWorkerSessionFactory
+{
+    ValueTask<IBatchWorkerSession> StartAsync(CancellationToken cancellationToken);
+}

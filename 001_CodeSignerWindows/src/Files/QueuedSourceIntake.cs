@@ -3,8 +3,6 @@
  * beside its status and error, while admission results keep accepted sources and failures in
  * separate lists.
  */
-using CodeSigner.Windows.Files.FileSystem;
-using CodeSigner.Windows.Signing;
 
 namespace CodeSigner.Windows.Files;
 

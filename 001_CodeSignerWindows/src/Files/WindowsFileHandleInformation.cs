@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.Versioning;
-using CodeSigner.Core.Errors;
 using Microsoft.Win32.SafeHandles;
 
 namespace CodeSigner.Windows.Files;

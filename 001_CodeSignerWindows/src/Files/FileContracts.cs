@@ -1,0 +1,85 @@
+/*
+ * The error codes, statuses and seams of the intake, admission and publication pipeline: the
+ * enums that its results and exceptions carry, and the interfaces through which the publisher
+ * signs and verifies a staged copy, the planner classifies a file and the worker commits one.
+ */
+namespace CodeSigner.Windows.Files;
+
+public enum IntakeError
+{
+    InvalidInput,
+    InvalidPath,
+    InputNotFound,
+    NotFound,
+    InaccessibleInput,
+    AccessDenied,
+    Unreadable,
+    ReparsePoint,
+    ReparsePointPath,
+    UnsafeLocation,
+    InputInsideOutputRoot,
+    OutputRootConflict,
+    DirectoryHasNoCandidates,
+    NoSignableInputs,
+    NotSignableSubject,
+    UnsupportedExtension,
+    UnsupportedType,
+    UnsupportedFormat,
+    InvalidFormat,
+    UnsupportedSignatureState,
+    SipUnavailable,
+    ProcessingHandlerUnavailable,
+    SourceUnavailable,
+    SecurityFailed,
+    InvalidPlan,
+    DuplicateDestination,
+    DestinationCollision,
+    DestinationExists,
+    ExistingDestination,
+    DestinationSafetyFailed,
+    DestinationUnavailable,
+}
+
+public enum QueuedSourceAdmissionError { InvalidInput, InvalidPath, InputNotFound, NotFound, InaccessibleInput, AccessDenied, Unreadable, ReparsePoint }
+
+public enum QueuedSourceAdmissionTestPoint { BeforeDirectoryEnumeration, BeforeFileOpen }
+
+public enum QueuedSourceDetectionStatus { Supported, Success, Unsupported, Blocked, SafetyBlock, Changed, Unavailable, SourceUnavailable, Faulted, TerminalFailure }
+
+public enum SignableSubjectProbeError { UnsupportedExtension, SipUnavailable }
+
+public enum SignableFileType { PortableExecutable, WindowsInstaller, Cabinet, Catalog, AppPackage, PowerShellScript, WindowsScript }
+
+public enum ScriptEncodingKind { Unknown, Ascii, Utf8, Utf8Bom, Utf16LittleEndian, Utf16BigEndian }
+
+public enum ScriptNewlineKind { None, Lf, CrLf, Mixed }
+
+public enum PublishStatus { Published }
+
+public enum FilePipelineError { InvalidPlan, OriginalChanged, DestinationCollision, OutputSaveFailed, CleanupFailed }
+
+/// <summary>Classifies a file into a signable subject, or throws SignableSubjectProbeException.</summary>
+public interface ISignableSubjectProbe
+{
+    SignableSubject Probe(string path);
+}
+
+/// <summary>Signs the staged copy in place.</summary>
+public interface IStagedFileSigner
+{
+    Task SignAsync(string stagedPath, CancellationToken cancellationToken);
+}
+
+/// <summary>Verifies the signed staged copy before it is published; throws when it fails.</summary>
+public interface IStagedFileVerifier
+{
+    Task VerifyAsync(string stagedPath, CancellationToken cancellationToken);
+}
+
+/// <summary>Moves a prepared candidate onto its reserved staging file and proves its content.</summary>
+internal interface ISecureFileCommitter
+{
+    bool IsAvailable { get; }
+
+    Task<SecureFileCommitReceipt> CommitAsync(SecureFileCommitRequest request, CancellationToken cancellationToken);
+}
