@@ -40,7 +40,7 @@ public static class BatchItemStateMachine
     {
         (BatchItemState.Pending, BatchItemState.Ready or BatchItemState.PausedProvider or BatchItemState.PausedTimestamp or BatchItemState.Cancelled) => true,
         (BatchItemState.Ready, BatchItemState.SigningPrimary or BatchItemState.Failed or BatchItemState.Cancelled) => true,
-        (BatchItemState.SigningPrimary, BatchItemState.SigningSecondary or BatchItemState.Verifying or BatchItemState.PausedProvider or BatchItemState.PausedTimestamp or BatchItemState.Failed or BatchItemState.Indeterminate or BatchItemState.Cancelled) => true,
+        (BatchItemState.SigningPrimary, BatchItemState.SigningSecondary or BatchItemState.Verifying or BatchItemState.SkippedAlreadySigned or BatchItemState.PausedProvider or BatchItemState.PausedTimestamp or BatchItemState.Failed or BatchItemState.Indeterminate or BatchItemState.Cancelled) => true,
         (BatchItemState.SigningSecondary, BatchItemState.Verifying or BatchItemState.PausedTimestamp or BatchItemState.Failed or BatchItemState.Indeterminate or BatchItemState.Cancelled) => true,
         (BatchItemState.Verifying, BatchItemState.Published or BatchItemState.PausedTimestamp or BatchItemState.Failed or BatchItemState.Indeterminate or BatchItemState.Cancelled) => true,
         (BatchItemState.Failed, BatchItemState.Ready) => true,

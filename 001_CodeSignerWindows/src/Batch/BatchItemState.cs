@@ -18,4 +18,5 @@ public enum BatchItemState
     PausedProvider = 8,
     PausedTimestamp = 9,
     Cancelled = 10,
+    Indeterminate = 11,
 }

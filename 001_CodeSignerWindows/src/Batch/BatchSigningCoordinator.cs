@@ -18,8 +18,8 @@ namespace CodeSigner.Windows.Batch;
 /// </summary>
 public sealed record BatchWorkerSigningResult(
     WorkerResponse Response,
-    string? WorkerStderrTail,
-    bool WorkerStderrTruncated);
+    string? WorkerStderrTail = null,
+    bool WorkerStderrTruncated = false);
 
 public interface IBatchWorkerSession : IAsyncDisposable
 {

@@ -120,6 +120,140 @@ public sealed partial class SequentialBatchOrchestrator : IAsyncDisposable
         finally { runGate.Release(); runGate.Dispose(); }
     }
 
+    /// <summary>
+    /// Holds the run gate for the whole run: recovers abandoned staging, returns paused (and, when
+    /// asked, failed) items to Ready, then signs each Ready item in order through one worker. A
+    /// pause stops the run; a cancelled run terminates the worker and cancels what is unfinished.
+    /// </summary>
+    private async Task<SigningBatch> ProcessAsync(SigningBatch batch, bool retryFailed, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(batch);
+        await runGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        using var runCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        try
+        {
+            ThrowIfDisposed();
+            lock (activeRunSync) { activeBatch = batch; activeRunCancellation = runCancellation; activeRunCompletion = completion; }
+            RecoverAbandonedStaging(batch);
+            PrepareResume(batch, retryFailed);
+            foreach (var item in batch.Items)
+            {
+                if (runCancellation.IsCancellationRequested || batch.IsPaused) break;
+                if (item.State == BatchItemState.Pending) Transition(item, BatchItemState.Ready);
+                if (item.State == BatchItemState.Ready) await ProcessItemAsync(item, runCancellation.Token).ConfigureAwait(false);
+            }
+            if (runCancellation.IsCancellationRequested)
+            {
+                await TerminateWorkerAsync().ConfigureAwait(false);
+                CancelNonTerminalItems(batch);
+            }
+            else await CompleteWorkerAsync().ConfigureAwait(false);
+            return batch;
+        }
+        finally
+        {
+            lock (activeRunSync) { activeBatch = null; activeRunCancellation = null; activeRunCompletion = null; }
+            completion.TrySetResult(true);
+            runGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Signs and publishes one Ready item and records how it ended; only an exception outside the
+    /// worker, publication and file failures escapes.
+    /// </summary>
+    private async Task ProcessItemAsync(BatchItem item, CancellationToken cancellationToken)
+    {
+        if (!TryValidateExecutableRequest(item.Request, out var plan, out var error))
+        {
+            Finish(item, BatchItemState.Failed, error);
+            return;
+        }
+        if (worker is { IsRunning: false }) await TerminateWorkerAsync().ConfigureAwait(false);
+        if (worker is null)
+        {
+            try
+            {
+                ReportRuntimeEvent("worker-launch-start", item);
+                var started = await workerFactory.StartAsync(cancellationToken).ConfigureAwait(false);
+                lock (activeRunSync) worker = started;
+                ReportRuntimeEvent("worker-launch-done", item, started.ProcessId);
+            }
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested && exception is not OperationCanceledException)
+            {
+                var diagnostic = WorkerLaunchDiagnosticMapper.ForReason(WorkerLaunchReason.LaunchFailure);
+                ReportRuntimeEvent("worker-launch-failed", item, null, diagnostic);
+                Finish(item, BatchItemState.Failed, BatchResultCode.WorkerLaunchFailed, launchDiagnostic: diagnostic);
+                return;
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+        }
+        var activeWorker = worker;
+        try
+        {
+            await PublishItemAsync(item, plan!, activeWorker, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception) when (cancellationToken.IsCancellationRequested)
+        {
+            // The run's cancellation ends the item as Cancelled, whatever the worker said last.
+            await TerminateWorkerAsync().ConfigureAwait(false);
+            Settle(item, BatchItemState.Cancelled, BatchResultCode.Cancelled, activeWorker.ProcessId);
+        }
+        catch (BatchWorkerSkipException skip)
+        {
+            Finish(item, BatchItemState.SkippedAlreadySigned, BatchResultCode.AlreadySigned, skip.Response.OriginalSha256, null, null, activeWorker.ProcessId, skip.Response.HResult, null, skip.Response, skip.Result.WorkerStderrTail, skip.Result.WorkerStderrTruncated);
+        }
+        catch (BatchWorkerFailureException failure)
+        {
+            var state = failure.IsMisleadingSuccess ? BatchItemState.Failed : ClassifyFailureState(failure.Response);
+            var code = failure.IsMisleadingSuccess ? BatchResultCode.MisleadingWorkerSuccess : state switch
+            {
+                BatchItemState.PausedProvider => BatchResultCode.ProviderUnavailable,
+                BatchItemState.PausedTimestamp => BatchResultCode.TimestampUnavailable,
+                BatchItemState.Cancelled => BatchResultCode.Cancelled,
+                _ => BatchResultCode.WorkerFailure,
+            };
+            Settle(item, state, code, activeWorker.ProcessId, failure.Response.HResult, failure.Response, failure.Result.WorkerStderrTail, failure.Result.WorkerStderrTruncated);
+        }
+        catch (FilePipelineException exception)
+        {
+            // When the output was being written or cleaned, what is on disk is not known.
+            var state = exception.Error is FilePipelineError.OutputSaveFailed or FilePipelineError.CleanupFailed ? BatchItemState.Indeterminate : BatchItemState.Failed;
+            Settle(item, state, MapPipelineFailure(exception.Error), activeWorker.ProcessId);
+        }
+        catch (WorkerProcessTimeoutException exception)
+        {
+            await TerminateWorkerAsync().ConfigureAwait(false);
+            Settle(item, BatchItemState.Failed, BatchResultCode.WorkerTimedOut, activeWorker.ProcessId, null, null, exception.WorkerStderrTail, exception.WorkerStderrTruncated);
+        }
+        catch (WorkerProcessCrashedException exception)
+        {
+            await TerminateWorkerAsync().ConfigureAwait(false);
+            Settle(item, BatchItemState.Failed, BatchResultCode.WorkerCrashed, activeWorker.ProcessId, null, null, exception.WorkerStderrTail, exception.WorkerStderrTruncated);
+        }
+        catch (WorkerProtocolException)
+        {
+            // The session can no longer be trusted to stay in step, so it is ended.
+            await TerminateWorkerAsync().ConfigureAwait(false);
+            Settle(item, BatchItemState.Failed, BatchResultCode.WorkerProtocolFailure, activeWorker.ProcessId);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or IntakeValidationException)
+        {
+            Settle(item, BatchItemState.Failed, BatchResultCode.WriteOperationFailed, activeWorker.ProcessId);
+        }
+    }
+
+    /// <summary>A settled state that the item cannot reach from where it stands becomes Failed.</summary>
+    private void Settle(BatchItem item, BatchItemState state, BatchResultCode code, int? workerProcessId, int? hResult = null, WorkerResponse? response = null, string? stderrTail = null, bool stderrTruncated = false)
+    {
+        if (!BatchItemStateMachine.CanTransition(item.State, state)) state = BatchItemState.Failed;
+        Finish(item, state, code, response?.OriginalSha256, null, null, workerProcessId, hResult, null, response, stderrTail, stderrTruncated);
+    }
+
     private async Task PublishItemAsync(BatchItem item, SigningPlan plan, IBatchWorkerSession activeWorker, CancellationToken cancellationToken)
     {
         var signer = new SessionSigner(this, item, plan, activeWorker, perFileTimeout);

@@ -71,6 +71,31 @@ public sealed class TransactionalFilePublisher {
     }
 
     /// <summary>
+    /// Signs and publishes one intake file in a new attempt directory of its output root. A failure
+    /// while the output is being written becomes OutputSaveFailed; the attempt directory is removed
+    /// afterwards unless the attempt found its staged path replaced.
+    /// </summary>
+    public async Task<PublishReceipt> PublishAsync(IntakeFile file, CancellationToken cancellationToken) {
+        ArgumentNullException.ThrowIfNull(file);
+        ValidatePlan(file);
+        string attemptDirectory = TransactionalStaging.CreateAttemptDirectory(file.OutputRoot);
+        AttemptCleanupState cleanupState = new();
+        try {
+            return await ExecuteAttemptAsync(file, attemptDirectory, cleanupState, cancellationToken).ConfigureAwait(false);
+        } catch (Exception exception) when (cleanupState.IsPublishingOutput && exception is not FilePipelineException) {
+            throw new FilePipelineException(FilePipelineError.OutputSaveFailed, "The signed output could not be saved.", exception);
+        } finally {
+            if (cleanupState.AllowRecursiveCleanup) {
+                try {
+                    Directory.Delete(attemptDirectory, recursive: true);
+                } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
+                    // Left for TransactionalStaging.Recover once this process has ended.
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Mutable flags shared between the caller and an attempt. IsPublishingOutput is true from just
     /// after the commit-boundary hash check until the published file's identity and hash are
     /// confirmed. AllowRecursiveCleanup starts true and is cleared when the staged path is found to

@@ -124,3 +124,16 @@ internal interface ITrustedSdkSignToolCandidateValidator
 {
     TrustedSdkSignToolCandidateValidation Validate(string candidatePath, Version sdkVersion);
 }
+
+/// <summary>The version resources and Authenticode signer of an executable file.</summary>
+internal sealed record SdkSignToolExecutableMetadata(
+    Version? ProductVersion,
+    string CompanyName,
+    string ProductName,
+    string Publisher,
+    bool SignatureTrusted);
+
+internal interface ISdkSignToolExecutableInspector
+{
+    SdkSignToolExecutableMetadata Inspect(string path);
+}

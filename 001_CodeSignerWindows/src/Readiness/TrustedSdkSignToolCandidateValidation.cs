@@ -4,7 +4,6 @@
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
-using CodeSigner.Core.OperatingSystem;
 using CodeSigner.Core.Signing;
 using CodeSigner.Windows.Files;
 

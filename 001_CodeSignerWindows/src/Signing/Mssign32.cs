@@ -293,7 +293,7 @@ public sealed class Mssign32LegExecutor : INativeSigningLegExecutor, IDisposable
             var signature = new SignerSignatureInfo
             {
                 Size = checked((uint)Marshal.SizeOf<SignerSignatureInfo>()),
-                HashAlgorithmId = leg.FileDigest == FileDigestAlgorithm.Sha1 ? 0x8004u : 0x800Cu,
+                HashAlgorithmId = leg.FileDigest == NativeDigestAlgorithm.Sha1 ? 0x8004u : 0x800Cu,
                 AttributeChoice = 0
             };
 

@@ -21,9 +21,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CodeSigner.Core.Signing;
 using CodeSigner.Windows.Files;
-using CodeSigner.Windows.Observability;
 using CodeSigner.Windows.Readiness;
-using CodeSigner.Windows.Sdk;
 using DiagnosticsProcess = System.Diagnostics.Process;
 
 namespace CodeSigner.Windows.Signing;
@@ -447,7 +445,7 @@ public sealed class ProductionSigningExecutor
                     input.NativePlan,
                     input.StagingOwnerPid,
                     input.StagingOwnerStartUtc,
-                    monitorWindowHandle: IntPtr.Zero,
+                    providerWindowHandle: IntPtr.Zero,
                     async (index, token) =>
                     {
                         activeLegIndex = index;
@@ -701,7 +699,7 @@ public sealed class ProductionSigningExecutor
             return new ProductionSigningReceipt(
                 true,
                 ProductionSigningError.None,
-                hResult: 0,
+                HResult: 0,
                 originalHash,
                 signedHash);
         }
@@ -1189,7 +1187,7 @@ public sealed class ProductionSigningExecutor
     private static ProductionSigningReceipt Failure(
         ProductionSigningError error,
         int hResult,
-        string? originalHash,
+        string? originalHash = null,
         int? failedLegIndex = null,
         ProductionSigningFailureContext? diagnostic = null,
         bool legacyFallbackAttempted = false) => new(

@@ -4,15 +4,74 @@
  */
 namespace CodeSigner.Core.Signing;
 
-public enum SigningMode { Single, Dual }
+public enum SigningMode
+{
+    Single,
+    Dual,
 
-public enum SigningFormatFamily { PeImage, WindowsInstaller, Cabinet, Catalog, AppPackage, PowerShellScript, WindowsScript }
+    // Names that the Windows library and the app use for the same two modes.
+    Compatibility = Single,
+    ReleaseCompatible = Dual,
+    Sha1AndSha256 = Dual,
+}
 
-public enum SigningCapability { PeImageDualCapable, WindowsSipSingleOnly }
+public enum SigningFormatFamily
+{
+    PeImage,
+    WindowsInstaller,
+    Cabinet,
+    Catalog,
+    AppPackage,
+    PowerShellScript,
+    WindowsScript,
 
-public enum SigningEngine { PeImage, WindowsSip }
+    // Names that the Windows library and the app use for the same families.
+    PortableExecutable = PeImage,
+    PortableExecutableImage = PeImage,
+    WindowsCabinet = Cabinet,
+    Cat = Catalog,
+    WindowsCatalog = Catalog,
+    Appx = AppPackage,
+    WindowsAppPackage = AppPackage,
+    ScriptPowerShell = PowerShellScript,
+    ScriptVisualBasic = WindowsScript,
+}
 
-public enum SigningVerification { PeImage, WindowsSip }
+public enum SigningCapability
+{
+    PeImageDualCapable,
+    WindowsSipSingleOnly,
+
+    // Names that the Windows library, the worker and the app use for the same capabilities.
+    BinaryEmbedded = PeImageDualCapable,
+    Authenticode = PeImageDualCapable,
+    NativeAuthenticode = PeImageDualCapable,
+    PortableExecutableCodeSignature = PeImageDualCapable,
+    Sip = WindowsSipSingleOnly,
+    Sign = WindowsSipSingleOnly,
+}
+
+public enum SigningEngine
+{
+    PeImage,
+    WindowsSip,
+
+    // Names that the Windows library and the app use for the same engines.
+    NativeWindowsSigner = PeImage,
+    PortableExecutable = PeImage,
+    Windows = WindowsSip,
+}
+
+public enum SigningVerification
+{
+    PeImage,
+    WindowsSip,
+
+    // Names that the Windows library and the app use for the same verifications.
+    ImageOffline = PeImage,
+    Authenticode = PeImage,
+    Windows = WindowsSip,
+}
 
 public enum FileDigestAlgorithm { Sha1, Sha256 }
 
@@ -22,7 +81,15 @@ public enum TimestampDigestAlgorithm { Sha256 }
 
 public enum CertificateStoreLocation { CurrentUser, LocalMachine }
 
-public enum ExistingSignatureDisposition { Skip, Fail }
+public enum ExistingSignatureDisposition
+{
+    Skip,
+    Fail,
+
+    // Names that the Windows library uses: a valid signature is kept, any other is not signed over.
+    Preserve = Skip,
+    Drop = Fail,
+}
 
 public enum ExistingSignatureStatus { Valid, Invalid, Untrusted, Expired, Partial, Malformed }
 
