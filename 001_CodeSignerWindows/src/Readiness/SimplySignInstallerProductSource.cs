@@ -125,6 +125,12 @@ internal sealed partial class SimplySignProductSource : IWindowsInstallerProduct
     private static IReadOnlyList<SimplySignExeRegistration> ReadRegistrations(RegistryHive hive, RegistryView view)
     {
         var registrations = new List<SimplySignExeRegistration>();
+        // As with the installer source, a host that is not Windows has no registry to scan.
+        if (!OperatingSystem.IsWindows())
+        {
+            return registrations;
+        }
+
         // An explicit view reads the 64-bit or 32-bit registry regardless of the process bitness.
         using var baseKey = RegistryKey.OpenBaseKey(hive, view);
         using var uninstallKey = baseKey.OpenSubKey(UninstallKey);
