@@ -91,7 +91,23 @@ public enum ExistingSignatureDisposition
     Drop = Fail,
 }
 
-public enum ExistingSignatureStatus { Valid, Invalid, Untrusted, Expired, Partial, Malformed }
+public enum ExistingSignatureStatus
+{
+    Valid,
+    Invalid,
+    Untrusted,
+    Expired,
+    Partial,
+    Malformed,
+
+    // The worker's names: a signature that verifies counts as valid whoever owns it, a corrupt one
+    // as malformed, and one whose revocation or chain cannot be settled as untrusted.
+    NotOwned = Valid,
+    ValidOwned = Valid,
+    ValidForeign = Valid,
+    Corrupt = Malformed,
+    Unknown = Untrusted,
+}
 
 public enum PolicyErrorCode
 {

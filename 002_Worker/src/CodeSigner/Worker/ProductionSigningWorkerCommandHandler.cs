@@ -458,8 +458,8 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
                 executor = new ProductionSigningExecutor(
                     peEngineFactory(),
                     verifier,
-                    sdkExecutor: null,
-                    sdkCandidate: null,
+                    sdkFallbackExecutor: null,
+                    sdkFallbackCandidate: null,
                     subjectClassifier: subjectClassifier,
                     fileCommitter);
             }
@@ -952,12 +952,12 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         // append flag, native call name, flags, reason code and elapsed time. The phase is
         // converted twice: once for the phase label and once for the leg label.
         return new WorkerResponse(
-            4, false, code, receipt.HResult, FailedSigningLegIndex: receipt.FailedLegIndex,
+            4, false, code, receipt.HResult, FailedLegIndex: receipt.FailedLegIndex,
             OriginalSha256: NormalizeHash(receipt.OriginalSha256), StagedSha256: NormalizeHash(receipt.StagedSha256),
             OperationId: operationId,
             DiagnosticId: NewDiagnosticId(),
-            Phase: ToDiagnosticPhase(diagnostic.Phase),
-            Leg: ToDiagnosticLeg(diagnostic.Phase),
+            DiagnosticPhase: ToDiagnosticPhase(diagnostic.Phase),
+            DiagnosticLeg: ToDiagnosticLeg(diagnostic.Phase),
             DigestAlgorithm: ToDigestAlgorithm(diagnostic.DigestAlgorithm),
             AppendSignature: diagnostic.AppendSignature,
             NativeCall: diagnostic.NativeCall == ProductionSigningNativeCall.SignerSignEx3 ? "SignerSignEx3" : null,
@@ -1130,7 +1130,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             StagedSha256: stagedSha256,
             OperationId: operationId,
             DiagnosticId: NewDiagnosticId(),
-            Phase: "worker_bridge",
+            DiagnosticPhase: "worker_bridge",
             HResultSymbol: GetHResultSymbol(hResult),
             HResultOrigin: "worker_bridge",
             Subject: contract?.Subject,
@@ -1141,7 +1141,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
 
     /// <summary>
     /// A successful response with HResult 0, the code "skipped_existing_signature", and the
-    /// ExistingSignatureSkipped outcome on the Skip route.
+    /// FileSkipped outcome on the SkippedExistingSignature route, as the batch orchestrator reads it.
     /// </summary>
     private static WorkerResponse ExistingSignatureSkip(
         string operationId,
@@ -1161,8 +1161,8 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             Engine: contract.Engine,
             Verification: contract.Verification,
             LegacyFallbackAttempted: false,
-            Outcome: WorkerSigningOutcome.ExistingSignatureSkipped,
-            Route: WorkerExecutionRoute.Skip);
+            Outcome: WorkerSigningOutcome.FileSkipped,
+            Route: WorkerExecutionRoute.SkippedExistingSignature);
 
     /// <summary>
     /// Every routed failure goes through BridgeFailure with lowercase hashes, and an empty hash
