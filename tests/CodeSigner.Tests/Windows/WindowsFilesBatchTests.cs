@@ -53,12 +53,14 @@ public sealed class WindowsFilesBatchTests : IDisposable
         Write("in/setup.ps1", "Write-Output 1\r\n"u8.ToArray());
         Write("in/notes.txt", "text"u8.ToArray());
         var missing = Path.Combine(root, "missing.exe");
+        var link = Path.Combine(root, "link.exe");
+        File.CreateSymbolicLink(link, Path.Combine(root, "in", "tool.exe"));
 
-        var admission = QueuedSourceAdmission.Admit([Path.Combine(root, "in"), missing], true, CancellationToken.None);
+        var admission = QueuedSourceAdmission.Admit([Path.Combine(root, "in"), missing, link], true, CancellationToken.None);
 
         Assert.Equal(["setup.ps1", "tool.exe"], admission.Sources.Select(source => Path.GetFileName(source.CanonicalPath)).Order());
-        var failure = Assert.Single(admission.Failures);
-        Assert.Equal(missing, failure.Path);
+        Assert.Equal([missing, link], admission.Failures.Select(failure => failure.Path));
+        Assert.Equal(QueuedSourceAdmissionError.ReparsePoint, admission.Failures[1].Error);
         // The planner joins admission to the SIP probe, which on this system reports no SIP.
         var planner = new IntakePlanner(new CryptSipSignableSubjectProbe());
         var refused = await Assert.ThrowsAsync<IntakeValidationException>(() =>
