@@ -15,10 +15,10 @@ public sealed class WindowsFilesBatchTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, recursive: true);
 
-    /// <summary>The smallest bytes that Core recognises as a PE image.</summary>
+    /// <summary>A small PE32 image: 512 bytes of headers and one 512-byte section.</summary>
     internal static byte[] PeBytes()
     {
-        var bytes = new byte[512];
+        var bytes = new byte[1024];
         bytes[0] = (byte)'M';
         bytes[1] = (byte)'Z';
         BitConverter.GetBytes(64).CopyTo(bytes, 0x3C);
@@ -27,7 +27,10 @@ public sealed class WindowsFilesBatchTests : IDisposable
         BitConverter.GetBytes((ushort)1).CopyTo(bytes, 70);
         BitConverter.GetBytes((ushort)224).CopyTo(bytes, 84);
         BitConverter.GetBytes((ushort)0x10B).CopyTo(bytes, 88);
+        BitConverter.GetBytes(0x200).CopyTo(bytes, 88 + 60);
         BitConverter.GetBytes(16).CopyTo(bytes, 88 + 92);
+        BitConverter.GetBytes(0x200).CopyTo(bytes, 312 + 16);
+        BitConverter.GetBytes(0x200).CopyTo(bytes, 312 + 20);
         return bytes;
     }
 
