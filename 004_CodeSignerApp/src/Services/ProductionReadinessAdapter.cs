@@ -2,7 +2,6 @@
  * Exposes ReadinessProbe through IReadinessAdapter, passing the timestamp address to one reused
  * probe instance.
  */
-using CodeSigner.Core.Timestamping;
 using CodeSigner.Windows.Readiness;
 
 namespace CodeSigner.App.Services;

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using CodeSigner.Core.Diagnostics;
-using CodeSigner.Core.Models;
 
 namespace CodeSigner.App.Services;
 

@@ -135,3 +135,11 @@ internal enum PreflightCancellationKind
     Cancelled,
     Superseded
 }
+
+/// <summary>One typed preflight blocker, with the control to focus and the way to recover.</summary>
+public sealed record QueueItemPreflightIssue(
+    QueueItemPreflightIssueCode Code,
+    string DetailCode,
+    string Message,
+    string? FocusTargetAutomationId,
+    PreflightRecoveryAction RecoveryAction);

@@ -18,7 +18,6 @@ using CodeSigner.App.Services;
 using CodeSigner.Core.Signing;
 using CodeSigner.Core.Worker;
 using CodeSigner.Windows.Batch;
-using CodeSigner.Windows.Certificates;
 using CodeSigner.Windows.Files;
 using CodeSigner.Windows.Readiness;
 using CodeSigner.Windows.Signing;

@@ -16,18 +16,10 @@ using System.Threading;
 using System.Windows.Threading;
 using CodeSigner.App.Controls;
 using CodeSigner.App.Services;
-using CodeSigner.Core.Audit;
-using CodeSigner.Core.Batch;
-using CodeSigner.Core.Capabilities;
-using CodeSigner.Core.Logging;
 using CodeSigner.Core.Signing;
-using CodeSigner.Core.Selection;
 using CodeSigner.Windows.Readiness;
 using CodeSigner.Core.Worker;
 using CodeSigner.Windows.Batch;
-using CodeSigner.Windows.ActiveDirectory;
-using CodeSigner.Windows.Protocol;
-using CodeSigner.Windows.Selection;
 using CodeSigner.Windows.Signing;
 
 namespace CodeSigner.App.ViewModels;
