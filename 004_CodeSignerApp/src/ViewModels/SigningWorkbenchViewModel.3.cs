@@ -13,7 +13,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Threading;
-using CodeSigner.App.Controls;
 using CodeSigner.App.Services;
 using CodeSigner.Core.Signing;
 using CodeSigner.Core.Worker;

@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Threading;
-using CodeSigner.App.Controls;
 using CodeSigner.App.Services;
 using CodeSigner.Core.Signing;
 using CodeSigner.Windows.Readiness;
