@@ -12,4 +12,6 @@ public interface IAsyncCommand : ICommand
     /// </summary>
     /// <param name="parameter">Optional command parameter.</param>
     Task ExecuteAsync(object? parameter);
+
+    void RaiseCanExecuteChanged();
 }
