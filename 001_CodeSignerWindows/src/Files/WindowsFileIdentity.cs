@@ -148,10 +148,11 @@ internal static class WindowsFileIdentity
         string target = fullPath.StartsWith(@"\\?\", StringComparison.Ordinal) ? fullPath
             : fullPath.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + fullPath[2..]
             : @"\\?\" + fullPath;
-        // FILE_RENAME_INFO: flags, root directory handle, name length in bytes, then the name.
-        int size = 20 + ((target.Length + 1) * sizeof(char));
-        byte* buffer = stackalloc byte[size + 4];
-        new Span<byte>(buffer, size + 4).Clear();
+        // FILE_RENAME_INFO: flags, root directory handle, name length in bytes, then the name at
+        // offset 20; the size passed counts the whole structure (24 bytes) plus the name.
+        int size = 24 + ((target.Length + 1) * sizeof(char));
+        byte* buffer = stackalloc byte[size];
+        new Span<byte>(buffer, size).Clear();
         *(uint*)buffer = (replaceExisting ? RenameReplaceIfExists : 0) | (posixSemantics ? RenamePosixSemantics : 0);
         *(uint*)(buffer + 16) = (uint)(target.Length * sizeof(char));
         target.AsSpan().CopyTo(new Span<char>(buffer + 20, target.Length));
