@@ -197,11 +197,11 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
     public WorkerRepairResult? LastWorkerRepairResult { get => lastWorkerRepairResult; private set { if (SetProperty(ref lastWorkerRepairResult, value)) NotifyWorkerRecoveryPresentationChanged(); } }
     public WorkerRepairOutcome? LastWorkerRepairOutcome { get => lastWorkerRepairOutcome; private set { if (SetProperty(ref lastWorkerRepairOutcome, value)) NotifyWorkerRecoveryPresentationChanged(); } }
     /// <summary>
-    /// The recovery panel shows for Unhealthy or Repairable. Repair is offered only when the
+    /// The recovery panel shows for Unhealthy or Repairing. Repair is offered only when the
     /// diagnostic is also repair-eligible. CanRepairWorker further needs Unhealthy state, no
     /// dispose request, a working audit log and an idle queue.
     /// </summary>
-    public bool IsWorkerRecoveryVisible => WorkerHealthState is WorkerHealthState.Unhealthy or WorkerHealthState.Repairable;
+    public bool IsWorkerRecoveryVisible => WorkerHealthState is WorkerHealthState.Unhealthy or WorkerHealthState.Repairing;
     public bool IsWorkerRepairOffered => IsWorkerRecoveryVisible && WorkerDiagnostic?.RepairEligible == true;
     public string WorkerRecoveryMessage => FormatWorkerRecoveryMessage();
     public string WorkerRecoveryAutomationName => "Worker 恢复。" + WorkerRecoveryMessage;

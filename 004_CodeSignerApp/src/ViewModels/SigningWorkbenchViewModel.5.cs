@@ -342,10 +342,10 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 		bool needsPlanning = current is not null
 			&& current.State == BatchItemState.Queued
 			&& current.DetectionState == QueueItemDetectionState.Supported
-			&& current.SourceIntegrityState == QueueItemSourceIntegrityState.Supported
+			&& current.SourceIntegrityState == QueueItemSourceIntegrityState.Current
 			&& current.DetectedSource is not null
 			&& IsCommittedOutputRootCurrent()
-			&& current.PreflightState is QueueItemPreflightState.NotStarted or QueueItemPreflightState.Stale;
+			&& current.PreflightState is QueueItemPreflightState.Unplanned or QueueItemPreflightState.Stale;
 		if (!needsPlanning)
 		{
 			return;
@@ -439,7 +439,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 				: new BlockingReason("当前签名文件项目已完成", current.AutomationId);
 		}
 
-		if (current.DetectionState is QueueItemDetectionState.NotStarted or QueueItemDetectionState.Running)
+		if (current.DetectionState is QueueItemDetectionState.Pending or QueueItemDetectionState.Running)
 		{
 			return new BlockingReason("正在检测当前签名文件项目", current.AutomationId);
 		}
@@ -478,7 +478,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 					: current.PreflightIssue.FocusTargetAutomationId);
 		}
 
-		if (current.PreflightState is QueueItemPreflightState.NotStarted or QueueItemPreflightState.Stale)
+		if (current.PreflightState is QueueItemPreflightState.Unplanned or QueueItemPreflightState.Stale)
 		{
 			return new BlockingReason("当前签名文件项目尚未检查", current.AutomationId);
 		}
@@ -507,7 +507,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 			return new BlockingReason("Windows 签名 API 不可用", "ReadinessNativeApi");
 		}
 
-		if (current.Capability != SigningCapability.Authenticode && readiness.PowerShellBridge?.Status != BridgeAvailabilityStatus.Available)
+		if (current.Capability != SigningCapability.Authenticode && readiness.PowerShellBridge?.Status != WindowsPowerShellBridgeStatus.Available)
 		{
 			return new BlockingReason("Windows PowerShell 5.1 签名桥不可用", "ReadinessNativeApi");
 		}
