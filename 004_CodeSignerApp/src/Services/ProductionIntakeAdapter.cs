@@ -5,6 +5,7 @@
  * is built with a CryptSipSignableSubjectProbe.
  */
 using CodeSigner.Windows.Files;
+using CodeSigner.Windows.Signing;
 
 namespace CodeSigner.App.Services;
 

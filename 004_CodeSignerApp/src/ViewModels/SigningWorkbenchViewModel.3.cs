@@ -778,10 +778,10 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
 
         var classification = ClassifyExecutionProgress(update);
         // These classifications are dropped without changing any row or message.
-        if (classification is ExecutionProgressDisposition.StaleReadinessConfirmation
-            or ExecutionProgressDisposition.StaleReadinessRejection
-            or ExecutionProgressDisposition.PreparingStateRejected
-            or ExecutionProgressDisposition.NonProgressingState)
+        if (classification is ExecutionProgressDisposition.IgnoreStaleGeneration
+            or ExecutionProgressDisposition.IgnoreWrongOperation
+            or ExecutionProgressDisposition.IgnoreCompleted
+            or ExecutionProgressDisposition.IgnoreTombstoned)
         {
             return;
         }

@@ -126,7 +126,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
     /// any other outcome string, such as "completed", produces a completed event. A failed write
     /// latches the outage, but the action has already taken effect.
     /// </summary>
-    private void EndActionAudit(ActionAudit audit, string outcome, string? reason = null)
+    private void EndActionAudit(ActionAudit audit, string outcome = "completed", string? reason = null)
     {
         if (!audit.Enabled) return;
         var eventName = outcome == "rejected" ? "user-action-rejected" : "user-action-completed";
