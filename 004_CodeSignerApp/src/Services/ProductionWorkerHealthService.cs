@@ -32,7 +32,7 @@ internal sealed class ProductionWorkerHealthService : IWorkerHealthService
             diagnostic.Reason == WorkerLaunchReason.None
                 ? "worker-probe-succeeded"
                 : "worker-probe-failed",
-            launch: diagnostic);
+            diagnostic: diagnostic);
         return diagnostic;
     }
 }

@@ -188,7 +188,7 @@ internal sealed class SequentialBatchAdapter : IBatchAdapter, IAsyncDisposable
             {
                 Volatile.Write(ref _lastDiagnosticRuntimeEvent, existing);
             }
-            else if (_runtimeEventLog.Write("batch-failed", e.Item.Request.ItemId, e.Item.Receipt?.WorkerProcessId, Diagnostic: diagnostic))
+            else if (_runtimeEventLog.Write("batch-failed", e.Item.Request.ItemId, e.Item.Receipt?.WorkerProcessId, signingDiagnostic: diagnostic))
             {
                 Volatile.Write(ref _lastDiagnosticRuntimeEventItemId, e.Item.Request.ItemId);
                 Volatile.Write(ref _lastDiagnosticRuntimeEvent, _runtimeEventLog.LastEvent);

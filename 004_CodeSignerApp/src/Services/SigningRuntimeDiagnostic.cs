@@ -157,7 +157,7 @@ public sealed record SigningRuntimeDiagnostic(
     {
         ArgumentNullException.ThrowIfNull(diagnostic);
 
-        var managedFailure = diagnostic.Reason != WorkerLaunchFailureReason.Success;
+        var managedFailure = diagnostic.Reason != WorkerLaunchReason.None;
         return new SigningRuntimeDiagnostic(
             OperationId: operationId,
             DiagnosticPhase: managedFailure ? "worker_bridge" : null,
