@@ -342,7 +342,7 @@ internal sealed class SequentialBatchAdapter : IBatchAdapter, IAsyncDisposable
         // batch-cancelled; any other state counts as completed.
         var runtimeEvent = batch.Items.Any(item => item.State == BatchItemState.Cancelled)
             ? "batch-cancelled"
-            : batch.Items.Any(item => item.State is BatchItemState.Failed or BatchItemState.TimedOut or BatchItemState.Crashed)
+            : batch.Items.Any(item => item.State is BatchItemState.Failed)
                 ? "batch-failed" : "batch-completed";
         _runtimeEventLog?.Write(runtimeEvent);
     }

@@ -461,7 +461,7 @@ public sealed class QueueItemViewModel : ObservableObject
         // PausedForTimestamp; Ready, in-progress, Succeeded, SkippedAlreadySigned and Cancelled
         // rows throw.
         if (State is not BatchItemState.Pending
-            and not (BatchItemState.Faulted or BatchItemState.PausedForProvider or BatchItemState.PausedForTimestamp))
+            and not (BatchItemState.Failed or BatchItemState.PausedProvider or BatchItemState.PausedTimestamp))
         {
             throw new InvalidOperationException("The queue item cannot start a new execution attempt.");
         }
@@ -793,7 +793,7 @@ public sealed class QueueItemViewModel : ObservableObject
     {
         // Detail text exists only for Faulted and the two paused states when a receipt is present;
         // every other combination yields an empty string.
-        if (receipt is null || state is not (BatchItemState.Faulted or BatchItemState.PausedForProvider or BatchItemState.PausedForTimestamp))
+        if (receipt is null || state is not (BatchItemState.Failed or BatchItemState.PausedProvider or BatchItemState.PausedTimestamp))
         {
             return string.Empty;
         }
@@ -830,11 +830,11 @@ public sealed class QueueItemViewModel : ObservableObject
         BatchItemState.SigningPrimary => "正在主签名",
         BatchItemState.SigningSecondary => "正在辅助签名",
         BatchItemState.Verifying => "正在验证",
-        BatchItemState.Succeeded => "已发布",
+        BatchItemState.Published => "已发布",
         BatchItemState.SkippedAlreadySigned => "已跳过：已签名",
-        BatchItemState.Faulted => "失败",
-        BatchItemState.PausedForProvider => "已暂停：提供程序",
-        BatchItemState.PausedForTimestamp => "已暂停：时间戳",
+        BatchItemState.Failed => "失败",
+        BatchItemState.PausedProvider => "已暂停：提供程序",
+        BatchItemState.PausedTimestamp => "已暂停：时间戳",
         BatchItemState.Cancelled => "已取消",
         _ => throw new ArgumentOutOfRangeException(nameof(value), value, "未知的批次项目状态")
     };
@@ -861,12 +861,12 @@ public sealed class QueueItemViewModel : ObservableObject
     /// </summary>
     private string ResultFor(BatchItemState state, BatchResultCode? code) => state switch
     {
-        BatchItemState.Succeeded => EffectiveMode == SigningMode.Dual ? "双签完成，签名已验证并发布" : "单签完成，签名已验证并发布",
+        BatchItemState.Published => EffectiveMode == SigningMode.Dual ? "双签完成，签名已验证并发布" : "单签完成，签名已验证并发布",
         BatchItemState.SkippedAlreadySigned => "有效签名已存在",
-        BatchItemState.PausedForProvider => "提供程序授权不可用，请从原始文件重试",
-        BatchItemState.PausedForTimestamp => "时间戳服务不可用，请从原始文件重试",
+        BatchItemState.PausedProvider => "提供程序授权不可用，请从原始文件重试",
+        BatchItemState.PausedTimestamp => "时间戳服务不可用，请从原始文件重试",
         BatchItemState.Cancelled => "签名已取消，原始文件未更改",
-        BatchItemState.Faulted => code switch
+        BatchItemState.Failed => code switch
         {
             BatchResultCode.UnsupportedFormat => "不支持的签名文件类型",
             BatchResultCode.PolicyRejected => "签名策略无效",

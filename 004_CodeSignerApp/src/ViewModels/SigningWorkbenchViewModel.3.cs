@@ -878,9 +878,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
             ReadinessAnnouncement = WorkerRecoveryAutomationName;
             FocusTargetAutomationId = "WorkerRecoveryRegion";
         }
-        else if (update.State is BatchItemState.NeedsElevatedInspection
-            or BatchItemState.DryRunOnly
-            or BatchItemState.Failed)
+        else if (update.State is BatchItemState.Failed)
         {
             FocusTargetAutomationId = row.AutomationId;
         }
@@ -896,10 +894,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
     /// </summary>
     private void UpdateSummaryAndFocus()
     {
-        var firstProblem = Rows.FirstOrDefault(row => row.State is BatchItemState.Failed
-            or BatchItemState.NeedsElevatedInspection
-            or BatchItemState.DryRunOnly
-            or BatchItemState.AwaitingAccountInteraction);
+        var firstProblem = Rows.FirstOrDefault(row => row.State is BatchItemState.Failed);
         if (firstProblem is not null)
         {
             if (firstProblem.Receipt?.Code == BatchResultCode.WriteOperationFailed)
@@ -909,13 +904,13 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
                 return;
             }
 
-            var published = Rows.Count(row => row.State == BatchItemState.Succeeded);
-            StatusMessage = $"{published} 个已发布；{Rows.Count(row => row.State != BatchItemState.Succeeded)} 个项目需要处理";
+            var published = Rows.Count(row => row.State == BatchItemState.Published);
+            StatusMessage = $"{published} 个已发布；{Rows.Count(row => row.State != BatchItemState.Published)} 个项目需要处理";
             FocusTargetAutomationId = firstProblem.AutomationId;
         }
         else
         {
-            StatusMessage = $"{Rows.Count(row => row.State == BatchItemState.Succeeded)} 个签名文件项目已验证并发布";
+            StatusMessage = $"{Rows.Count(row => row.State == BatchItemState.Published)} 个签名文件项目已验证并发布";
             FocusTargetAutomationId = "SummaryRegion";
         }
     }

@@ -341,7 +341,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
                 // Any outcome other than Completed or CompletedWithIssues ends the run, and later
                 // rows stay Pending. A row with a retained request that is not yet a retained
                 // problem is marked Failed, so it blocks the queue until it is retried or removed.
-                if (item.State is not (BatchItemState.Completed or BatchItemState.CompletedWithIssues))
+                if (item.State is not (BatchItemState.Published or BatchItemState.SkippedAlreadySigned))
                 {
                     if (item.RetainedRequest is not null && !IsRetainedProblem(item)) item.Apply(BatchItemState.Failed);
                     // A row still Pending means preflight blocked it, so the reason is the first
@@ -361,8 +361,8 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
             // The filter catches only cancellation from this run's source. The count is recomputed
             // from row states so it includes rows finished before the cancel, and an unfinished
             // current row with a retained request is marked Cancelled.
-            completed = pending.Count(row => row.State is BatchItemState.Completed or BatchItemState.CompletedWithIssues);
-            if (CurrentItem is { } current && current.RetainedRequest is not null && !IsRetainedProblem(current) && current.State is not (BatchItemState.Completed or BatchItemState.CompletedWithIssues)) current.Apply(BatchItemState.Cancelled);
+            completed = pending.Count(row => row.State is BatchItemState.Published or BatchItemState.SkippedAlreadySigned);
+            if (CurrentItem is { } current && current.RetainedRequest is not null && !IsRetainedProblem(current) && current.State is not (BatchItemState.Published or BatchItemState.SkippedAlreadySigned)) current.Apply(BatchItemState.Cancelled);
             StatusMessage = $"批量签名已取消：{completed} 个文件已完成，后续文件保持待处理";
             FocusTargetAutomationId = "SummaryRegion";
         }
@@ -370,7 +370,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         {
             // Any other exception marks the unfinished current row Failed in the same way and
             // leaves the later rows Pending.
-            if (CurrentItem is { } current && current.RetainedRequest is not null && !IsRetainedProblem(current) && current.State is not (BatchItemState.Completed or BatchItemState.CompletedWithIssues)) current.Apply(BatchItemState.Failed);
+            if (CurrentItem is { } current && current.RetainedRequest is not null && !IsRetainedProblem(current) && current.State is not (BatchItemState.Published or BatchItemState.SkippedAlreadySigned)) current.Apply(BatchItemState.Failed);
             StatusMessage = "批量签名已停止，后续文件保持待处理，请导出诊断信息";
             FocusTargetAutomationId = CurrentItem?.AutomationId ?? "SummaryRegion";
         }

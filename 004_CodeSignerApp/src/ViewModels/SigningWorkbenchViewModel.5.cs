@@ -340,7 +340,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 		}
 		QueueItemViewModel? current = CurrentItem;
 		bool needsPlanning = current is not null
-			&& current.State == BatchItemState.Queued
+			&& current.State == BatchItemState.Pending
 			&& current.DetectionState == QueueItemDetectionState.Supported
 			&& current.SourceIntegrityState == QueueItemSourceIntegrityState.Current
 			&& current.DetectedSource is not null
@@ -358,7 +358,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 	private string FormatCurrentFileStatusText()
 	{
 		QueueItemViewModel? current = CurrentItem;
-		if (current is null || current.State != BatchItemState.Queued)
+		if (current is null || current.State != BatchItemState.Pending)
 		{
 			// Rows that are missing or not queued show the same text as the sign button's disabled
 			// reason.
@@ -432,7 +432,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 			return new BlockingReason("请选择一个签名文件项目", Rows.Count == 0 ? "AddFilesButton" : "QueueGrid");
 		}
 
-		if (current.State != BatchItemState.Queued)
+		if (current.State != BatchItemState.Pending)
 		{
 			return IsRetainedProblem(current)
 				? RetainedProblemBlocking(current)
@@ -545,12 +545,13 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 
 	private static bool IsRetainedProblem(QueueItemViewModel row)
 	{
-		// ReconciliationRequired is a retained problem and is removable, but CanRetry does not
+		// Indeterminate is a retained problem and is removable, but CanRetry does not
 		// accept it, so such rows can only be removed.
 		return row.State is BatchItemState.Failed
 			or BatchItemState.Cancelled
-			or BatchItemState.Paused
-			or BatchItemState.ReconciliationRequired;
+			or BatchItemState.PausedProvider
+			or BatchItemState.PausedTimestamp
+			or BatchItemState.Indeterminate;
 	}
 
 	private static BlockingReason RetainedProblemBlocking(QueueItemViewModel row)
@@ -565,7 +566,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 		return !auditIncomplete
 			&& !IsBusy
 			&& CurrentItem?.RetainedRequest is not null
-			&& CurrentItem.State is BatchItemState.Failed or BatchItemState.Cancelled or BatchItemState.Paused;
+			&& CurrentItem.State is BatchItemState.Failed or BatchItemState.Cancelled or BatchItemState.PausedProvider or BatchItemState.PausedTimestamp;
 	}
 
 	private bool CanRemoveSelected()
@@ -587,13 +588,14 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 	{
 		// Rows in any state not listed here cannot be removed, either by selection or by the
 		// per-row command.
-		return row.State is BatchItemState.Queued
-			or BatchItemState.Succeeded
-			or BatchItemState.AlreadySigned
+		return row.State is BatchItemState.Pending
+			or BatchItemState.Published
+			or BatchItemState.SkippedAlreadySigned
 			or BatchItemState.Failed
 			or BatchItemState.Cancelled
-			or BatchItemState.Paused
-			or BatchItemState.ReconciliationRequired;
+			or BatchItemState.PausedProvider
+			or BatchItemState.PausedTimestamp
+			or BatchItemState.Indeterminate;
 	}
 
 	/// <summary>
