@@ -759,7 +759,7 @@ public sealed class QueueItemViewModel : ObservableObject
     /// rewrites every derived result field from them; a null receipt clears Receipt, HResult and
     /// DetailText.
     /// </summary>
-    public void Apply(BatchItemState newState, BatchItemReceipt? receipt)
+    public void Apply(BatchItemState newState, BatchItemReceipt? receipt = null)
     {
         State = newState;
         ProgressPercent = ProgressFor(newState);

@@ -284,7 +284,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
             row.CommitOutputPlan(file, capture.OutputGeneration);
             row.SetPreflightReady();
             terminalOutcome = "ready"; terminalReason = null;
-            RefreshValidation(resetToolbarOnly: true);
+            RefreshValidation();
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
@@ -327,7 +327,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
                 && IsTerminalCaptureCurrent(row, capture))
             {
                 row.SetPreflightBlocked(Issue(QueueItemPreflightIssueCode.AuditLogUnavailable, "audit-log-unavailable", "无法写入签名诊断日志", "OpenLogDirectoryButton", PreflightRecoveryAction.DiagnosticsAccess));
-                RefreshValidation(resetToolbarOnly: true);
+                RefreshValidation();
             }
 
             // The planning audit gets the normalized pair, not the raw outcome.
@@ -676,7 +676,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
             return;
         }
         row.SetPreflightBlocked(issue);
-        RefreshValidation(resetToolbarOnly: true);
+        RefreshValidation();
     }
 
     /// <summary>

@@ -4,7 +4,7 @@
  * signing. Each user-facing setter opens an action audit, rejects the change while IsBusy, applies
  * it through SetProperty, reruns RefreshValidation and then closes the audit. SignQueueAsync takes
  * a snapshot of the pending rows and publishes a cancellation source so IsBusy turns true. It then
- * signs the rows one by one through SignCurrentAsync and stops at the first row that does not
+ * signs the rows one by one through SignCoreAsync and stops at the first row that does not
  * complete. An environment refresh probes readiness, rebuilds the certificate options while
  * keeping earlier selections by identity, and bumps a generation counter before it resets
  * preflight.
@@ -336,9 +336,9 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
                 StatusMessage = $"正在处理：第 {completed + 1} / {pending.Length} 个文件";
                 // The token is checked again after the call, so a cancel request is honoured even
                 // if signing returned normally.
-                await SignCurrentAsync(true, cancellation.Token).ConfigureAwait(true);
+                await SignCoreAsync(true, cancellation.Token).ConfigureAwait(true);
                 cancellation.Token.ThrowIfCancellationRequested();
-                // Any outcome other than Completed or CompletedWithIssues ends the run, and later
+                // Any outcome other than Published or SkippedAlreadySigned ends the run, and later
                 // rows stay Pending. A row with a retained request that is not yet a retained
                 // problem is marked Failed, so it blocks the queue until it is retried or removed.
                 if (item.State is not (BatchItemState.Published or BatchItemState.SkippedAlreadySigned))
@@ -346,7 +346,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
                     if (item.RetainedRequest is not null && !IsRetainedProblem(item)) item.Apply(BatchItemState.Failed);
                     // A row still Pending means preflight blocked it, so the reason is the first
                     // blocking check. Otherwise the reason is the row's own result text.
-                    var reason = item.State is BatchItemState.Pending ? FirstBlocking(checkHistory: true).Reason ?? "当前文件未完成预检" : item.ResultText;
+                    var reason = item.State is BatchItemState.Pending ? FirstBlocking().Reason ?? "当前文件未完成预检" : item.ResultText;
                     StatusMessage = $"批量签名已停止：{reason}；后续文件保持待处理";
                     FocusTargetAutomationId = item.AutomationId;
                     return;
@@ -456,7 +456,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
             // readiness, the options and both roles, and other exceptions propagate.
             readiness = readinessAdapter.Probe(timestampUri);
             ReplaceCertificates(readiness.CertificateCatalog.Certificates);
-            ReadinessAnnouncement = "就绪检查完成。" + (FirstBlocking(checkHistory: false).Reason ?? "就绪，可开始签名");
+            ReadinessAnnouncement = "就绪检查完成。" + (FirstBlocking().Reason ?? "就绪，可开始签名");
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
@@ -478,7 +478,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         // The generation is bumped atomically before preflight is reset and the current preflight
         // is invalidated, so those later steps see the new generation.
         Interlocked.Increment(ref preflightReadinessGeneration);
-        RefreshValidation(resetPreflight: true);
+        RefreshValidation();
         InvalidateCurrentPreflightAsync();
     }
 

@@ -89,7 +89,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 	/// </summary>
 	public Task SignAsync()
 	{
-		return SignCurrentAsync(false, CancellationToken.None);
+		return SignCoreAsync(false, CancellationToken.None);
 	}
 
 	public async Task CancelAsync()
@@ -800,7 +800,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 	public async Task RefreshReadinessAsync(CancellationToken cancellationToken = default)
 	{
 		// A null audit ends the action with no state change and no entry.
-		ActionAudit? audit = BeginActionAudit("readiness-refresh", CurrentItem, push: false);
+		ActionAudit? audit = BeginActionAudit("readiness-refresh", CurrentItem);
 		if (audit is null)
 		{
 			return;
@@ -834,7 +834,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 	public async Task RefreshWorkerHealthAsync(CancellationToken cancellationToken = default)
 	{
 		// Uses the same audit action name as the full refresh but probes only the worker.
-		ActionAudit? audit = BeginActionAudit("readiness-refresh", CurrentItem, push: false);
+		ActionAudit? audit = BeginActionAudit("readiness-refresh", CurrentItem);
 		if (audit is null)
 		{
 			return;

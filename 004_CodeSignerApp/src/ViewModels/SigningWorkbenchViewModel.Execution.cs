@@ -26,7 +26,7 @@ public sealed partial class SigningWorkbenchViewModel
         QueueItemViewModel? retryItem = CurrentItem;
         // When no audit is opened, the method returns at once, before any state check or status
         // change.
-        ActionAudit? audit = BeginActionAudit("retry", retryItem, applyBusy: false);
+        ActionAudit? audit = BeginActionAudit("retry", retryItem);
         if (audit is null)
         {
             return;
@@ -65,7 +65,7 @@ public sealed partial class SigningWorkbenchViewModel
         {
             BatchProgressUpdate update = await batchAdapter.ResumeAsync(
                 attempt,
-                run: true,
+                retryFailed: true,
                 activeOperation.Token);
             ApplyBatchProgress(update, observationId);
             CompleteExecutionAttempt(attempt);
@@ -132,7 +132,7 @@ public sealed partial class SigningWorkbenchViewModel
 
         cancellationToken.ThrowIfCancellationRequested();
         signingItem = CurrentItem;
-        ActionAudit? audit = BeginActionAudit("sign", signingItem, applyBusy: false);
+        ActionAudit? audit = BeginActionAudit("sign", signingItem);
         if (audit is null)
         {
             return;
@@ -142,7 +142,7 @@ public sealed partial class SigningWorkbenchViewModel
         // current certificate and is audited as invalid-state.
         if (signingItem is null || signingItem.State != BatchItemState.Pending)
         {
-            RefreshValidation(withCurrentCertificate: true);
+            RefreshValidation();
             EndActionAudit(audit, "rejected", "invalid-state");
             return;
         }
@@ -152,7 +152,7 @@ public sealed partial class SigningWorkbenchViewModel
         // blocking reason from FirstBlocking.
         await InvalidateCurrentPreflightAsync();
         cancellationToken.ThrowIfCancellationRequested();
-        RefreshValidation(withCurrentCertificate: true);
+        RefreshValidation();
         if (!ReferenceEquals(CurrentItem, signingItem) ||
             !Rows.Contains(signingItem) ||
             signingItem.State != BatchItemState.Pending ||

@@ -69,7 +69,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         if (StatusMessage == "审计日志不可用，除取消外的操作已暂停")
             StatusMessage = Rows.Count == 0 ? "请添加支持的签名文件或文件夹开始" : "审计日志已恢复";
         OnPropertyChanged(nameof(AuditBlockerReasonCode));
-        RefreshValidation(publishErrors: false);
+        RefreshValidation();
         return true;
     }
 
@@ -254,7 +254,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         StatusMessage = "审计日志不可用，除取消外的操作已暂停";
         FocusTargetAutomationId = "OpenLogDirectoryButton";
         OnPropertyChanged(nameof(AuditBlockerReasonCode));
-        RefreshValidation(publishErrors: false);
+        RefreshValidation();
     }
 
     private readonly IReadinessAdapter readinessAdapter;
@@ -399,7 +399,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
             async _ => await RefreshSdkSignToolReadinessActionAsync(CancellationToken.None),
             _ => disposeRequested == 0 && !auditIncomplete && !IsBusy);
         RepairWorkerCommand = new AsyncCommand(async _ => await RepairWorkerAsync(), _ => CanRepairWorker);
-        RetryCommand = new AsyncCommand(async _ => await RetryAsync(), _ => CanRetry());
+        RetryCommand = new AsyncCommand(async _ => await RetryCurrentAsync(), _ => CanRetry());
         OpenOutputCommand = new RelayCommand(
             _ => OpenOutput(),
             _ => !IsBusy && HasValidOutputRoot());
@@ -418,7 +418,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         batchAdapter.ProgressChanged += OnBatchProgressChanged;
         // Runs before the handler at the next step is attached, so notifications raised by this
         // first refresh do not reach OnPreflightDependencyPropertyChanged.
-        RefreshValidation(publishErrors: false);
+        RefreshValidation();
         PropertyChanged += OnPreflightDependencyPropertyChanged;
     }
 
@@ -497,7 +497,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         if (previous is not null) WriteSelectionEvent("item-deselected", previous);
         if (item is not null) WriteSelectionEvent("item-selected", item);
         PrioritizeDetection(item);
-        RefreshValidation(publishErrors: false);
+        RefreshValidation();
     }
 
     public IAsyncCommand AddFilesCommand { get; }
@@ -711,7 +711,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         }
         finally
         {
-            RefreshValidation(publishErrors: false);
+            RefreshValidation();
         }
     }
 
