@@ -143,3 +143,11 @@ public sealed record QueueItemPreflightIssue(
     string Message,
     string? FocusTargetAutomationId,
     PreflightRecoveryAction RecoveryAction);
+
+/// <summary>Why a row was skipped instead of signed.</summary>
+public enum SkippedFileReason
+{
+    /// <summary>The worker proved a valid existing signature (the skip the batch accepts).</summary>
+    Verified,
+    AuditLogUnknown
+}

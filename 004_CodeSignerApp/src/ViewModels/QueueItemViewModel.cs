@@ -305,6 +305,15 @@ public sealed class QueueItemViewModel : ObservableObject
     /// <summary>
     /// Last receipt passed to Apply; every Apply call replaces it, including with null.
     /// </summary>
+    /// <summary>True once the output could not be saved; the file must be removed and re-added.</summary>
+    public bool HasSaveFailure => Receipt?.Code == BatchResultCode.OutputSaveFailed;
+
+    /// <summary>True when the batch skipped the row because it already carries a valid signature.</summary>
+    public bool IsAlreadySigned => State == BatchItemState.SkippedAlreadySigned;
+
+    /// <summary>The batch skips only on a proven existing signature.</summary>
+    public SkippedFileReason SkipReason => SkippedFileReason.Verified;
+
     public BatchItemReceipt? Receipt
     {
         get => receipt;

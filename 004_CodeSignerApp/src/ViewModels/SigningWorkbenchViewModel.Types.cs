@@ -64,6 +64,21 @@ public sealed partial class SigningWorkbenchViewModel
     /// <summary>The paths of one Add files / Add folder request.</summary>
     private sealed record IntakeSource(string[] Paths, bool RecurseDirectories);
 
+    /// <summary>The diagnostic retention periods, in days, that the settings accept.</summary>
+    private static readonly int[] AllowedRetentionDays = [7, 30, 90];
+
+    private const string SkippedVerifiedStatus = "当前签名文件项目已有有效签名，已跳过";
+    private const string SkippedUnknownLogStatus = "当前签名文件项目已跳过，签名记录未知";
+
+    /// <summary>
+    /// Set while a change of the current item's plan holds the toolbar; nothing takes that
+    /// reservation yet, so it stays false.
+    /// </summary>
+    private bool currentPlanChangeReserved;
+
+    /// <summary>A preflight check whose audit record could not be written.</summary>
+    private sealed class AuditWriteException() : Exception("The preflight audit record could not be written.");
+
     /// <summary>The first thing that blocks signing; the default blocks nothing.</summary>
     private readonly record struct BlockingReason(string? Reason, string? FocusTarget);
 }
