@@ -1,5 +1,6 @@
 /*
- * Starts the app: the main window with the production view model and the Windows dialogs.
+ * Starts the app: the main window with the production view model and the Windows dialogs, or,
+ * with --primitive-showcase, the primitive review window with its sample rows.
  */
 using System.Windows;
 
@@ -9,7 +10,7 @@ public partial class App : Application
 {
     private void OnStartup(object sender, StartupEventArgs e)
     {
-        MainWindow = new MainWindow();
+        MainWindow = e.Args.Contains("--primitive-showcase") ? new PrimitiveShowcaseWindow() : new MainWindow();
         MainWindow.Show();
     }
 }
