@@ -1,4 +1,12 @@
+using System.Formats.Asn1;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
+using CodeSigner.Core.Signing;
+using SignatureLeg = CodeSigner.Windows.Signing.SignatureLeg;
+using CodeSigner.Windows.Files;
 using CodeSigner.Windows.Signing;
 
 namespace CodeSigner.Tests.Windows;
@@ -70,6 +78,98 @@ public sealed class WindowsSigningTests : IDisposable
         Assert.Equal((NativeSigningReasonCode.SecondLegFailed, (int?)1), (secondFailed.ReasonCode, secondFailed.FailedLegIndex));
         Assert.Equal(NativeSigningReasonCode.DestinationExists, exists.ReasonCode);
         Assert.Equal(["in.exe", "ok.exe"], Directory.GetFiles(root).Select(Path.GetFileName).Order());
+    }
+
+    private static X509Certificate2 SelfSigned(string name, string eku)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid(eku)], critical: true));
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
+    }
+
+    /// <summary>A local RFC 3161 authority: it answers each request with a token over its imprint.</summary>
+    private static async Task ServeTimestampsAsync(HttpListener listener, X509Certificate2 authority)
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
+            using var body = new MemoryStream();
+            await context.Request.InputStream.CopyToAsync(body);
+            var request = new AsnReader(body.ToArray(), AsnEncodingRules.DER).ReadSequence();
+            request.ReadInteger();
+            var imprint = request.ReadEncodedValue().ToArray();
+            var tstInfo = new AsnWriter(AsnEncodingRules.DER);
+            tstInfo.PushSequence();
+            tstInfo.WriteInteger(1);
+            tstInfo.WriteObjectIdentifier("1.2.3.4");
+            tstInfo.WriteEncodedValue(imprint);
+            tstInfo.WriteInteger(7);
+            tstInfo.WriteGeneralizedTime(DateTimeOffset.UtcNow, omitFractionalSeconds: true);
+            tstInfo.PopSequence();
+            var token = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), tstInfo.Encode()));
+            token.ComputeSignature(new CmsSigner(authority) { IncludeOption = X509IncludeOption.EndCertOnly }, silent: true);
+            var response = new AsnWriter(AsnEncodingRules.DER);
+            response.PushSequence();
+            response.PushSequence();
+            response.WriteInteger(0);
+            response.PopSequence();
+            response.WriteEncodedValue(token.Encode());
+            response.PopSequence();
+            var bytes = response.Encode();
+            context.Response.ContentType = "application/timestamp-reply";
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+        }
+    }
+
+    [Fact]
+    public async Task ManagedEngineSignsAPeImageWithTheStoreCertificateAndAnRfc3161Token()
+    {
+        using var signer = SelfSigned("CodeSigner test signer", "1.3.6.1.5.5.7.3.3");
+        using var authority = SelfSigned("CodeSigner test authority", "1.3.6.1.5.5.7.3.8");
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(signer);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var serving = ServeTimestampsAsync(listener, authority);
+        try
+        {
+            var attempt = TransactionalStaging.CreateAttemptDirectory(Path.Combine(root, "out"));
+            var stage = Path.Combine(attempt, "payload.exe");
+            File.WriteAllBytes(stage, WindowsFilesBatchTests.PeBytes());
+            var certificate = CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", signer.Thumbprint).Value!;
+            var plan = ProductionNativeSigningPlan.FromCore(SigningPlan.TryCreateSingle(certificate, ".exe", $"http://127.0.0.1:{port}/").Value!);
+            using var self = System.Diagnostics.Process.GetCurrentProcess();
+            var unsignedDigest = new AuthenticodePeImageDigestProvider().ComputeDigest(stage, NativeDigestAlgorithm.Sha256);
+
+            var result = await PeAuthenticodeSigningEngine.Create().ExecuteAsync(
+                stage, plan, self.Id, new DateTimeOffset(self.StartTime.ToUniversalTime(), TimeSpan.Zero), 0, CancellationToken.None);
+
+            // The last step asks WinVerifyTrust, which does not trust a self-signed signer (and
+            // does not exist off Windows), so the engine reports the verifier's disagreement.
+            Assert.Equal(NativeSigningReasonCode.VerifierDisagreement, result.ReasonCode);
+            var record = Assert.Single(PeImageCertificateTable.Read(stage).Records);
+            var inspection = AuthenticodeAsn1.InspectAuthenticodeCms(record.Content);
+            Assert.Equal(signer.Thumbprint, inspection.SignerCertificateThumbprint, ignoreCase: true);
+            Assert.Equal(unsignedDigest, inspection.ImageDigest);
+            Assert.Equal(1, inspection.Rfc3161TimestampCount);
+            Assert.True(inspection.TimestampMessageImprintMatchesSignature);
+        }
+        finally
+        {
+            listener.Stop();
+            await serving;
+            store.Remove(signer);
+        }
     }
 
     private sealed class FakeLegs(int? failAt) : INativeSigningLegExecutor
