@@ -172,6 +172,40 @@ public sealed class WindowsSigningTests : IDisposable
         }
     }
 
+    [Fact]
+    public void ExistingSignatureInspectorTellsUnsignedFromMalformedAndRefusesWithoutASip()
+    {
+        var unsigned = WritePe("unsigned.exe");
+        var certificate = CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", new string('A', 40)).Value!;
+        var plan = SigningPlan.TryCreateSingle(certificate, ".exe", "http://timestamp.invalid/").Value!;
+        var inspector = new WindowsExistingSignatureInspector(new NoSignatureInspector(), new PolicyOnlyProbe());
+
+        Assert.Equal(new ExistingSignatureInspectionResult(ExistingSignatureInspectionStatus.Unsigned, unchecked((int)0x800b0100)),
+            inspector.Inspect(unsigned, unsigned, plan, CancellationToken.None));
+        // A certificate record that Authenticode does not see is an ambiguous signature, never Unsigned.
+        var recorded = WritePe("recorded.exe");
+        PeImageCertificateTable.Append(recorded, [0x30, 0x03, 0x02, 0x01, 0x07]);
+        Assert.Equal(ExistingSignatureInspectionStatus.Malformed, inspector.Inspect(recorded, recorded, plan, CancellationToken.None).Status);
+        PeImageCertificateTable.Append(recorded, [0x30, 0x03, 0x02, 0x01, 0x07]);
+        Assert.Equal(ExistingSignatureInspectionStatus.Malformed, inspector.Inspect(recorded, recorded, plan, CancellationToken.None).Status);
+        // Without a subject interface package (off Windows) no file matches the plan's family.
+        Assert.Equal(ExistingSignatureInspectionStatus.FamilyIncompatible,
+            new WindowsExistingSignatureInspector().Inspect(unsigned, unsigned, plan, CancellationToken.None).Status);
+    }
+
+    private sealed class PolicyOnlyProbe : ISignableSubjectProbe
+    {
+        public SignableSubject Probe(string path)
+            => new(SignableSubjectContentClassifier.Classify(path).PolicySubject, Guid.Empty, null);
+    }
+
+    private sealed class NoSignatureInspector : IAuthenticodeSignatureInspector
+    {
+        public AuthenticodeSignatureCount GetSignatureCount(string path) => new(unchecked((int)0x800b0100), 0);
+
+        public AuthenticodeSignatureInspection InspectSignature(string path, uint signatureIndex) => throw new InvalidOperationException();
+    }
+
     private sealed class FakeLegs(int? failAt) : INativeSigningLegExecutor
     {
         private int calls;
