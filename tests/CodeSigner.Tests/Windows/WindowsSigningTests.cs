@@ -125,51 +125,89 @@ public sealed class WindowsSigningTests : IDisposable
         }
     }
 
-    [Fact]
-    public async Task ManagedEngineSignsAPeImageWithTheStoreCertificateAndAnRfc3161Token()
+    /// <summary>A code-signing certificate in CurrentUser\My and a timestamp authority on this machine.</summary>
+    private sealed class LocalSigningSetup : IAsyncDisposable
     {
-        using var signer = SelfSigned("CodeSigner test signer", "1.3.6.1.5.5.7.3.3");
-        using var authority = SelfSigned("CodeSigner test authority", "1.3.6.1.5.5.7.3.8");
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(signer);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serving = ServeTimestampsAsync(listener, authority);
-        try
+        private readonly X509Store store = new(StoreName.My, StoreLocation.CurrentUser);
+        private readonly X509Certificate2 authority = SelfSigned("CodeSigner test authority", "1.3.6.1.5.5.7.3.8");
+        private readonly HttpListener listener = new();
+        private readonly Task serving;
+
+        public LocalSigningSetup()
         {
-            var attempt = TransactionalStaging.CreateAttemptDirectory(Path.Combine(root, "out"));
-            var stage = Path.Combine(attempt, "payload.exe");
-            File.WriteAllBytes(stage, WindowsFilesBatchTests.PeBytes());
-            var certificate = CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", signer.Thumbprint).Value!;
-            var plan = ProductionNativeSigningPlan.FromCore(SigningPlan.TryCreateSingle(certificate, ".exe", $"http://127.0.0.1:{port}/").Value!);
-            using var self = System.Diagnostics.Process.GetCurrentProcess();
-            var unsignedDigest = new AuthenticodePeImageDigestProvider().ComputeDigest(stage, NativeDigestAlgorithm.Sha256);
-
-            var result = await PeAuthenticodeSigningEngine.Create().ExecuteAsync(
-                stage, plan, self.Id, new DateTimeOffset(self.StartTime.ToUniversalTime(), TimeSpan.Zero), 0, CancellationToken.None);
-
-            // The last step asks WinVerifyTrust, which does not trust a self-signed signer (and
-            // does not exist off Windows), so the engine reports the verifier's disagreement.
-            Assert.Equal(NativeSigningReasonCode.VerifierDisagreement, result.ReasonCode);
-            var record = Assert.Single(PeImageCertificateTable.Read(stage).Records);
-            var inspection = AuthenticodeAsn1.InspectAuthenticodeCms(record.Content);
-            Assert.Equal(signer.Thumbprint, inspection.SignerCertificateThumbprint, ignoreCase: true);
-            Assert.Equal(unsignedDigest, inspection.ImageDigest);
-            Assert.Equal(1, inspection.Rfc3161TimestampCount);
-            Assert.True(inspection.TimestampMessageImprintMatchesSignature);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(Signer);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            TimestampUrl = $"http://127.0.0.1:{port}/";
+            listener.Prefixes.Add(TimestampUrl);
+            listener.Start();
+            serving = ServeTimestampsAsync(listener, authority);
         }
-        finally
+
+        public X509Certificate2 Signer { get; } = SelfSigned("CodeSigner test signer", "1.3.6.1.5.5.7.3.3");
+
+        public string TimestampUrl { get; }
+
+        public SigningPlan Plan => SigningPlan.TryCreateSingle(
+            CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", Signer.Thumbprint).Value!, ".exe", TimestampUrl).Value!;
+
+        public async ValueTask DisposeAsync()
         {
             listener.Stop();
             await serving;
-            store.Remove(signer);
+            listener.Close();
+            store.Remove(Signer);
+            store.Dispose();
+            Signer.Dispose();
+            authority.Dispose();
         }
+    }
+
+    [Fact]
+    public async Task ManagedEngineSignsAPeImageWithTheStoreCertificateAndAnRfc3161Token()
+    {
+        await using var setup = new LocalSigningSetup();
+        var stage = Path.Combine(TransactionalStaging.CreateAttemptDirectory(Path.Combine(root, "out")), "payload.exe");
+        File.WriteAllBytes(stage, WindowsFilesBatchTests.PeBytes());
+        using var self = System.Diagnostics.Process.GetCurrentProcess();
+        var unsignedDigest = new AuthenticodePeImageDigestProvider().ComputeDigest(stage, NativeDigestAlgorithm.Sha256);
+
+        var result = await PeAuthenticodeSigningEngine.Create().ExecuteAsync(
+            stage, ProductionNativeSigningPlan.FromCore(setup.Plan), self.Id,
+            new DateTimeOffset(self.StartTime.ToUniversalTime(), TimeSpan.Zero), 0, CancellationToken.None);
+
+        // The last step asks WinVerifyTrust, which does not trust a self-signed signer (and
+        // does not exist off Windows), so the engine reports the verifier's disagreement.
+        Assert.Equal(NativeSigningReasonCode.VerifierDisagreement, result.ReasonCode);
+        var record = Assert.Single(PeImageCertificateTable.Read(stage).Records);
+        var inspection = AuthenticodeAsn1.InspectAuthenticodeCms(record.Content);
+        Assert.Equal(setup.Signer.Thumbprint, inspection.SignerCertificateThumbprint, ignoreCase: true);
+        Assert.Equal(unsignedDigest, inspection.ImageDigest);
+        Assert.Equal(1, inspection.Rfc3161TimestampCount);
+        Assert.True(inspection.TimestampMessageImprintMatchesSignature);
+    }
+
+    [Fact]
+    public async Task ExecutorKeepsTheStagedCopyWhenTheSignedStageFailsVerification()
+    {
+        await using var setup = new LocalSigningSetup();
+        var original = WritePe("tool.exe");
+        var staged = Path.Combine(TransactionalStaging.CreateAttemptDirectory(Path.Combine(root, "out")), "tool.exe");
+        File.Copy(original, staged);
+
+        var receipt = await ProductionSigningExecutor.CreateForCurrentSession().ExecuteAsync(original, staged, setup.Plan, CancellationToken.None);
+
+        Assert.False(receipt.Succeeded);
+        Assert.Equal((ProductionSigningError.NativeSigningFailed, 0), (receipt.Error, receipt.FailedLegIndex));
+        Assert.True(receipt.HResult < 0);
+        Assert.Equal(ProductionSigningPhase.FirstPassAuthenticodeExecute, receipt.Diagnostic!.Phase);
+        Assert.Equal(NativeSigningReasonCode.VerifierDisagreement, receipt.Diagnostic.NativeReasonCode);
+        Assert.Equal(ProductionHResultOrigin.Native, receipt.Diagnostic.HResultOrigin);
+        Assert.Equal(File.ReadAllBytes(original), File.ReadAllBytes(staged));
+        Assert.Equal(["tool.exe"], Directory.GetFiles(Path.GetDirectoryName(staged)!, "*.exe").Select(Path.GetFileName));
     }
 
     [Fact]
