@@ -211,6 +211,31 @@ public sealed class WindowsSigningTests : IDisposable
     }
 
     [Fact]
+    public async Task ScriptBridgeSignsOnlyAnUnchangedOwnedStageAndNeedsWindowsPowerShell()
+    {
+        var original = Path.Combine(root, "setup.ps1");
+        File.WriteAllText(original, "Write-Output 'hello'\r\n");
+        var staged = Path.Combine(TransactionalStaging.CreateAttemptDirectory(Path.Combine(root, "out")), "setup.ps1");
+        File.Copy(original, staged);
+        var certificate = CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", new string('A', 40)).Value!;
+        var plan = SigningPlan.TryCreateSingle(certificate, ".ps1", "http://timestamp.invalid/").Value!;
+        using var self = System.Diagnostics.Process.GetCurrentProcess();
+        var start = new DateTimeOffset(self.StartTime.ToUniversalTime(), TimeSpan.Zero);
+        var bridge = new WindowsPowerShellSipBridge();
+
+        var result = await bridge.ExecuteAsync(original, staged, plan, self.Id, start, null, CancellationToken.None);
+
+        Assert.Equal((false, WindowsSipSigningError.BridgeUnavailable), (result.Succeeded, result.Error));
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(original))), result.OriginalSha256);
+        File.AppendAllText(staged, "# changed\r\n");
+        Assert.Equal(WindowsSipSigningError.FileUnavailable,
+            (await bridge.ExecuteAsync(original, staged, plan, self.Id, start, null, CancellationToken.None)).Error);
+        Assert.Equal(WindowsSipSigningError.PolicyRejected,
+            (await bridge.ExecuteAsync(original, staged, SigningPlan.TryCreateSingle(certificate, ".exe", "http://timestamp.invalid/").Value!,
+                self.Id, start, null, CancellationToken.None)).Error);
+    }
+
+    [Fact]
     public void ExistingSignatureInspectorTellsUnsignedFromMalformedAndRefusesWithoutASip()
     {
         var unsigned = WritePe("unsigned.exe");
