@@ -23,10 +23,13 @@ internal static class SignableSubjectContentClassifier
 
     public static ClassifiedSignableContent Classify(string path)
     {
-        byte[] content = File.ReadAllBytes(path);
+        // Only a script is read whole; any other file is classified by its first bytes alone.
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        byte[] prefix = new byte[ContentPrefixLength];
+        int prefixLength = stream.ReadAtLeast(prefix, prefix.Length, throwOnEndOfStream: false);
         PolicyResult<SigningSubject> classified = SigningSubject.TryClassify(
             Path.GetExtension(path),
-            content.AsSpan(0, Math.Min(content.Length, ContentPrefixLength)));
+            prefix.AsSpan(0, prefixLength));
         SigningSubject subject = classified.Value
             ?? SigningSubject.TryCreateForExtension(Path.GetExtension(path)).Value
             ?? throw new SignableSubjectProbeException(
@@ -36,8 +39,16 @@ internal static class SignableSubjectContentClassifier
         return new ClassifiedSignableContent(
             subject,
             isScript
-                ? ProfileScript(content, subject.Extension)
+                ? ProfileScript(ReadWhole(stream), subject.Extension)
                 : new ScriptContentProfile(ScriptEncodingKind.Unknown, ScriptNewlineKind.None, false, false));
+    }
+
+    private static byte[] ReadWhole(FileStream stream)
+    {
+        stream.Position = 0;
+        using var content = new MemoryStream();
+        stream.CopyTo(content);
+        return content.ToArray();
     }
 
     /// <summary>
