@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using CodeSigner.Core.Signing;
+using CodeSigner.Tests.Core;
 using SignatureLeg = CodeSigner.Windows.Signing.SignatureLeg;
 using CodeSigner.Windows.Files;
 using CodeSigner.Windows.Signing;
@@ -217,7 +218,7 @@ public sealed class WindowsSigningTests : IDisposable
         File.WriteAllText(original, "Write-Output 'hello'\r\n");
         var staged = Path.Combine(TransactionalStaging.CreateAttemptDirectory(Path.Combine(root, "out")), "setup.ps1");
         File.Copy(original, staged);
-        var certificate = CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", new string('A', 40)).Value!;
+        var certificate = CoreJobTests.Certificate('A');
         var plan = SigningPlan.TryCreateSingle(certificate, ".ps1", "http://timestamp.invalid/").Value!;
         using var self = System.Diagnostics.Process.GetCurrentProcess();
         var start = new DateTimeOffset(self.StartTime.ToUniversalTime(), TimeSpan.Zero);
@@ -239,7 +240,7 @@ public sealed class WindowsSigningTests : IDisposable
     public void ExistingSignatureInspectorTellsUnsignedFromMalformedAndRefusesWithoutASip()
     {
         var unsigned = WritePe("unsigned.exe");
-        var certificate = CertificateRef.TryCreate(CertificateStoreLocation.CurrentUser, "My", new string('A', 40)).Value!;
+        var certificate = CoreJobTests.Certificate('A');
         var plan = SigningPlan.TryCreateSingle(certificate, ".exe", "http://timestamp.invalid/").Value!;
         var inspector = new WindowsExistingSignatureInspector(new NoSignatureInspector(), new PolicyOnlyProbe());
 
