@@ -52,24 +52,26 @@ public enum ProductionSigningError
 {
     None,
     InvalidRequest,
-    InvalidInput,
     InvalidPolicy,
     PolicyConflict,
     UnsupportedSubject,
-    UnsupportedFileType,
     UnsupportedCapability,
     CapabilityDisabled,
     FileUnavailable,
-    OriginalChanged,
     CertificateNotFound,
     CertificateHasNoPrivateKey,
     TimestampUnavailable,
     NativeCallFailed,
-    NativeSigningFailed,
     VerificationFailed,
-    VerifierDisagreement,
     ProviderCancelled,
     Cancelled,
+
+    // The executor's names for the worker's: one value each.
+    InvalidInput = InvalidRequest,
+    UnsupportedFileType = UnsupportedSubject,
+    OriginalChanged = FileUnavailable,
+    NativeSigningFailed = NativeCallFailed,
+    VerifierDisagreement = VerificationFailed,
 }
 
 /// <summary>Whether a receipt's HRESULT came from a native call or from managed code.</summary>
@@ -81,11 +83,9 @@ public enum ProductionSigningNativeCall { SignerSignEx3 }
 public enum ExistingSignatureInspectionStatus
 {
     None,
-    Unsigned,
     Valid,
     ValidOwned,
     ValidForeign,
-    NotOwned,
     Invalid,
     Untrusted,
     Expired,
@@ -95,6 +95,11 @@ public enum ExistingSignatureInspectionStatus
     Malformed,
     Corrupt,
     FamilyIncompatible,
+
+    // The inspector's names for the worker's: no signature lets signing go ahead, and one that
+    // matches the plan is skipped.
+    Unsigned = None,
+    NotOwned = Valid,
 }
 
 public enum WindowsSipSigningPhase { Signing, Validating }

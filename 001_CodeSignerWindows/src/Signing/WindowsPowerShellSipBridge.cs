@@ -1,7 +1,9 @@
 /*
  * Signs a staged script or package through Windows PowerShell 5.1: Set-AuthenticodeSignature runs
- * on a working copy beside the owned stage, with the plan's certificate from the Windows store and
- * its RFC 3161 timestamp. The SIP verifier must then accept the working copy against the original,
+ * on a working copy beside the owned stage, with the plan's certificate from the Windows store. Its
+ * -TimestampServer takes the plan's timestamp URL but asks for a legacy Authenticode timestamp and
+ * accepts only http, so the RFC 3161 timestamp that the plan names is not applied here. The SIP
+ * verifier must then accept the working copy against the original,
  * and only a copy and a stage that still have the identity and hash seen before are swapped in
  * place. Where Windows PowerShell is not present the result is BridgeUnavailable.
  */
@@ -162,8 +164,12 @@ public sealed class WindowsPowerShellSipBridge : IWindowsSipSigningBridge
         return ToSipIdentity(WindowsFileIdentity.FromHandle(stream.SafeFileHandle));
     }
 
+    /// <summary>
+    /// NTFS keeps the 64-bit file reference in the first half of the 128-bit id, statx the inode in
+    /// the last; the halves are folded so that the part that identifies the file is kept.
+    /// </summary>
     private static WindowsSipFileIdentity ToSipIdentity(StableFileIdentity identity) =>
-        new((uint)identity.VolumeSerialNumber, Convert.ToUInt64(identity.FileId[^16..], 16));
+        new((uint)identity.VolumeSerialNumber, Convert.ToUInt64(identity.FileId[..^16], 16) ^ Convert.ToUInt64(identity.FileId[^16..], 16));
 
     private static string Hash(string path)
     {

@@ -51,6 +51,10 @@ public enum WorkerFailureCode
     SipBridgeUnavailable,
     SipBridgeTimedOut,
     SipInternalError,
+    CertificateNotFound,
+    CertificateHasNoPrivateKey,
+    ProviderCancelled,
+    TimestampUnavailable,
 }
 
 public enum WorkerLaunchReason { None, MissingWorkerAssembly, MissingDotnet, MissingDebuggingTools, LaunchFailure }
@@ -85,6 +89,10 @@ public static class WorkerProtocol
         WorkerFailureCode.SipBridgeUnavailable or WorkerFailureCode.SipBridgeTimedOut => "windows_powershell_unavailable",
         WorkerFailureCode.SipInternalError => "invalid_bridge_response",
         WorkerFailureCode.InternalError => "handler_failure",
+        WorkerFailureCode.CertificateNotFound => "certificate_not_found",
+        WorkerFailureCode.CertificateHasNoPrivateKey => "certificate_has_no_private_key",
+        WorkerFailureCode.ProviderCancelled => "provider_cancelled",
+        WorkerFailureCode.TimestampUnavailable => "timestamp_unavailable",
         _ => "native_signing_failed",
     };
 

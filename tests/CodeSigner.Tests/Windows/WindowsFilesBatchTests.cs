@@ -6,6 +6,7 @@ using CodeSigner.Windows.Batch;
 using CodeSigner.Windows.Files;
 using CodeSigner.Windows.Readiness;
 using CodeSigner.Windows.Signing;
+using CodeSigner.Worker;
 
 namespace CodeSigner.Tests.Windows;
 
@@ -161,6 +162,25 @@ public sealed class WindowsFilesBatchTests : IDisposable
     }
 
     [Fact]
+    public async Task AMissingCertificateReachesTheBatchAsAProviderPause()
+    {
+        var output = Path.Combine(root, "out");
+        var original = Write("tool.exe", PeBytes());
+        var staged = Path.Combine(TransactionalStaging.CreateAttemptDirectory(output), "tool.exe");
+        File.Copy(original, staged);
+        var plan = SigningPlan.TryCreateSingle(CoreJobTests.Certificate('c'), ".exe", "http://timestamp.invalid/").Value!;
+
+        var receipt = await ProductionSigningExecutor.CreateForCurrentSession().ExecuteAsync(original, staged, plan, CancellationToken.None);
+        var response = ProductionSigningWorkerCommandHandler.FromReceipt(receipt, "op-1", WorkerSigningContract.FromSigningPlan(plan));
+        var batch = new SigningBatch([new BatchItemRequest("1", Intake("a.exe", output), SigningPlanJson.Serialize(plan))]);
+        await using var orchestrator = new SequentialBatchOrchestrator(new FakeFactory(new FakeSession(failOn: null) { Answer = response }), TimeSpan.FromMinutes(1));
+        await orchestrator.RunAsync(batch, CancellationToken.None);
+
+        Assert.Equal((WorkerFailureCode.CertificateNotFound, "certificate_not_found"), (response.Failure, response.Code));
+        Assert.Equal(BatchItemState.PausedProvider, batch.Items[0].State);
+    }
+
+    [Fact]
     public void ReadinessOnThisSystemReportsWhatIsUnavailableWithoutThrowing()
     {
         var snapshot = new ReadinessProbe().Probe(new Uri("http://timestamp.invalid/"));
@@ -197,6 +217,7 @@ public sealed class WindowsFilesBatchTests : IDisposable
     private sealed class FakeSession(string? failOn) : IBatchWorkerSession
     {
         public Action? OnSign { get; init; }
+        public WorkerResponse? Answer { get; init; }
         public bool Completed { get; private set; }
         public bool Terminated { get; private set; }
         public int ProcessId => 42;
@@ -206,6 +227,7 @@ public sealed class WindowsFilesBatchTests : IDisposable
         {
             OnSign?.Invoke();
             cancellationToken.ThrowIfCancellationRequested();
+            if (Answer is not null) return Answer;
             var contract = WorkerSigningContract.FromSigningPlanJson(signingPlanJson);
             if (Path.GetFileName(originalPath) == failOn)
                 return new WorkerResponse(4, false, "signing_failed", unchecked((int)0x80004005), Subject: contract.Subject, Capability: contract.Capability, Engine: contract.Engine, Verification: contract.Verification);

@@ -244,7 +244,8 @@ public sealed class WindowsSigningTests : IDisposable
         var plan = SigningPlan.TryCreateSingle(certificate, ".exe", "http://timestamp.invalid/").Value!;
         var inspector = new WindowsExistingSignatureInspector(new NoSignatureInspector(), new PolicyOnlyProbe());
 
-        Assert.Equal(new ExistingSignatureInspectionResult(ExistingSignatureInspectionStatus.Unsigned, unchecked((int)0x800b0100)),
+        // Unsigned is the worker's None, the one status that lets signing go ahead.
+        Assert.Equal(new ExistingSignatureInspectionResult(ExistingSignatureInspectionStatus.None, unchecked((int)0x800b0100)),
             inspector.Inspect(unsigned, unsigned, plan, CancellationToken.None));
         // A certificate record that Authenticode does not see is an ambiguous signature, never Unsigned.
         var recorded = WritePe("recorded.exe");

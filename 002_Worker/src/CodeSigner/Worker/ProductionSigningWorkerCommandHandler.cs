@@ -872,7 +872,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
     /// Maps a receipt in the same way as FromReceiptWithSdkResult called with no SDK fallback
     /// result.
     /// </summary>
-    private static WorkerResponse FromReceipt(
+    internal static WorkerResponse FromReceipt(
         ProductionSigningReceipt receipt,
         string operationId,
         WorkerSigningContract contract) =>
@@ -909,6 +909,10 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             ProductionSigningError.VerificationFailed => WorkerFailureCode.VerificationFailed,
             ProductionSigningError.FileUnavailable => WorkerFailureCode.FileAvailability,
             ProductionSigningError.Cancelled => WorkerFailureCode.Cancelled,
+            ProductionSigningError.CertificateNotFound => WorkerFailureCode.CertificateNotFound,
+            ProductionSigningError.CertificateHasNoPrivateKey => WorkerFailureCode.CertificateHasNoPrivateKey,
+            ProductionSigningError.ProviderCancelled => WorkerFailureCode.ProviderCancelled,
+            ProductionSigningError.TimestampUnavailable => WorkerFailureCode.TimestampUnavailable,
             ProductionSigningError.None => WorkerFailureCode.InternalError,
             _ => WorkerFailureCode.InternalError,
         };
