@@ -70,7 +70,6 @@ public enum BatchResultCode
     UnsupportedFormat,
     ProviderUnavailable,
     TimestampUnavailable,
-    Signing,
     VerificationFailed,
     Operation,
     Launch,
@@ -81,6 +80,9 @@ public enum BatchResultCode
     WorkerProtocolFailure,
     MisleadingWorkerSuccess,
     FatalWorkerTermination,
+
+    // The app's name for a worker that could not start while an item was being signed.
+    Signing = WorkerLaunchFailed,
 }
 
 /// <summary>The signing phase that a worker reports while it works on one item.</summary>

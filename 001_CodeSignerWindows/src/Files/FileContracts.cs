@@ -40,11 +40,37 @@ public enum IntakeError
     DestinationUnavailable,
 }
 
-public enum QueuedSourceAdmissionError { InvalidInput, InvalidPath, InputNotFound, NotFound, InaccessibleInput, AccessDenied, Unreadable, ReparsePoint }
+public enum QueuedSourceAdmissionError
+{
+    InvalidInput,
+    InputNotFound,
+    InaccessibleInput,
+    Unreadable,
+    ReparsePoint,
+
+    // The app's names for admission's: one value each.
+    InvalidPath = InvalidInput,
+    NotFound = InputNotFound,
+    AccessDenied = InaccessibleInput,
+}
 
 public enum QueuedSourceAdmissionTestPoint { BeforeDirectoryEnumeration, BeforeFileOpen }
 
-public enum QueuedSourceDetectionStatus { Supported, Success, Unsupported, Blocked, SafetyBlock, Changed, Unavailable, SourceUnavailable, Faulted, TerminalFailure }
+public enum QueuedSourceDetectionStatus
+{
+    Supported,
+    Blocked,
+    Changed,
+    Unavailable,
+
+    // The app's names for the planner's: one value each.
+    Success = Supported,
+    Unsupported = Blocked,
+    SafetyBlock = Blocked,
+    Faulted = Changed,
+    SourceUnavailable = Unavailable,
+    TerminalFailure = Unavailable,
+}
 
 public enum SignableSubjectProbeError { UnsupportedExtension, SipUnavailable }
 

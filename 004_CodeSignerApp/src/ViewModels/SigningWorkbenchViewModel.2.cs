@@ -203,6 +203,8 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
             WorkerRepairOutcome.ProductAdvertised => "product_advertised",
             WorkerRepairOutcome.MalformedProduct => "malformed_product",
             WorkerRepairOutcome.WindowsInstallerUnavailable => "windows_installer_unavailable",
+            WorkerRepairOutcome.Cancelled => "cancelled",
+            WorkerRepairOutcome.LaunchFailed => "launch_failed",
             _ => "invalid"
         };
     }
@@ -732,6 +734,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
             QueuedSourceAdmissionError.AccessDenied => IntakeError.AccessDenied,
             QueuedSourceAdmissionError.InvalidPath => IntakeError.InvalidPath,
             QueuedSourceAdmissionError.Unreadable => IntakeError.Unreadable,
+            QueuedSourceAdmissionError.ReparsePoint => IntakeError.ReparsePointPath,
             _ => throw new ArgumentOutOfRangeException(nameof(error), error, "未知入队错误")
         };
     }

@@ -416,12 +416,12 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 
 		// Queue execution callers may pass while a queue is active. Visualisation callers pass
 		// only while the queue token is not yet cancelled. For example, a cancelled queue with
-		// allowActiveCurrentVisualization set still returns the in-progress reason. IsBusy blocks
-		// in every case.
+		// allowActiveCurrentVisualization set still returns the in-progress reason. A signing call
+		// in flight (the private busy flag) blocks in every case.
 		bool allowActiveQueueRow = allowQueueExecution
 			|| (allowActiveCurrentVisualization
 				&& queueCancellation is { IsCancellationRequested: false });
-		if (IsBusy || (queueCancellation is not null && !allowActiveQueueRow) || currentPlanChangeReserved)
+		if (isBusy || (queueCancellation is not null && !allowActiveQueueRow) || currentPlanChangeReserved)
 		{
 			return new BlockingReason("签名正在进行中", "CancelButton");
 		}

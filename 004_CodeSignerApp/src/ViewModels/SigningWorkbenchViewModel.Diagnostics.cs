@@ -9,22 +9,18 @@ namespace CodeSigner.App.ViewModels;
 
 public sealed partial class SigningWorkbenchViewModel
 {
+    /// <summary>The queue audit contract names no export action, so the export is not audited.</summary>
     private async Task ExportDiagnosticsCoreAsync()
     {
-        ActionAudit? audit = BeginActionAudit("diagnostics-export", CurrentItem);
-        if (audit is null)
-        {
-            return;
-        }
-
         SigningRuntimeEvent runtimeEvent = lastSigningDiagnosticEvent ?? new SigningRuntimeEvent(
             3, DateTimeOffset.UtcNow, "diagnostics-export", CurrentItem?.ItemId ?? string.Empty, null, string.Empty);
         var context = new SigningDiagnosticExportContext(
-            DiagnosticLogPath: SigningRuntimeEventLog.DefaultDiagnosticsRoot,
+            DiagnosticLogPath: batchAdapter.RuntimeEventLogPath,
             TimestampUri: timestampUri,
             SdkSignToolAvailable: SdkSignToolAvailable,
             SdkSignToolVersion: SdkSignToolCandidate?.SdkVersion.ToString(),
-            PowerShellBridgeAvailability: readiness?.PowerShellBridge?.Status.ToString());
+            SdkSignToolPathStatus: SdkSignToolPathStatus(),
+            PowerShellBridgeAvailability: PowerShellBridgeAvailability());
         try
         {
             string path = await operatorShell.ExportDiagnosticsAsync(
@@ -33,13 +29,11 @@ public sealed partial class SigningWorkbenchViewModel
                 CancellationToken.None);
             LastDiagnosticsPath = path;
             StatusMessage = "诊断信息已导出：" + path;
-            EndActionAudit(audit);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             StatusMessage = "无法导出诊断信息：无法写入诊断目录。";
             FocusTargetAutomationId = "SummaryRegion";
-            EndActionAudit(audit, "rejected", "io");
         }
     }
 

@@ -124,7 +124,7 @@ public sealed partial class SigningWorkbenchViewModel
     {
         QueueItemViewModel? signingItem = null;
         if (disposeRequested != 0 ||
-            IsBusy ||
+            isBusy ||
             (queueCancellation is not null && !allowQueueExecution))
         {
             return;

@@ -82,19 +82,13 @@ public sealed partial class SigningWorkbenchViewModel
 
     /// <summary>
     /// Runs only when repair is offered and no other worker operation holds the gate; a declined
-    /// confirmation changes nothing but the recorded outcome.
+    /// confirmation changes nothing but the recorded outcome. The queue audit contract names no
+    /// repair action, so the repair is not audited.
     /// </summary>
     private async Task RepairWorkerAsync()
     {
-        ActionAudit? audit = BeginActionAudit("worker-repair", CurrentItem);
-        if (audit is null)
-        {
-            return;
-        }
-
         if (!CanRepairWorker || !workerOperationGate.Wait(0, CancellationToken.None))
         {
-            EndActionAudit(audit, "rejected", "busy");
             return;
         }
 
@@ -103,7 +97,6 @@ public sealed partial class SigningWorkbenchViewModel
             if (!await workerRepairConfirmation(CancellationToken.None))
             {
                 LastWorkerRepairOutcome = WorkerRepairOutcome.ConfirmationDeclined;
-                EndActionAudit(audit, "rejected", "confirmation-declined");
                 return;
             }
 
@@ -114,7 +107,6 @@ public sealed partial class SigningWorkbenchViewModel
             LastWorkerRepairOutcome = result.Outcome;
             TrySetWorkerHealth(observationId, WorkerHealthState.Checking, workerDiagnostic);
             ApplyWorkerDiagnostic(observationId, await ProbeWorkerAsync(CancellationToken.None));
-            EndActionAudit(audit);
         }
         finally
         {
@@ -122,13 +114,18 @@ public sealed partial class SigningWorkbenchViewModel
         }
     }
 
-    /// <summary>Locates the SDK signtool again; without a readiness state nothing changes.</summary>
+    /// <summary>
+    /// Locates the SDK signtool again and takes the fallback that signing requests carry from it;
+    /// without a readiness state nothing changes.
+    /// </summary>
     private Task RefreshSdkSignToolReadinessAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (sdkSignToolReadinessState is not null)
         {
             sdkSignToolDiscovery = sdkSignToolReadinessState.Refresh();
+            sdkSignToolFallback = CreateSdkSignToolFallback(sdkSignToolDiscovery);
+            OnPropertyChanged(nameof(SdkSignToolFallbackEnabledForSession));
             OnPropertyChanged(nameof(SdkSignToolAvailable));
             OnPropertyChanged(nameof(SdkSignToolCandidate));
             OnPropertyChanged(nameof(SdkSignToolStatusText));

@@ -1,0 +1,173 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using CodeSigner.App.Services;
+using CodeSigner.App.ViewModels;
+using CodeSigner.Core.Worker;
+using CodeSigner.Tests.Windows;
+using CodeSigner.Windows.Batch;
+using CodeSigner.Windows.Files;
+using CodeSigner.Windows.Readiness;
+using CodeSigner.Windows.Signing;
+
+namespace CodeSigner.Tests.App;
+
+/// <summary>
+/// The app's jobs through the view model as ProductionComposition joins it: real admission,
+/// planning, readiness probe, batch adapter and orchestrator, runtime event log and queue audit.
+/// Fakes stand only for what the OS gives on Windows (the shell, the SIP and readiness facts that
+/// are missing here, the installer launch) and for the worker process.
+/// </summary>
+public sealed class AppJobTests : IAsyncDisposable
+{
+    private readonly string root = Directory.CreateTempSubdirectory("codesigner-app-").FullName;
+    private readonly RecordingShell shell = new();
+    private readonly FakeWorker worker = new();
+    private readonly SigningWorkbenchViewModel viewModel;
+    private readonly SigningRuntimeEventLog log;
+
+    public AppJobTests()
+    {
+        log = new SigningRuntimeEventLog(Path.Combine(root, "diagnostics"));
+        var workerPath = Path.Combine(AppContext.BaseDirectory, "CodeSigner.Worker.exe");
+        var batch = new SequentialBatchAdapter(new SequentialBatchOrchestrator(worker, TimeSpan.FromMinutes(1)), log);
+        var repair = new RepairService(new NsisMaintenance(() => root, _ => Task.FromResult(0)));
+        viewModel = new SigningWorkbenchViewModel(
+            new WindowsFactsReadiness(), new PolicyProbeIntake(), batch, shell,
+            new ProductionWorkerHealthService(workerPath, workerPath, log), repair,
+            _ => ValueTask.FromResult(true), null, new SigningRuntimeQueueAuditSink(log));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await viewModel.DisposeAsync();
+        Directory.Delete(root, recursive: true);
+    }
+
+    private string WritePe(string name)
+    {
+        var path = Path.Combine(root, "in", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, WindowsFilesBatchTests.PeBytes());
+        return path;
+    }
+
+    private async Task<QueueItemViewModel> ReadyRowAsync()
+    {
+        await viewModel.InitializeAsync();
+        await viewModel.RefreshCommand.ExecuteAsync(null);
+        await viewModel.AddFilesCommand.ExecuteAsync(new[] { WritePe("tool.exe") });
+        var row = Assert.Single(viewModel.Rows);
+        for (var i = 0; i < 200 && row.DetectionState is QueueItemDetectionState.Pending or QueueItemDetectionState.Running; i++) await Task.Delay(10);
+        await viewModel.ReplanOutputRootAsync(Path.Combine(root, "out"));
+        await viewModel.SetCurrentItemAsync(row.ItemId);
+        for (var i = 0; i < 200 && !viewModel.CanSignQueue; i++) await Task.Delay(10);
+        return row;
+    }
+
+    [Fact]
+    public async Task SignRunsTheBatchAdapterAndPublishesTheRow()
+    {
+        var row = await ReadyRowAsync();
+        Assert.True(viewModel.CanSignQueue, viewModel.QueueSignDisabledReason + "|" + viewModel.StatusMessage + "|" + row.DetectionState + "|" + row.PreflightState);
+
+        await viewModel.SignCommand.ExecuteAsync(null);
+
+        Assert.Equal(BatchItemState.Published, row.State);
+        Assert.True(File.Exists(Path.Combine(root, "out", "tool.exe")));
+    }
+
+    /// <summary>The Windows facts that this machine lacks: a supported workstation, mssign32 and one certificate.</summary>
+    private sealed class WindowsFactsReadiness : IReadinessAdapter
+    {
+        private readonly ReadinessProbe probe = new();
+
+        public ReadinessSnapshot Probe(Uri timestampUri)
+        {
+            var certificate = new EligibleCertificate(StoreLocation.CurrentUser, "My", new string('A', 40), "CN=Test", "CN=Test",
+                DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), true, ["1.3.6.1.5.5.7.3.3"]);
+            return probe.Probe(timestampUri) with
+            {
+                Workstation = new WorkstationReadiness(WorkstationSupportStatus.Supported, "supported"),
+                NativeApi = NativeApiAvailability.Available,
+                CertificateCatalog = new CertificateCatalog(CertificateAvailabilityStatus.Available, [certificate], []),
+            };
+        }
+    }
+
+    /// <summary>Real admission, output planning and integrity; detection classifies by content, as the SIP would.</summary>
+    private sealed class PolicyProbeIntake : IIntakeAdapter
+    {
+        private readonly ProductionIntakeAdapter production = new();
+        private readonly IntakePlanner planner = new(new ContentProbe());
+
+        public Task<QueuedSourceAdmissionResult> AdmitAsync(IReadOnlyCollection<string> inputs, bool recurseDirectories, CancellationToken cancellationToken) =>
+            production.AdmitAsync(inputs, recurseDirectories, cancellationToken);
+
+        public Task<QueuedSourceDetectionResult> DetectAsync(QueuedSource source, CancellationToken cancellationToken) =>
+            Task.Run(() => planner.Detect(source, cancellationToken), cancellationToken);
+
+        public Task<IntakeFile> PlanOutputAsync(DetectedQueuedSource detectedSource, string outputRoot, CancellationToken cancellationToken) =>
+            production.PlanOutputAsync(detectedSource, outputRoot, cancellationToken);
+
+        public Task<QueuedSourceDetectionResult> VerifyIntegrityAsync(DetectedQueuedSource detectedSource, CancellationToken cancellationToken) =>
+            production.VerifyIntegrityAsync(detectedSource, cancellationToken);
+    }
+
+    private sealed class ContentProbe : ISignableSubjectProbe
+    {
+        public SignableSubject Probe(string path) => new(SignableSubjectContentClassifier.Classify(path).PolicySubject, Guid.Empty, null);
+    }
+
+    private sealed class RecordingShell : IOperatorShell
+    {
+        public List<string> Opened { get; } = [];
+        public IReadOnlyDictionary<string, object>? Exported { get; private set; }
+
+        public void OpenFolder(string path) => Opened.Add(path);
+
+        public Task<string> ExportDiagnosticsAsync(IReadOnlyDictionary<string, object> diagnostics, int retentionDays, CancellationToken cancellationToken)
+        {
+            Exported = diagnostics;
+            return Task.FromResult("diagnostics.json");
+        }
+    }
+
+    private sealed class RepairService(NsisMaintenance runner) : IWorkerRepairService
+    {
+        public Task<WorkerRepairResult> RepairAsync(CancellationToken cancellationToken) => runner.RepairAsync(cancellationToken);
+
+        public void Dispose() => runner.Dispose();
+    }
+
+    /// <summary>The worker process: it signs a stage by appending bytes and answers as the worker does.</summary>
+    private sealed class FakeWorker : IBatchWorkerSessionFactory, IBatchWorkerSession
+    {
+        public Func<CancellationToken, Task>? BeforeSigning { get; set; }
+        public int Calls { get; private set; }
+        public int ProcessId => 42;
+        public bool IsRunning => true;
+
+        public ValueTask<IBatchWorkerSession> StartAsync(CancellationToken cancellationToken) => ValueTask.FromResult<IBatchWorkerSession>(this);
+
+        public async Task<WorkerResponse> SignAsync(string originalPath, string stagedPath, string signingPlanJson, Action<BatchWorkerPhase> reportProgress, TimeSpan timeout, CancellationToken cancellationToken)
+        {
+            Calls++;
+            if (BeforeSigning is not null) await BeforeSigning(cancellationToken);
+            var contract = WorkerSigningContract.FromSigningPlanJson(signingPlanJson);
+            reportProgress(BatchWorkerPhase.SigningPrimary);
+            await File.AppendAllTextAsync(stagedPath, "SIG!", cancellationToken);
+            reportProgress(BatchWorkerPhase.Verifying);
+            return new WorkerResponse(4, true, "signed", 0,
+                OriginalSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(originalPath))),
+                StagedSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(stagedPath))),
+                Subject: contract.Subject, Capability: contract.Capability, Engine: contract.Engine, Verification: contract.Verification,
+                LegacyFallbackAttempted: false, Outcome: WorkerSigningOutcome.Signed, Route: WorkerExecutionRoute.StagedFilePath);
+        }
+
+        public Task<int> CompleteAsync(CancellationToken cancellationToken) => Task.FromResult(0);
+
+        public Task TerminateAsync() => Task.CompletedTask;
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
