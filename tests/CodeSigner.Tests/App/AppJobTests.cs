@@ -34,7 +34,7 @@ public sealed class AppJobTests : IAsyncDisposable
         viewModel = new SigningWorkbenchViewModel(
             new WindowsFactsReadiness(), new PolicyProbeIntake(), batch, shell,
             new ProductionWorkerHealthService(workerPath, workerPath, log), repair,
-            _ => ValueTask.FromResult(true), null, new SigningRuntimeQueueAuditSink(log));
+            _ => ValueTask.FromResult(true), new SdkSignToolReadinessState(new TrustedSdkSignToolLocator()), new SigningRuntimeQueueAuditSink(log));
     }
 
     public async ValueTask DisposeAsync()
@@ -65,15 +65,107 @@ public sealed class AppJobTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task AddFilesDetectsTheFileAndShowsWhyAMissingPathWasRefused()
+    {
+        var missing = Path.Combine(root, "missing.exe");
+
+        await viewModel.AddFilesCommand.ExecuteAsync(new[] { WritePe("tool.exe"), missing });
+        var row = Assert.Single(viewModel.Rows);
+        for (var i = 0; i < 200 && row.DetectionState is QueueItemDetectionState.Pending or QueueItemDetectionState.Running; i++) await Task.Delay(10);
+
+        Assert.Equal(QueueItemDetectionState.Supported, row.DetectionState);
+        Assert.Equal("签名文件不存在：missing.exe", viewModel.InputError);
+        Assert.Null(viewModel.AuditBlockerReasonCode);
+    }
+
+    [Fact]
     public async Task SignRunsTheBatchAdapterAndPublishesTheRow()
     {
         var row = await ReadyRowAsync();
-        Assert.True(viewModel.CanSignQueue, viewModel.QueueSignDisabledReason + "|" + viewModel.StatusMessage + "|" + row.DetectionState + "|" + row.PreflightState);
+        Assert.True(viewModel.CanSignQueue, viewModel.QueueSignDisabledReason);
 
         await viewModel.SignCommand.ExecuteAsync(null);
 
-        Assert.Equal(BatchItemState.Published, row.State);
-        Assert.True(File.Exists(Path.Combine(root, "out", "tool.exe")));
+        Assert.Equal((1, BatchItemState.Published), (worker.Calls, row.State));
+        Assert.Equal(WindowsFilesBatchTests.PeBytes().Length + 4, new FileInfo(Path.Combine(root, "out", "tool.exe")).Length);
+    }
+
+    [Fact]
+    public async Task CancelStopsTheRunningItemAndPublishesNothing()
+    {
+        var row = await ReadyRowAsync();
+        var entered = new TaskCompletionSource();
+        worker.BeforeSigning = async token =>
+        {
+            entered.SetResult();
+            await Task.Delay(Timeout.Infinite, token);
+        };
+
+        var signing = viewModel.SignCommand.ExecuteAsync(null);
+        await entered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(viewModel.CancelCommand.CanExecute(null));
+        await viewModel.CancelCommand.ExecuteAsync(null);
+        await signing.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(BatchItemState.Cancelled, row.State);
+        Assert.False(File.Exists(Path.Combine(root, "out", "tool.exe")));
+        Assert.False(viewModel.IsBusy);
+    }
+
+    [Fact]
+    public async Task AWorkerThatCannotStartWhileSigningShowsWorkerRecovery()
+    {
+        var row = await ReadyRowAsync();
+        worker.StartFailure = new IOException("no worker");
+
+        await viewModel.SignCommand.ExecuteAsync(null);
+
+        // Before the run the health probe reported the missing worker executable; now the launch failure shows.
+        Assert.Equal(BatchItemState.Failed, row.State);
+        Assert.True(viewModel.IsWorkerRecoveryVisible);
+        Assert.Equal("Worker 无法启动（launch-failure）", viewModel.WorkerRecoveryMessage);
+    }
+
+    [Fact]
+    public async Task RefreshReadinessLoadsTheCertificatesAndStatuses()
+    {
+        await viewModel.InitializeAsync();
+        Assert.Empty(viewModel.Certificates);
+
+        await viewModel.RefreshCommand.ExecuteAsync(null);
+
+        Assert.Equal(new string('A', 40), Assert.Single(viewModel.Certificates).Thumbprint);
+        Assert.Equal(viewModel.Certificates[0], viewModel.PrimaryCertificate);
+        Assert.Equal("Windows PowerShell 5.1 签名桥不可用", viewModel.PowerShellBridgeStatus);
+    }
+
+    [Fact]
+    public async Task ExportDiagnosticsWithARowSelectedWritesTheBundle()
+    {
+        await ReadyRowAsync();
+
+        await viewModel.ExportDiagnosticsCommand.ExecuteAsync(null);
+
+        var exported = shell.Exported!;
+        Assert.Equal(Path.GetFileName(log.Path), exported["diagnosticLogFileName"]);
+        Assert.Equal("unavailable", exported["powerShellBridgeAvailability"]);
+        Assert.Contains(exported["sdkSignToolPathStatus"], new object[] { "canonical_verified", "rejected", "not_found" });
+        Assert.Equal("diagnostics.json", viewModel.LastDiagnosticsPath);
+        Assert.Null(viewModel.AuditBlockerReasonCode);
+    }
+
+    [Fact]
+    public async Task RepairWorkerRunsTheMaintenanceProgramAndReportsItsOutcome()
+    {
+        await ReadyRowAsync();
+        // The worker's executable is not beside the tests, so the worker is unhealthy and repair is offered.
+        Assert.True(viewModel.IsWorkerRepairOffered);
+
+        await viewModel.RepairWorkerCommand.ExecuteAsync(null);
+
+        Assert.Equal(WorkerRepairOutcome.Succeeded, viewModel.LastWorkerRepairOutcome);
+        Assert.Equal("Worker 仍无法启动（修复结果：succeeded）", viewModel.WorkerRecoveryMessage);
+        Assert.Null(viewModel.AuditBlockerReasonCode);
     }
 
     /// <summary>The Windows facts that this machine lacks: a supported workstation, mssign32 and one certificate.</summary>
@@ -143,11 +235,13 @@ public sealed class AppJobTests : IAsyncDisposable
     private sealed class FakeWorker : IBatchWorkerSessionFactory, IBatchWorkerSession
     {
         public Func<CancellationToken, Task>? BeforeSigning { get; set; }
+        public Exception? StartFailure { get; set; }
         public int Calls { get; private set; }
         public int ProcessId => 42;
         public bool IsRunning => true;
 
-        public ValueTask<IBatchWorkerSession> StartAsync(CancellationToken cancellationToken) => ValueTask.FromResult<IBatchWorkerSession>(this);
+        public ValueTask<IBatchWorkerSession> StartAsync(CancellationToken cancellationToken) =>
+            StartFailure is null ? ValueTask.FromResult<IBatchWorkerSession>(this) : ValueTask.FromException<IBatchWorkerSession>(StartFailure);
 
         public async Task<WorkerResponse> SignAsync(string originalPath, string stagedPath, string signingPlanJson, Action<BatchWorkerPhase> reportProgress, TimeSpan timeout, CancellationToken cancellationToken)
         {
