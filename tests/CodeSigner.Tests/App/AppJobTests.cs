@@ -22,6 +22,7 @@ public sealed class AppJobTests : IAsyncDisposable
     private readonly string root = Directory.CreateTempSubdirectory("codesigner-app-").FullName;
     private readonly RecordingShell shell = new();
     private readonly FakeWorker worker = new();
+    private readonly FoundSdkSignTool sdk = new();
     private readonly SigningWorkbenchViewModel viewModel;
     private readonly SigningRuntimeEventLog log;
 
@@ -34,7 +35,7 @@ public sealed class AppJobTests : IAsyncDisposable
         viewModel = new SigningWorkbenchViewModel(
             new WindowsFactsReadiness(), new PolicyProbeIntake(), batch, shell,
             new ProductionWorkerHealthService(workerPath, workerPath, log), repair,
-            _ => ValueTask.FromResult(true), new SdkSignToolReadinessState(new TrustedSdkSignToolLocator()), new SigningRuntimeQueueAuditSink(log));
+            _ => ValueTask.FromResult(true), sdk, new SigningRuntimeQueueAuditSink(log));
     }
 
     public async ValueTask DisposeAsync()
@@ -88,6 +89,19 @@ public sealed class AppJobTests : IAsyncDisposable
 
         Assert.Equal((1, BatchItemState.Published), (worker.Calls, row.State));
         Assert.Equal(WindowsFilesBatchTests.PeBytes().Length + 4, new FileInfo(Path.Combine(root, "out", "tool.exe")).Length);
+    }
+
+    [Fact]
+    public async Task SignCarriesTheSdkSignToolFallbackThatDiscoveryFound()
+    {
+        sdk.Found = new TrustedSdkSignToolCandidate(@"C:\Program Files (x86)\Windows Kits\10\bin\10.0.26100.0\x64\signtool.exe",
+            new Version(10, 0, 26100, 0), new Version(10, 0, 26100, 1), "Microsoft", "Microsoft Corporation", "Windows SDK", new string('B', 64));
+        await ReadyRowAsync();
+
+        await viewModel.SignCommand.ExecuteAsync(null);
+
+        Assert.True(viewModel.SdkSignToolFallbackEnabledForSession);
+        Assert.Equal((true, "10.0.26100.0", new string('b', 64)), (worker.Fallback!.Enabled, worker.Fallback.Candidate!.SdkVersion, worker.Fallback.Candidate.Sha256));
     }
 
     [Fact]
@@ -210,6 +224,18 @@ public sealed class AppJobTests : IAsyncDisposable
         public SignableSubject Probe(string path) => new(SignableSubjectContentClassifier.Classify(path).PolicySubject, Guid.Empty, null);
     }
 
+    /// <summary>The SDK signtool on disk: the real locator unless a test says it found one.</summary>
+    private sealed class FoundSdkSignTool : ISdkSignToolReadinessState
+    {
+        private readonly SdkSignToolReadinessState located = new(new TrustedSdkSignToolLocator());
+
+        public TrustedSdkSignToolCandidate? Found { get; set; }
+
+        public SdkSignToolDiscoveryResult Current => Found is null ? located.Current : SdkSignToolDiscoveryResult.Available(Found);
+
+        public SdkSignToolDiscoveryResult Refresh() => Found is null ? located.Refresh() : Current;
+    }
+
     private sealed class RecordingShell : IOperatorShell
     {
         public List<string> Opened { get; } = [];
@@ -237,6 +263,7 @@ public sealed class AppJobTests : IAsyncDisposable
         public Func<CancellationToken, Task>? BeforeSigning { get; set; }
         public Exception? StartFailure { get; set; }
         public int Calls { get; private set; }
+        public WorkerSdkFallback? Fallback { get; private set; }
         public int ProcessId => 42;
         public bool IsRunning => true;
 
@@ -256,6 +283,13 @@ public sealed class AppJobTests : IAsyncDisposable
                 StagedSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(stagedPath))),
                 Subject: contract.Subject, Capability: contract.Capability, Engine: contract.Engine, Verification: contract.Verification,
                 LegacyFallbackAttempted: false, Outcome: WorkerSigningOutcome.Signed, Route: WorkerExecutionRoute.StagedFilePath);
+        }
+
+        public Task<BatchWorkerSigningResult> SignWithDiagnosticsAsync(string originalPath, string stagedPath, string signingPlanJson, string? operationId,
+            WorkerSdkFallback sdkFallback, Action<BatchWorkerPhase> reportProgress, TimeSpan timeout, CancellationToken cancellationToken)
+        {
+            Fallback = sdkFallback;
+            return ((IBatchWorkerSession)this).SignWithDiagnosticsAsync(originalPath, stagedPath, signingPlanJson, operationId, reportProgress, timeout, cancellationToken);
         }
 
         public Task<int> CompleteAsync(CancellationToken cancellationToken) => Task.FromResult(0);
