@@ -56,21 +56,15 @@ public enum BatchResultCode
     AlreadySigned,
     Cancelled,
     CleanupFailed,
-    StagingCleanupFailed,
     DestinationCollision,
-    OutputCollision,
     OutputSaveFailed,
     WriteOperationFailed,
     OriginalChanged,
-    SourceChangedDuringProcessing,
     InvalidSigningPlan,
-    PolicyRejected,
     NeedsMetadata,
     UnsupportedFileType,
-    UnsupportedFormat,
     ProviderUnavailable,
     TimestampUnavailable,
-    VerificationFailed,
     Operation,
     Launch,
     WorkerLaunchFailed,
@@ -79,10 +73,17 @@ public enum BatchResultCode
     WorkerFailure,
     WorkerProtocolFailure,
     MisleadingWorkerSuccess,
-    FatalWorkerTermination,
 
-    // The app's name for a worker that could not start while an item was being signed.
+    // The app's names for the orchestrator's: one value each. Signing is a worker that could not
+    // start while an item was being signed.
     Signing = WorkerLaunchFailed,
+    StagingCleanupFailed = CleanupFailed,
+    OutputCollision = DestinationCollision,
+    SourceChangedDuringProcessing = OriginalChanged,
+    PolicyRejected = InvalidSigningPlan,
+    UnsupportedFormat = UnsupportedFileType,
+    VerificationFailed = MisleadingWorkerSuccess,
+    FatalWorkerTermination = WorkerCrashed,
 }
 
 /// <summary>The signing phase that a worker reports while it works on one item.</summary>
