@@ -61,7 +61,6 @@ public sealed class AppJobTests : IAsyncDisposable
         for (var i = 0; i < 200 && row.DetectionState is QueueItemDetectionState.Pending or QueueItemDetectionState.Running; i++) await Task.Delay(10);
         await viewModel.ReplanOutputRootAsync(Path.Combine(root, "out"));
         await viewModel.SetCurrentItemAsync(row.ItemId);
-        for (var i = 0; i < 200 && !viewModel.CanSignQueue; i++) await Task.Delay(10);
         return row;
     }
 
@@ -89,6 +88,18 @@ public sealed class AppJobTests : IAsyncDisposable
 
         Assert.Equal((1, BatchItemState.Published), (worker.Calls, row.State));
         Assert.Equal(WindowsFilesBatchTests.PeBytes().Length + 4, new FileInfo(Path.Combine(root, "out", "tool.exe")).Length);
+    }
+
+    [Fact]
+    public async Task AnOutputFolderThatHoldsTheInputBlocksTheRowWithThePlannersReason()
+    {
+        var row = await ReadyRowAsync();
+
+        await viewModel.ReplanOutputRootAsync(Path.Combine(root, "in"));
+        for (var i = 0; i < 200 && row.PreflightState != QueueItemPreflightState.Blocked; i++) await Task.Delay(10);
+
+        Assert.Equal(QueueItemPreflightState.Blocked, row.PreflightState);
+        Assert.Equal("签名文件不能位于输出目录内：tool.exe", row.PreflightIssue!.Message);
     }
 
     [Fact]
