@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CodeSigner.App.Services;
 using CodeSigner.App.ViewModels;
@@ -289,11 +288,7 @@ public sealed class AppJobTests : IAsyncDisposable
             reportProgress(BatchWorkerPhase.SigningPrimary);
             await File.AppendAllTextAsync(stagedPath, "SIG!", cancellationToken);
             reportProgress(BatchWorkerPhase.Verifying);
-            return new WorkerResponse(4, true, "signed", 0,
-                OriginalSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(originalPath))),
-                StagedSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(stagedPath))),
-                Subject: contract.Subject, Capability: contract.Capability, Engine: contract.Engine, Verification: contract.Verification,
-                LegacyFallbackAttempted: false, Outcome: WorkerSigningOutcome.Signed, Route: WorkerExecutionRoute.StagedFilePath);
+            return WindowsFilesBatchTests.SignedResponse(originalPath, stagedPath, contract);
         }
 
         public Task<BatchWorkerSigningResult> SignWithDiagnosticsAsync(string originalPath, string stagedPath, string signingPlanJson, string? operationId,

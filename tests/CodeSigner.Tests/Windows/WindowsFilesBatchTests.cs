@@ -193,6 +193,14 @@ public sealed class WindowsFilesBatchTests : IDisposable
         }
     }
 
+    /// <summary>The worker's answer for a stage it signed: both hashes, on the staged-file route.</summary>
+    internal static WorkerResponse SignedResponse(string originalPath, string stagedPath, WorkerSigningContract contract) =>
+        new(4, true, "signed", 0,
+            OriginalSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(originalPath))),
+            StagedSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(stagedPath))),
+            Subject: contract.Subject, Capability: contract.Capability, Engine: contract.Engine, Verification: contract.Verification,
+            LegacyFallbackAttempted: false, Outcome: WorkerSigningOutcome.Signed, Route: WorkerExecutionRoute.StagedFilePath);
+
     private sealed class AppendingSigner : IStagedFileSigner
     {
         public Task SignAsync(string stagedPath, CancellationToken cancellationToken)
@@ -235,11 +243,7 @@ public sealed class WindowsFilesBatchTests : IDisposable
             reportProgress(BatchWorkerPhase.SigningSecondary);
             await File.AppendAllTextAsync(stagedPath, "SIG!", cancellationToken);
             reportProgress(BatchWorkerPhase.Verifying);
-            return new WorkerResponse(4, true, "signed", 0,
-                OriginalSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(originalPath))),
-                StagedSha256: Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(stagedPath))),
-                Subject: contract.Subject, Capability: contract.Capability, Engine: contract.Engine, Verification: contract.Verification,
-                LegacyFallbackAttempted: false, Outcome: WorkerSigningOutcome.Signed, Route: WorkerExecutionRoute.StagedFilePath);
+            return SignedResponse(originalPath, stagedPath, contract);
         }
 
         public Task<int> CompleteAsync(CancellationToken cancellationToken)
