@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using CodeSigner.Core.Signing;
 using CodeSigner.Core.Worker;
 using CodeSigner.Tests.Core;
@@ -169,6 +170,14 @@ public sealed class WindowsFilesBatchTests : IDisposable
         var staged = Path.Combine(TransactionalStaging.CreateAttemptDirectory(output), "tool.exe");
         File.Copy(original, staged);
         var plan = SigningPlan.TryCreateSingle(CoreJobTests.Certificate('c'), ".exe", "http://timestamp.invalid/").Value!;
+        // CurrentUser\My always exists on Windows; a new machine's .NET store makes it when a certificate is first added.
+        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+        using (var placeholder = WindowsSigningTests.SelfSigned("CodeSigner test store", "1.3.6.1.5.5.7.3.3"))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(placeholder);
+            store.Remove(placeholder);
+        }
 
         var receipt = await ProductionSigningExecutor.CreateForCurrentSession().ExecuteAsync(original, staged, plan, CancellationToken.None);
         var response = ProductionSigningWorkerCommandHandler.FromReceipt(receipt, "op-1", WorkerSigningContract.FromSigningPlan(plan));

@@ -81,7 +81,7 @@ public sealed class WindowsSigningTests : IDisposable
         Assert.Equal(["in.exe", "ok.exe"], Directory.GetFiles(root).Select(Path.GetFileName).Order());
     }
 
-    private static X509Certificate2 SelfSigned(string name, string eku)
+    internal static X509Certificate2 SelfSigned(string name, string eku)
     {
         using var key = RSA.Create(2048);
         var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
