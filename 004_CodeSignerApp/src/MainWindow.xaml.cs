@@ -154,6 +154,9 @@ public partial class MainWindow : Window
         NativeApiStatusText.Visibility = statusVisibility;
         CertificateStatusText.Visibility = statusVisibility;
         TimestampStatusText.Visibility = statusVisibility;
+        PowerShellBridgeStatusText.Visibility = statusVisibility;
+        SimplySignStatusText.Visibility = statusVisibility;
+        SdkSignToolStatusTextBlock.Visibility = statusVisibility;
         CertificateDetailsPanel.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
         // Compact mode zeroes the details column and stretches the configuration panel across both
         // columns, hiding the certificate details panel.
