@@ -504,8 +504,8 @@ public partial class MainWindow : Window
         }
         else if (key == Key.F5)
         {
-            await viewModel.RefreshReadinessAsync();
             e.Handled = true;
+            await viewModel.RefreshReadinessAsync();
         }
         else if (key == Key.O && modifiers == ModifierKeys.Control)
         {
@@ -520,23 +520,23 @@ public partial class MainWindow : Window
         }
         else if (key == Key.R && modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
         {
-            await viewModel.RefreshWorkerCommand.ExecuteAsync(null);
             e.Handled = true;
+            await viewModel.RefreshWorkerCommand.ExecuteAsync(null);
         }
         else if (key == Key.W && modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
         {
-            await viewModel.RepairWorkerCommand.ExecuteAsync(null);
             e.Handled = true;
+            await viewModel.RepairWorkerCommand.ExecuteAsync(null);
         }
         else if (key == Key.R && modifiers == ModifierKeys.Control)
         {
-            await viewModel.RetryCommand.ExecuteAsync(null);
             e.Handled = true;
+            await viewModel.RetryCommand.ExecuteAsync(null);
         }
         else if (key == Key.E && modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
         {
-            await viewModel.ExportDiagnosticsCommand.ExecuteAsync(null);
             e.Handled = true;
+            await viewModel.ExportDiagnosticsCommand.ExecuteAsync(null);
         }
         else if (key == Key.A && modifiers == ModifierKeys.Alt)
         {
@@ -562,13 +562,13 @@ public partial class MainWindow : Window
         }
         else if (key == Key.S && modifiers == ModifierKeys.Alt)
         {
-            await viewModel.SignCommand.ExecuteAsync(null);
             e.Handled = true;
+            await viewModel.SignCommand.ExecuteAsync(null);
         }
         else if (key == Key.Escape && viewModel.IsBusy)
         {
-            await viewModel.CancelAsync();
             e.Handled = true;
+            await viewModel.CancelAsync();
         }
     }
 

@@ -38,6 +38,9 @@ internal sealed class SystemWindowsPowerShellProcessRunner : IWindowsPowerShellP
                 WindowsPowerShellProcessStartFailure.Rejected);
         }
 
+        // The readers go on to end-of-file, so a cancellation kills the process tree to close
+        // the pipes that a running child still holds.
+        using var killOnCancel = cancellationToken.Register(() => TryKill(process));
         try
         {
             // The writer and both readers run at once, because doing them in sequence could
@@ -67,6 +70,9 @@ internal sealed class SystemWindowsPowerShellProcessRunner : IWindowsPowerShellP
             // This is reached only after both streams hit end-of-file, and a cancellation here
             // goes to the catch below.
             await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+            // A child killed on cancellation may already have exited, which WaitForExitAsync does
+            // not report as cancelled.
+            cancellationToken.ThrowIfCancellationRequested();
 
             return new WindowsPowerShellProcessResult(
                 process.ExitCode,

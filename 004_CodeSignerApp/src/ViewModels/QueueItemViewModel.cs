@@ -677,11 +677,16 @@ public sealed class QueueItemViewModel : ObservableObject
         OnPropertyChanged(nameof(PlanGeneration));
     }
 
-    /// <summary>Whether this pending row has an output plan for the given output generation.</summary>
+    /// <summary>
+    /// Whether this pending row has an output plan for the given output generation. BeginPlan
+    /// records the generation before the plan is committed, and an invalidated plan keeps it, so a
+    /// row that is unplanned, still planning or stale has none.
+    /// </summary>
     public bool HasOutputPlan(long outputGeneration) =>
         State == BatchItemState.Pending
             && CurrentIntakeFile is not null
-            && OutputGeneration == outputGeneration;
+            && OutputGeneration == outputGeneration
+            && PreflightState is not (QueueItemPreflightState.Unplanned or QueueItemPreflightState.Planning or QueueItemPreflightState.Stale);
 
 
     /// <summary>

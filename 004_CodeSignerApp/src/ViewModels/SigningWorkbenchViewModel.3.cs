@@ -552,7 +552,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
                 file.Subject.PolicySubject.FormatFamily == SigningFormatFamily.WindowsInstaller
                     ? "Windows PowerShell 5.1 签名桥不可用"
                     : "Windows 签名处理程序不可用",
-                "ReadinessNativeApi",
+                "ReadinessPowerShellBridge",
                 PreflightRecoveryAction.RefreshReadiness)
             : null;
     }

@@ -509,7 +509,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 
 		if (current.Capability != SigningCapability.Authenticode && readiness.PowerShellBridge?.Status != WindowsPowerShellBridgeStatus.Available)
 		{
-			return new BlockingReason("Windows PowerShell 5.1 签名桥不可用", "ReadinessNativeApi");
+			return new BlockingReason("Windows PowerShell 5.1 签名桥不可用", "ReadinessPowerShellBridge");
 		}
 
 		if (readiness.CertificateCatalog.Status != CertificateAvailabilityStatus.Available)

@@ -151,7 +151,11 @@ public sealed partial class SigningWorkbenchViewModel
         // still be current, still in Rows and still Pending, with no disposal requested and no
         // blocking reason from FirstBlocking.
         await InvalidateCurrentPreflightAsync();
-        cancellationToken.ThrowIfCancellationRequested();
+        if (cancellationToken.IsCancellationRequested)
+        {
+            EndActionAudit(audit, "cancelled", "cancelled");
+            cancellationToken.ThrowIfCancellationRequested();
+        }
         RefreshValidation();
         if (!ReferenceEquals(CurrentItem, signingItem) ||
             !Rows.Contains(signingItem) ||

@@ -99,6 +99,9 @@ public sealed class AppJobTests : IAsyncDisposable
 
         Assert.Equal(QueueItemPreflightState.Blocked, row.PreflightState);
         Assert.Equal("签名文件不能位于输出目录内：tool.exe", row.PreflightIssue!.Message);
+        // An invalidated plan keeps its output generation but is no plan for it.
+        row.InvalidateOutputPlan();
+        Assert.False(row.HasOutputPlan(row.OutputGeneration));
     }
 
     [Fact]

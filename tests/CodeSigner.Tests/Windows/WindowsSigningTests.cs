@@ -237,6 +237,19 @@ public sealed class WindowsSigningTests : IDisposable
     }
 
     [Fact]
+    public async Task ScriptBridgeRunnerKillsAChildThatHoldsItsPipesWhenCancelled()
+    {
+        var startInfo = new System.Diagnostics.ProcessStartInfo("sh") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        startInfo.ArgumentList.Add("-c");
+        startInfo.ArgumentList.Add("sleep 600");
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        var result = await new SystemWindowsPowerShellProcessRunner().RunAsync(startInfo, null, cancellation.Token).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(WindowsPowerShellProcessStartFailure.CommunicationFailed, result.StartFailure);
+    }
+
+    [Fact]
     public void ExistingSignatureInspectorTellsUnsignedFromMalformedAndRefusesWithoutASip()
     {
         var unsigned = WritePe("unsigned.exe");

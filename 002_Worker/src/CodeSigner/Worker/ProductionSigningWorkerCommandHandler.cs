@@ -453,13 +453,13 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             if (peEngineFactory is not null)
             {
                 verifier = verifierFactory();
-                // The PE-engine executor is built with a null SDK executor and a null SDK
-                // candidate, so sdkCandidate from the request is not passed on along this path.
+                // The request's SDK candidate is handed on with an SDK executor built for it, so a
+                // failed PE leg can recover through signtool; without a candidate both stay null.
                 executor = new ProductionSigningExecutor(
                     peEngineFactory(),
                     verifier,
-                    sdkFallbackExecutor: null,
-                    sdkFallbackCandidate: null,
+                    sdkFallbackExecutor: sdkCandidate is null ? null : sdkExecutorFactory!(sdkLocatorFactory!(), verifier),
+                    sdkFallbackCandidate: sdkCandidate,
                     subjectClassifier: subjectClassifier,
                     fileCommitter);
             }
