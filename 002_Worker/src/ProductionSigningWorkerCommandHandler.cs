@@ -27,7 +27,7 @@ namespace CodeSigner.Worker;
 public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerCommandHandler
 {
     /// <summary>Sanitized HRESULT used for worker protocol failures in which no per-leg signer code exists yet.</summary>
-    private const int InvalidArgumentHResult = unchecked((int)0x80070057);
+    internal const int InvalidArgumentHResult = unchecked((int)0x80070057);
     /// <summary>Catch-all failure HRESULT for ordinary protocol, capability, or post-verification rejections.</summary>
     private const int FailureHResult = unchecked((int)0x80004005);
     /// <summary>Standard operation cancellation HRESULT for ordinary cancelled requests.</summary>
@@ -357,13 +357,13 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
 
         // A plan that fails to parse gives a bare response with no route or contract, because the
         // contract and route can only be built from a parsed plan.
-        PolicyResult<SigningPlan> plannedResult = SigningPlanJson.Parse(request.SigningPlanJson);
-        if (!plannedResult.IsSuccess)
+        PolicyResult<SigningPlan> planResult = SigningPlanJson.Parse(request.SigningPlanJson);
+        if (!planResult.IsSuccess)
         {
             return Response(false, "invalid_signing_plan", InvalidArgumentHResult);
         }
 
-        SigningPlan plan = plannedResult.Value;
+        SigningPlan plan = planResult.Value;
         WorkerSigningContract contract = WorkerSigningContract.FromSigningPlan(plan);
         // This route only labels failures returned before dispatch. An Authenticode capability is
         // labelled Pe, and every other capability is labelled Sip.
@@ -709,7 +709,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
                     contract,
                     route,
                     WorkerFailureCode.ExistingSignature,
-                    inspection.HResult < 0 ? inspection.HResult : FailureHResult,
+                    NormalizeFailureHResult(inspection.HResult),
                     originalHash,
                     stagedHash),
                 originalHash,
@@ -924,7 +924,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         if (success)
         {
             return new WorkerResponse(
-                4, true, code, receipt.HResult,
+                WorkerProtocol.ProtocolVersion, true, code, receipt.HResult,
                 OriginalSha256: NormalizeHash(receipt.OriginalSha256), StagedSha256: NormalizeHash(receipt.StagedSha256),
                 OperationId: operationId, Subject: contract.Subject, Capability: contract.Capability,
                 Engine: contract.Engine, Verification: contract.Verification,
@@ -956,7 +956,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         // append flag, native call name, flags, reason code and elapsed time. The phase is
         // converted twice: once for the phase label and once for the leg label.
         return new WorkerResponse(
-            4, false, code, receipt.HResult, FailedLegIndex: receipt.FailedLegIndex,
+            WorkerProtocol.ProtocolVersion, false, code, receipt.HResult, FailedLegIndex: receipt.FailedLegIndex,
             OriginalSha256: NormalizeHash(receipt.OriginalSha256), StagedSha256: NormalizeHash(receipt.StagedSha256),
             OperationId: operationId,
             DiagnosticId: NewDiagnosticId(),
@@ -998,7 +998,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         WorkerFailureCode? failure = success ? null : MapSdkFailure(receipt, fallback);
         string code = failure is null ? "signed" : WorkerProtocol.FailureCodeFor(failure.Value);
         return new WorkerResponse(
-            4, success, code, receipt.HResult,
+            WorkerProtocol.ProtocolVersion, success, code, receipt.HResult,
             OriginalSha256: NormalizeHash(receipt.OriginalSha256), StagedSha256: NormalizeHash(receipt.StagedSha256),
             OperationId: operationId, Subject: contract.Subject, Capability: contract.Capability,
             Engine: contract.Engine, Verification: contract.Verification,
@@ -1050,7 +1050,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             IsSha256(result.OriginalSha256) && IsSha256(result.StagedSha256))
         {
             return new WorkerResponse(
-                4,
+                WorkerProtocol.ProtocolVersion,
                 true,
                 "signed",
                 result.HResult,
@@ -1092,13 +1092,12 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             _ => WorkerFailureCode.InternalError,
         };
         // A negative HRESULT from the bridge is kept; otherwise FailureHResult is reported.
-        int hResult = result.HResult < 0 ? result.HResult : FailureHResult;
         return RoutedFailure(
             operationId,
             contract,
             WorkerExecutionRoute.Sip,
             failure,
-            hResult,
+            NormalizeFailureHResult(result.HResult),
             NormalizeHash(result.OriginalSha256),
             NormalizeHash(result.StagedSha256));
     }
@@ -1111,7 +1110,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         bool success,
         string code,
         int? hResult = null)
-        => new(4, success, code, hResult);
+        => new(WorkerProtocol.ProtocolVersion, success, code, hResult);
 
     /// <summary>
     /// Builds the base failure. Each call gets a new diagnostic id. Phase and HResultOrigin are
@@ -1126,7 +1125,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         WorkerSigningContract? contract = null,
         bool legacyFallbackAttempted = false)
         => new(
-            4,
+            WorkerProtocol.ProtocolVersion,
             false,
             code,
             hResult,
@@ -1153,7 +1152,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         string originalSha256,
         string stagedSha256)
         => new(
-            4,
+            WorkerProtocol.ProtocolVersion,
             true,
             "skipped_existing_signature",
             HResult: 0,
@@ -1207,7 +1206,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             ProductionSigningPhase.Verification => "verifying",
             _ => throw new ArgumentOutOfRangeException(nameof(phase), phase, "Unknown signing phase."),
         };
-        return new WorkerProgress(4, token, contract.Subject, contract.Capability,
+        return new WorkerProgress(WorkerProtocol.ProtocolVersion, token, contract.Subject, contract.Capability,
             contract.Engine, contract.Verification);
     }
 
@@ -1223,7 +1222,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             WindowsSipSigningPhase.Validating => "verifying",
             _ => throw new ArgumentOutOfRangeException(nameof(phase), phase, "Unknown SIP signing phase."),
         };
-        return new WorkerProgress(4, token, contract.Subject, contract.Capability,
+        return new WorkerProgress(WorkerProtocol.ProtocolVersion, token, contract.Subject, contract.Capability,
             contract.Engine, contract.Verification);
     }
 
