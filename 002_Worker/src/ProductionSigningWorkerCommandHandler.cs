@@ -367,7 +367,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         WorkerSigningContract contract = WorkerSigningContract.FromSigningPlan(plan);
         // This route only labels failures returned before dispatch. An Authenticode capability is
         // labelled Pe, and every other capability is labelled Sip.
-        WorkerExecutionRoute route = plan.Subject.Capability == SigningCapability.Authenticode
+        WorkerExecutionRoute route = plan.Subject.Capability == SigningCapability.PeImageDualCapable
             ? WorkerExecutionRoute.Pe
             : WorkerExecutionRoute.Sip;
         // Compares the request's own fields with the contract derived from the plan. Any
@@ -434,7 +434,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
         }
 
         // SIP subjects leave here, before any PE executor, verifier or leg executor is created.
-        if (plan.Subject.Capability == SigningCapability.Sip)
+        if (plan.Subject.Capability == SigningCapability.WindowsSipSingleOnly)
         {
             return await ExecuteSipAsync(request, plan, contract, isBatchSign, reportProgress, cancellationToken)
                 .ConfigureAwait(false);
@@ -622,7 +622,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
     {
         // Same route labelling as in HandleCoreAsync, so failures from here carry the route that
         // dispatch would use.
-        WorkerExecutionRoute route = plan.Subject.Capability == SigningCapability.Authenticode
+        WorkerExecutionRoute route = plan.Subject.Capability == SigningCapability.PeImageDualCapable
             ? WorkerExecutionRoute.Pe
             : WorkerExecutionRoute.Sip;
         // Starts empty so the catch blocks can report whatever hashes were computed before the
@@ -1291,17 +1291,17 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
     };
 
     /// <summary>
-    /// Revoked and ChainIncomplete both map to Unknown, so the plan cannot give them different
+    /// Revoked and ChainIncomplete both map to Untrusted, so the plan cannot give them different
     /// dispositions. An unlisted status throws.
     /// </summary>
     private static ExistingSignatureStatus ToPolicyStatus(ExistingSignatureInspectionStatus status) => status switch
     {
-        ExistingSignatureInspectionStatus.NotOwned => ExistingSignatureStatus.NotOwned,
-        ExistingSignatureInspectionStatus.ValidOwned => ExistingSignatureStatus.ValidOwned,
-        ExistingSignatureInspectionStatus.ValidForeign => ExistingSignatureStatus.ValidForeign,
-        ExistingSignatureInspectionStatus.Corrupt => ExistingSignatureStatus.Corrupt,
+        ExistingSignatureInspectionStatus.NotOwned => ExistingSignatureStatus.Valid,
+        ExistingSignatureInspectionStatus.ValidOwned => ExistingSignatureStatus.Valid,
+        ExistingSignatureInspectionStatus.ValidForeign => ExistingSignatureStatus.Valid,
+        ExistingSignatureInspectionStatus.Corrupt => ExistingSignatureStatus.Malformed,
         ExistingSignatureInspectionStatus.Expired => ExistingSignatureStatus.Expired,
-        ExistingSignatureInspectionStatus.Revoked or ExistingSignatureInspectionStatus.ChainIncomplete => ExistingSignatureStatus.Unknown,
+        ExistingSignatureInspectionStatus.Revoked or ExistingSignatureInspectionStatus.ChainIncomplete => ExistingSignatureStatus.Untrusted,
         _ => throw new ArgumentOutOfRangeException(nameof(status), status, "Unknown existing-signature status."),
     };
 

@@ -61,11 +61,11 @@ public sealed record SignableSubject
 
     private static SignableFileType ToLegacyFileType(SigningFormatFamily family) => family switch
     {
-        SigningFormatFamily.PortableExecutable => SignableFileType.PortableExecutable,
+        SigningFormatFamily.PeImage => SignableFileType.PortableExecutable,
         SigningFormatFamily.WindowsInstaller => SignableFileType.WindowsInstaller,
         SigningFormatFamily.Cabinet => SignableFileType.Cabinet,
-        SigningFormatFamily.Cat => SignableFileType.Catalog,
-        SigningFormatFamily.Appx => SignableFileType.AppPackage,
+        SigningFormatFamily.Catalog => SignableFileType.Catalog,
+        SigningFormatFamily.AppPackage => SignableFileType.AppPackage,
         SigningFormatFamily.PowerShellScript => SignableFileType.PowerShellScript,
         SigningFormatFamily.WindowsScript => SignableFileType.WindowsScript,
         _ => throw new ArgumentOutOfRangeException(nameof(family), family, "Unsupported signing format family."),

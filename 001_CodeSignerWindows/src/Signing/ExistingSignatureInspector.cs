@@ -193,7 +193,7 @@ public sealed class WindowsExistingSignatureInspector : IExistingSignatureInspec
     {
         // A PE file counts as signed only if it has exactly one certificate-table record. Zero
         // records means unsigned, and more than one throws.
-        if (family == SigningFormatFamily.PortableExecutable)
+        if (family == SigningFormatFamily.PeImage)
         {
             var records = PeImageCertificateTable.Read(stagedPath).Records;
             if (records.Count == 0)
@@ -211,14 +211,14 @@ public sealed class WindowsExistingSignatureInspector : IExistingSignatureInspec
             return true;
         }
 
-        if (family is SigningFormatFamily.ScriptPowerShell or SigningFormatFamily.ScriptVisualBasic)
+        if (family is SigningFormatFamily.PowerShellScript or SigningFormatFamily.WindowsScript)
         {
             return staged.ScriptProfile?.HasSignatureBlock == true;
         }
 
         // An app package counts as signed when its zip has an AppxSignature.p7x entry. A file that
         // is not a readable zip makes ZipArchive throw, which Inspect maps to Malformed.
-        if (family == SigningFormatFamily.WindowsAppPackage)
+        if (family == SigningFormatFamily.AppPackage)
         {
             using var stream = new FileStream(stagedPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             using var archive = new ZipArchive(stream, ZipArchiveMode.Read, false);

@@ -75,7 +75,7 @@ public sealed class ProductionNativeSigningPlan
         // Compatibility runs exactly one leg, and every other defined mode must supply exactly
         // two. For example, a ReleaseCompatible plan with three legs fails here before any leg is
         // checked.
-        int expectedLegs = plan.EffectiveMode == CoreSigning.SigningMode.Compatibility  ? 1 : 2;
+        int expectedLegs = plan.EffectiveMode == CoreSigning.SigningMode.Single  ? 1 : 2;
         if (plan.Legs.Count != expectedLegs
             || !IsFixedExistingSignaturePolicy(plan.ExistingSignatures))
         {
@@ -83,10 +83,10 @@ public sealed class ProductionNativeSigningPlan
                 "The signing plan is not executable by the production signer.", nameof(plan));
         }
 
-        if (plan.Subject.FormatFamily != CoreSigning.SigningFormatFamily.PortableExecutableImage
-            || plan.Subject.Capability != CoreSigning.SigningCapability.BinaryEmbedded
-            || plan.Engine != CoreSigning.SigningEngine.NativeWindowsSigner
-            || plan.Verification != CoreSigning.SigningVerification.ImageOffline)
+        if (plan.Subject.FormatFamily != CoreSigning.SigningFormatFamily.PeImage
+            || plan.Subject.Capability != CoreSigning.SigningCapability.PeImageDualCapable
+            || plan.Engine != CoreSigning.SigningEngine.PeImage
+            || plan.Verification != CoreSigning.SigningVerification.PeImage)
         {
             throw new ArgumentException(
                 "Only PE-image signing plans are executable by the native PE signer.",
@@ -156,9 +156,9 @@ public sealed class ProductionNativeSigningPlan
     {
         ArgumentNullException.ThrowIfNull(leg);
 
-        bool expectedAppend = mode == CoreSigning.SigningMode.ReleaseCompatible  && index == 1;
+        bool expectedAppend = mode == CoreSigning.SigningMode.Dual  && index == 1;
         CoreSigning.FileDigestAlgorithm expectedDigest =
-            mode == CoreSigning.SigningMode.Compatibility || index == 1
+            mode == CoreSigning.SigningMode.Single || index == 1
                 ? CoreSigning.FileDigestAlgorithm.Sha256
                 : CoreSigning.FileDigestAlgorithm.Sha1;
 
@@ -192,12 +192,12 @@ public sealed class ProductionNativeSigningPlan
     /// </summary>
     private static bool IsFixedExistingSignaturePolicy(
         CoreSigning.ExistingSignaturePolicy policy) =>
-        policy.Valid == CoreSigning.ExistingSignatureDisposition.Preserve
-        && policy.Invalid == CoreSigning.ExistingSignatureDisposition.Drop
-        && policy.Untrusted == CoreSigning.ExistingSignatureDisposition.Drop
-        && policy.Expired == CoreSigning.ExistingSignatureDisposition.Drop
-        && policy.Partial == CoreSigning.ExistingSignatureDisposition.Drop
-        && policy.Malformed == CoreSigning.ExistingSignatureDisposition.Drop;
+        policy.Valid == CoreSigning.ExistingSignatureDisposition.Skip
+        && policy.Invalid == CoreSigning.ExistingSignatureDisposition.Fail
+        && policy.Untrusted == CoreSigning.ExistingSignatureDisposition.Fail
+        && policy.Expired == CoreSigning.ExistingSignatureDisposition.Fail
+        && policy.Partial == CoreSigning.ExistingSignatureDisposition.Fail
+        && policy.Malformed == CoreSigning.ExistingSignatureDisposition.Fail;
 }
 
 /// <summary>Production Windows adapter that classifies a subject for Core policy selection.</summary>

@@ -104,7 +104,7 @@ internal sealed class WindowsSipSignatureVerifier : IWindowsSipSignatureVerifier
     private static bool MatchesPlan(SignableSubject subject, SigningPlan plan)
     {
         return subject.PolicySubject.FormatFamily == plan.Subject.FormatFamily &&
-               subject.PolicySubject.Capability == SigningCapability.Sign &&
+               subject.PolicySubject.Capability == SigningCapability.WindowsSipSingleOnly &&
                string.Equals(subject.PolicySubject.Extension, plan.Subject.Extension, StringComparison.Ordinal);
     }
 

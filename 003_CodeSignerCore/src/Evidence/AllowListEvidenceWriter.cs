@@ -9,6 +9,7 @@
  */
 using System.Text;
 using System.Text.Json;
+using CodeSigner.Core.Diagnostics;
 
 namespace CodeSigner.Core.Evidence;
 
@@ -220,11 +221,11 @@ public static class AllowListEvidenceWriter
     {
         return field switch
         {
-            "diagnosticLogFileName" or "fileName" => Core.Diagnostics.SigningDiagnosticRedactor.RedactFileName(value, 255),
-            "detail" or "failureSummary" => Core.Diagnostics.SigningDiagnosticRedactor.RedactText(value, 512),
-            "workerStderrTail" => Core.Diagnostics.SigningDiagnosticRedactor
+            "diagnosticLogFileName" or "fileName" => SigningDiagnosticRedactor.RedactFileName(value, 255),
+            "detail" or "failureSummary" => SigningDiagnosticRedactor.RedactText(value, 512),
+            "workerStderrTail" => SigningDiagnosticRedactor
                 .RedactWorkerStderrTail(Encoding.UTF8.GetBytes(value)).Value,
-            "providerName" => Core.Diagnostics.SigningDiagnosticRedactor.RedactText(value, 256),
+            "providerName" => SigningDiagnosticRedactor.RedactText(value, 256),
             "timestampHost" => RedactTimestampHost(value),
             "responseCode" => WorkerResponseCode(value),
             "detectedFormat" or "subject" => IsOneOf(value, "peImage", "windowsInstaller", "cabinet", "catalog",
@@ -246,7 +247,7 @@ public static class AllowListEvidenceWriter
                                          "worker_bridge"),
             "hresultClass" or "exitClass" => IsOneOf(value, "success", "failure", "not_available"),
             "finalVerification" => IsOneOf(value, "not_started", "passed", "failed", "not_available"),
-            _ => Core.Diagnostics.SigningDiagnosticRedactor.RedactText(value, 512)
+            _ => SigningDiagnosticRedactor.RedactText(value, 512)
         };
     }
 
@@ -300,6 +301,6 @@ public static class AllowListEvidenceWriter
             return null;
         }
 
-        return Core.Diagnostics.SigningDiagnosticRedactor.RedactText(normalized, 253);
+        return SigningDiagnosticRedactor.RedactText(normalized, 253);
     }
 }

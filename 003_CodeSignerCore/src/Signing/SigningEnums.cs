@@ -8,11 +8,6 @@ public enum SigningMode
 {
     Single,
     Dual,
-
-    // Names that the Windows library and the app use for the same two modes.
-    Compatibility = Single,
-    ReleaseCompatible = Dual,
-    Sha1AndSha256 = Dual,
 }
 
 public enum SigningFormatFamily
@@ -24,53 +19,24 @@ public enum SigningFormatFamily
     AppPackage,
     PowerShellScript,
     WindowsScript,
-
-    // Names that the Windows library and the app use for the same families.
-    PortableExecutable = PeImage,
-    PortableExecutableImage = PeImage,
-    WindowsCabinet = Cabinet,
-    Cat = Catalog,
-    WindowsCatalog = Catalog,
-    Appx = AppPackage,
-    WindowsAppPackage = AppPackage,
-    ScriptPowerShell = PowerShellScript,
-    ScriptVisualBasic = WindowsScript,
 }
 
 public enum SigningCapability
 {
     PeImageDualCapable,
     WindowsSipSingleOnly,
-
-    // Names that the Windows library, the worker and the app use for the same capabilities.
-    BinaryEmbedded = PeImageDualCapable,
-    Authenticode = PeImageDualCapable,
-    NativeAuthenticode = PeImageDualCapable,
-    PortableExecutableCodeSignature = PeImageDualCapable,
-    Sip = WindowsSipSingleOnly,
-    Sign = WindowsSipSingleOnly,
 }
 
 public enum SigningEngine
 {
     PeImage,
     WindowsSip,
-
-    // Names that the Windows library and the app use for the same engines.
-    NativeWindowsSigner = PeImage,
-    PortableExecutable = PeImage,
-    Windows = WindowsSip,
 }
 
 public enum SigningVerification
 {
     PeImage,
     WindowsSip,
-
-    // Names that the Windows library and the app use for the same verifications.
-    ImageOffline = PeImage,
-    Authenticode = PeImage,
-    Windows = WindowsSip,
 }
 
 public enum FileDigestAlgorithm { Sha1, Sha256 }
@@ -85,10 +51,6 @@ public enum ExistingSignatureDisposition
 {
     Skip,
     Fail,
-
-    // Names that the Windows library uses: a valid signature is kept, any other is not signed over.
-    Preserve = Skip,
-    Drop = Fail,
 }
 
 public enum ExistingSignatureStatus
@@ -99,14 +61,6 @@ public enum ExistingSignatureStatus
     Expired,
     Partial,
     Malformed,
-
-    // The worker's names: a signature that verifies counts as valid whoever owns it, a corrupt one
-    // as malformed, and one whose revocation or chain cannot be settled as untrusted.
-    NotOwned = Valid,
-    ValidOwned = Valid,
-    ValidForeign = Valid,
-    Corrupt = Malformed,
-    Unknown = Untrusted,
 }
 
 public enum PolicyErrorCode

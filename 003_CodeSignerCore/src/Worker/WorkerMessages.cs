@@ -9,7 +9,7 @@ namespace CodeSigner.Core.Worker;
 /// </summary>
 /// <param name="ProtocolVersion">Versioned worker protocol number for this message.</param>
 /// <param name="Phase">Sole authoritative worker state-machine phase token.</param>
-/// <param name="Subject">Optional MSIX subject snapshot; not authoritative for state order.</param>
+/// <param name="Subject">Optional subject snapshot; not authoritative for state order.</param>
 /// <param name="Capability">Optional capability observation; not authoritative for state order.</param>
 /// <param name="Engine">Optional engine observation; not authoritative for state order.</param>
 /// <param name="Verification">Optional verification observation; not authoritative for state order.</param>
@@ -46,7 +46,7 @@ public sealed record WorkerProgress(
 /// <param name="HResultSymbol">Symbolic name for the terminal HResult, when available.</param>
 /// <param name="HResultOrigin">Origin of the terminal HResult, where produced.</param>
 /// <param name="LegElapsedMilliseconds">Elapsed milliseconds for a completed verification or signing leg.</param>
-/// <param name="Subject">Optional MSIX subject snapshot associated with the terminal result.</param>
+/// <param name="Subject">Optional subject snapshot associated with the terminal result.</param>
 /// <param name="Capability">Optional selected capability snapshot associated with the terminal result.</param>
 /// <param name="Engine">Optional selected engine snapshot associated with the terminal result.</param>
 /// <param name="Verification">Optional terminal verification snapshot.</param>

@@ -183,7 +183,7 @@ internal readonly record struct WorkerStderrDiagnostic(string? Tail, bool Trunca
 /// </summary>
 internal sealed class WorkerStderrTailCapture
 {
-    internal const int MaxTailBytes = 4096;
+    internal const int MaxTailBytes = SigningDiagnosticRedactor.MaxWorkerStderrTailBytes;
 
     private readonly object gate = new();
     private readonly byte[] tail = new byte[MaxTailBytes];

@@ -138,24 +138,24 @@ public sealed class QueueItemViewModel : ObservableObject
     public SigningCapability Capability => RequiredSubject.Capability;
 
     /// <summary>Engine kind for the detected capability.</summary>
-    public SigningEngine Engine => Capability == SigningCapability.PortableExecutableCodeSignature
-        ? SigningEngine.PortableExecutable
-        : SigningEngine.Windows;
+    public SigningEngine Engine => Capability == SigningCapability.PeImageDualCapable
+        ? SigningEngine.PeImage
+        : SigningEngine.WindowsSip;
 
     /// <summary>Alias retained for navigation callers.</summary>
     public SigningEngine SelectedEngineKind => Engine;
 
     /// <summary>Verification kind for the detected capability.</summary>
-    public SigningVerification Verification => Capability == SigningCapability.PortableExecutableCodeSignature
-        ? SigningVerification.Authenticode
-        : SigningVerification.Windows;
+    public SigningVerification Verification => Capability == SigningCapability.PeImageDualCapable
+        ? SigningVerification.PeImage
+        : SigningVerification.WindowsSip;
 
     /// <summary>Immutable user selection used as the plan input.</summary>
     public SigningMode RequestedMode => requestedMode;
 
     /// <summary>Effective policy; PE dual is the only dual capability in the current contract.</summary>
     public SigningMode EffectiveMode => requestedMode == SigningMode.Dual
-        && Capability == SigningCapability.PortableExecutableCodeSignature
+        && Capability == SigningCapability.PeImageDualCapable
         ? SigningMode.Dual
         : SigningMode.Single;
 
@@ -901,11 +901,11 @@ public sealed class QueueItemViewModel : ObservableObject
     /// </summary>
     private static string FormatFor(SigningFormatFamily value) => value switch
     {
-        SigningFormatFamily.PortableExecutable => "PE 映像",
+        SigningFormatFamily.PeImage => "PE 映像",
         SigningFormatFamily.WindowsInstaller => "Windows Installer",
-        SigningFormatFamily.WindowsCabinet => "CAB 压缩包",
-        SigningFormatFamily.WindowsCatalog => "目录文件",
-        SigningFormatFamily.WindowsAppPackage => "AppX/MSIX 包",
+        SigningFormatFamily.Cabinet => "CAB 压缩包",
+        SigningFormatFamily.Catalog => "目录文件",
+        SigningFormatFamily.AppPackage => "AppX/MSIX 包",
         SigningFormatFamily.PowerShellScript => "PowerShell 脚本",
         SigningFormatFamily.WindowsScript => "Windows 脚本",
         _ => throw new ArgumentOutOfRangeException(nameof(value), value, "未知签名格式")
@@ -917,8 +917,8 @@ public sealed class QueueItemViewModel : ObservableObject
     /// </summary>
     private static string EngineFor(SigningEngine value, SigningMode effectiveMode) => value switch
     {
-        SigningEngine.PortableExecutable => effectiveMode == SigningMode.Dual ? "PE 双重签名" : "PE 单次签名",
-        SigningEngine.Windows => "Windows 单次签名",
+        SigningEngine.PeImage => effectiveMode == SigningMode.Dual ? "PE 双重签名" : "PE 单次签名",
+        SigningEngine.WindowsSip => "Windows 单次签名",
         _ => throw new ArgumentOutOfRangeException(nameof(value), value, "未知签名引擎")
     };
 }

@@ -497,8 +497,8 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
         RequireCheck(capture, "primary-certificate", true);
         // The secondary certificate is checked only for dual-hash mode on a native Authenticode
         // file. For any other combination, no secondary-certificate event is written at all.
-        if (SelectedMode == SigningMode.Sha1AndSha256
-            && file.Subject.PolicySubject.Capability == SigningCapability.NativeAuthenticode)
+        if (SelectedMode == SigningMode.Dual
+            && file.Subject.PolicySubject.Capability == SigningCapability.PeImageDualCapable)
         {
             if (SecondaryCertificate is null)
             {
@@ -539,7 +539,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
     /// </summary>
     private static QueueItemPreflightIssue? HandlerIssue(IntakeFile file, ReadinessSnapshot snapshot)
     {
-        if (file.Subject.PolicySubject.Capability == SigningCapability.NativeAuthenticode)
+        if (file.Subject.PolicySubject.Capability == SigningCapability.PeImageDualCapable)
         {
             return snapshot.NativeApi != NativeApiAvailability.Available
                 ? Issue(QueueItemPreflightIssueCode.SigningCapabilityUnavailable, "handler-unavailable", "Windows 签名 API 不可用", "ReadinessNativeApi", PreflightRecoveryAction.RefreshReadiness)

@@ -66,7 +66,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 		// In dual mode only Authenticode subjects receive the secondary certificate; other
 		// capabilities pass null. This matches FirstBlocking, which demands a secondary
 		// certificate only for Authenticode rows.
-		bool packageParticipates = subject.Capability == SigningCapability.Authenticode;
+		bool packageParticipates = subject.Capability == SigningCapability.PeImageDualCapable;
 		// Missing certificates are passed on as null for the plan factories to reject. On failure
 		// only the first error's message is raised as InvalidOperationException.
 		PolicyResult<SigningPlan> result = SelectedMode == SigningMode.Single
@@ -502,12 +502,12 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 
 		// A null PowerShellBridge counts as unavailable, because the null-conditional comparison
 		// is then true.
-		if (current.Capability == SigningCapability.Authenticode && readiness.NativeApi != NativeApiAvailability.Available)
+		if (current.Capability == SigningCapability.PeImageDualCapable && readiness.NativeApi != NativeApiAvailability.Available)
 		{
 			return new BlockingReason("Windows 签名 API 不可用", "ReadinessNativeApi");
 		}
 
-		if (current.Capability != SigningCapability.Authenticode && readiness.PowerShellBridge?.Status != WindowsPowerShellBridgeStatus.Available)
+		if (current.Capability != SigningCapability.PeImageDualCapable && readiness.PowerShellBridge?.Status != WindowsPowerShellBridgeStatus.Available)
 		{
 			return new BlockingReason("Windows PowerShell 5.1 签名桥不可用", "ReadinessPowerShellBridge");
 		}
@@ -528,7 +528,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 		}
 
 		// Mirrors BuildSigningPlan: only dual-mode Authenticode rows need a secondary certificate.
-		if (SelectedMode == SigningMode.Dual && current.Capability == SigningCapability.Authenticode && SecondaryCertificate is null)
+		if (SelectedMode == SigningMode.Dual && current.Capability == SigningCapability.PeImageDualCapable && SecondaryCertificate is null)
 		{
 			return new BlockingReason("选择 SHA-256 辅助签名证书", "SecondaryCertificateCombo");
 		}
