@@ -2,7 +2,7 @@
  * Turns signing inputs into immutable, validated plans, and reports every rejection as a failed
  * PolicyResult with a code, a path and a message. SigningSubject sorts a file into a format family
  * by its extension or its PE headers, and derives whether the file can carry two signatures. The
- * public SigningPlan factories take that subject and pass it to TryCreateFactory. TryCreateFactory
+ * public SigningPlan factories take that subject and pass it to TryCreate. TryCreate
  * works out the effective mode, checks the certificates, builds one TimestampPolicy and the legs,
  * and then hands off to TryCreateParsed. TryCreateParsed runs ValidateLegs before it freezes the
  * plan. A dual request for a subject that can't hold two signatures is downgraded to a single
@@ -132,7 +132,7 @@ public sealed class ExistingSignaturePolicy
     }
 
     /// <summary>
-    /// TryCreateFactory attaches the result to every plan it builds.
+    /// TryCreate attaches the result to every plan it builds.
     /// </summary>
     internal static ExistingSignaturePolicy CreateFixed()
     {
@@ -545,11 +545,11 @@ public sealed class SigningPlan
             return CopyFailure(subject);
         }
 
-        return TryCreateFactory(SigningMode.Single, certificate, null, subject.Value, timestampUri);
+        return TryCreate(SigningMode.Single, certificate, null, subject.Value, timestampUri);
     }
 
     /// <summary>
-    /// A null subject does not throw here. TryCreateFactory turns it into an UnsupportedFileType
+    /// A null subject does not throw here. TryCreate turns it into an UnsupportedFileType
     /// failure.
     /// </summary>
     public static PolicyResult<SigningPlan> TryCreateSingle(
@@ -557,7 +557,7 @@ public sealed class SigningPlan
         SigningSubject subject,
         string? timestampUri = null)
     {
-        return TryCreateFactory(SigningMode.Single, certificate, null, subject, timestampUri);
+        return TryCreate(SigningMode.Single, certificate, null, subject, timestampUri);
     }
 
     public static PolicyResult<SigningPlan> TryCreateDual(
@@ -572,7 +572,7 @@ public sealed class SigningPlan
             return CopyFailure(subject);
         }
 
-        return TryCreateFactory(SigningMode.Dual, primaryCertificate, secondaryCertificate, subject.Value, timestampUri);
+        return TryCreate(SigningMode.Dual, primaryCertificate, secondaryCertificate, subject.Value, timestampUri);
     }
 
     public static PolicyResult<SigningPlan> TryCreateDual(
@@ -581,7 +581,7 @@ public sealed class SigningPlan
         SigningSubject subject,
         string? timestampUri = null)
     {
-        return TryCreateFactory(SigningMode.Dual, primaryCertificate, secondaryCertificate, subject, timestampUri);
+        return TryCreate(SigningMode.Dual, primaryCertificate, secondaryCertificate, subject, timestampUri);
     }
 
     /// <summary>
@@ -614,7 +614,7 @@ public sealed class SigningPlan
     /// The checks run in a fixed order: subject, effective mode, certificates, timestamp, legs,
     /// then full validation. The first failure found is the one returned.
     /// </summary>
-    private static PolicyResult<SigningPlan> TryCreateFactory(
+    private static PolicyResult<SigningPlan> TryCreate(
         SigningMode requestedMode,
         CertificateRef? primaryCertificate,
         CertificateRef? secondaryCertificate,
@@ -704,9 +704,9 @@ public sealed class SigningPlan
 
         // The first leg must not append. In a dual plan the second leg must append, and legs[1] is
         // read only there, after the count check has already guaranteed two legs.
-        bool legalCertificationSequence = legs[0].Append == false &&
+        bool legalAppendSequence = legs[0].Append == false &&
             (effectiveMode == SigningMode.Single || legs[1].Append);
-        if (!legalCertificationSequence)
+        if (!legalAppendSequence)
         {
             return new PolicyError(
                 PolicyErrorCode.InvalidAppendSequence,
