@@ -689,10 +689,10 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
             // ToPolicyStatus throws ArgumentOutOfRangeException for an unknown status. The catch
             // below handles that as an ArgumentException, giving an ExistingSignature failure.
             ExistingSignatureStatus status = ToPolicyStatus(inspection.Status);
-            // A skip needs three things: status NotOwned, an HResult that does not signal failure,
+            // A skip needs three things: status Valid, an HResult that does not signal failure,
             // and a plan disposition of Skip for that status. Every other non-None status,
             // ValidOwned included, ends as an ExistingSignature failure.
-            if (inspection.Status == ExistingSignatureInspectionStatus.NotOwned &&
+            if (inspection.Status == ExistingSignatureInspectionStatus.Valid &&
                 inspection.HResult >= 0 &&
                 plan.ExistingSignatures.For(status) == ExistingSignatureDisposition.Skip)
             {
@@ -1296,7 +1296,7 @@ public sealed class ProductionSigningWorkerCommandHandler : IStreamingWorkerComm
     /// </summary>
     private static ExistingSignatureStatus ToPolicyStatus(ExistingSignatureInspectionStatus status) => status switch
     {
-        ExistingSignatureInspectionStatus.NotOwned => ExistingSignatureStatus.Valid,
+        ExistingSignatureInspectionStatus.Valid => ExistingSignatureStatus.Valid,
         ExistingSignatureInspectionStatus.ValidOwned => ExistingSignatureStatus.Valid,
         ExistingSignatureInspectionStatus.ValidForeign => ExistingSignatureStatus.Valid,
         ExistingSignatureInspectionStatus.Corrupt => ExistingSignatureStatus.Malformed,

@@ -27,19 +27,6 @@ public enum IntakeError
     DestinationExists,
     DestinationSafetyFailed,
     DestinationUnavailable,
-
-    // The app's names for the planner's and admission's: one value each.
-    InvalidPath = InvalidInput,
-    NotFound = InputNotFound,
-    AccessDenied = InaccessibleInput,
-    ReparsePointPath = ReparsePoint,
-    OutputRootConflict = InputInsideOutputRoot,
-    DirectoryHasNoCandidates = NoSignableInputs,
-    UnsupportedType = UnsupportedExtension,
-    InvalidFormat = NotSignableSubject,
-    ProcessingHandlerUnavailable = SipUnavailable,
-    DuplicateDestination = DestinationCollision,
-    ExistingDestination = DestinationExists,
 }
 
 public enum QueuedSourceAdmissionError
@@ -49,11 +36,6 @@ public enum QueuedSourceAdmissionError
     InaccessibleInput,
     Unreadable,
     ReparsePoint,
-
-    // The app's names for admission's: one value each.
-    InvalidPath = InvalidInput,
-    NotFound = InputNotFound,
-    AccessDenied = InaccessibleInput,
 }
 
 public enum QueuedSourceAdmissionTestPoint { BeforeDirectoryEnumeration, BeforeFileOpen }
@@ -64,14 +46,6 @@ public enum QueuedSourceDetectionStatus
     Blocked,
     Changed,
     Unavailable,
-
-    // The app's names for the planner's: one value each.
-    Success = Supported,
-    Unsupported = Blocked,
-    SafetyBlock = Blocked,
-    Faulted = Changed,
-    SourceUnavailable = Unavailable,
-    TerminalFailure = Unavailable,
 }
 
 public enum SignableSubjectProbeError { UnsupportedExtension, SipUnavailable }

@@ -140,7 +140,7 @@ public sealed class WindowsExistingSignatureInspector : IExistingSignatureInspec
                 return Failure(MapTrustFailure(count.TrustStatus), count.TrustStatus);
             }
 
-            return Failure(ExistingSignatureInspectionStatus.Unsigned, count.TrustStatus);
+            return Failure(ExistingSignatureInspectionStatus.None, count.TrustStatus);
         }
 
         // The primary signature plus the secondaries must equal the number of legs. For example,

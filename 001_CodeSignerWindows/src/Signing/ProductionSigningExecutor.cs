@@ -282,7 +282,7 @@ public sealed class ProductionSigningExecutor
             // failure reports the invalid-argument HResult.
             return Failure(
                 validationError,
-                validationError == ProductionSigningError.UnsupportedFileType
+                validationError == ProductionSigningError.UnsupportedSubject
                     ? FailureHResult
                     : InvalidArgumentHResult);
         }
@@ -312,7 +312,7 @@ public sealed class ProductionSigningExecutor
         // These defaults make every early return report InvalidInput unless the subject check or
         // the probe catch overrides the error.
         input = null;
-        error = ProductionSigningError.InvalidInput;
+        error = ProductionSigningError.InvalidRequest;
         try
         {
             if (string.IsNullOrWhiteSpace(originalPath) ||
@@ -357,7 +357,7 @@ public sealed class ProductionSigningExecutor
             if (!MatchesSubject(originalSubject, nativePlan) ||
                 !MatchesSubject(stagedSubject, nativePlan))
             {
-                error = ProductionSigningError.UnsupportedFileType;
+                error = ProductionSigningError.UnsupportedSubject;
                 return false;
             }
 
@@ -374,7 +374,7 @@ public sealed class ProductionSigningExecutor
         }
         catch (SignableSubjectProbeException)
         {
-            error = ProductionSigningError.UnsupportedFileType;
+            error = ProductionSigningError.UnsupportedSubject;
             return false;
         }
         catch (Exception exception) when (
@@ -453,8 +453,8 @@ public sealed class ProductionSigningExecutor
                         {
                             await reportProgress(
                                     index == 0
-                                        ? ProductionSigningPhase.FirstPassAuthenticodeExecute
-                                        : ProductionSigningPhase.SignatureThenTimestampExecute,
+                                        ? ProductionSigningPhase.Primary
+                                        : ProductionSigningPhase.Secondary,
                                     token)
                                 .ConfigureAwait(false);
                         }
@@ -529,7 +529,7 @@ public sealed class ProductionSigningExecutor
                         StringComparison.OrdinalIgnoreCase))
                 {
                     return Failure(
-                        ProductionSigningError.InvalidInput,
+                        ProductionSigningError.InvalidRequest,
                         InvalidArgumentHResult,
                         originalHash);
                 }
@@ -550,8 +550,8 @@ public sealed class ProductionSigningExecutor
                 input.NativePlan.Legs.Count - 1);
             SignatureLeg failedLeg = input.NativePlan.Legs[failedIndex];
             ProductionSigningPhase failedPhase = failedIndex == 0
-                ? ProductionSigningPhase.FirstPassAuthenticodeExecute
-                : ProductionSigningPhase.SignatureThenTimestampExecute;
+                ? ProductionSigningPhase.Primary
+                : ProductionSigningPhase.Secondary;
             // The error comes from the engine's reason code, and the HResult is forced negative.
             // Signer call fields are left out because signerSignEx3 is false.
             return Failure(
@@ -583,7 +583,7 @@ public sealed class ProductionSigningExecutor
             // Raised, for example, when a pristine stage's hash no longer matches the original
             // hash taken at the start.
             return Failure(
-                ProductionSigningError.OriginalChanged,
+                ProductionSigningError.FileUnavailable,
                 FailureHResult,
                 originalHash);
         }
@@ -598,7 +598,7 @@ public sealed class ProductionSigningExecutor
             // This broader catch must stay after the OriginalChanged filter. Otherwise it would
             // absorb that case and report it as InvalidInput.
             return Failure(
-                ProductionSigningError.InvalidInput,
+                ProductionSigningError.InvalidRequest,
                 InvalidArgumentHResult,
                 originalHash);
         }
@@ -632,7 +632,7 @@ public sealed class ProductionSigningExecutor
             if (reportProgress is not null)
             {
                 await reportProgress(
-                        ProductionSigningPhase.Verifying,
+                        ProductionSigningPhase.Verification,
                         cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -646,7 +646,7 @@ public sealed class ProductionSigningExecutor
             if (!IsConsistentSuccess(verification))
             {
                 return Failure(
-                    ProductionSigningError.VerifierDisagreement,
+                    ProductionSigningError.VerificationFailed,
                     NormalizeFailureHResult(verification),
                     originalHash,
                     diagnostic: CreateVerificationFailureContext(
@@ -664,7 +664,7 @@ public sealed class ProductionSigningExecutor
                     input.NativePlan))
             {
                 return Failure(
-                    ProductionSigningError.VerifierDisagreement,
+                    ProductionSigningError.VerificationFailed,
                     FailureHResult,
                     originalHash,
                     diagnostic: CreateVerificationFailureContext(
@@ -720,7 +720,7 @@ public sealed class ProductionSigningExecutor
                 FilePipelineError.OriginalChanged)
         {
             return Failure(
-                ProductionSigningError.OriginalChanged,
+                ProductionSigningError.FileUnavailable,
                 FailureHResult,
                 originalHash);
         }
@@ -736,7 +736,7 @@ public sealed class ProductionSigningExecutor
             // File, probe or pipeline errors after signing count as verifier disagreement rather
             // than invalid input, with the HResult tagged as managed.
             return Failure(
-                ProductionSigningError.VerifierDisagreement,
+                ProductionSigningError.VerificationFailed,
                 FailureHResult,
                 originalHash,
                 diagnostic: CreateVerificationFailureContext(
@@ -756,10 +756,10 @@ public sealed class ProductionSigningExecutor
         ProductionSigningError mapped = fallback.Error switch
         {
             SdkSignToolFallbackError.Cancelled => ProductionSigningError.Cancelled,
-            SdkSignToolFallbackError.OriginalChanged => ProductionSigningError.OriginalChanged,
-            SdkSignToolFallbackError.VerifierDisagreement => ProductionSigningError.VerifierDisagreement,
-            SdkSignToolFallbackError.InvalidInput => ProductionSigningError.InvalidInput,
-            _ => ProductionSigningError.NativeSigningFailed
+            SdkSignToolFallbackError.OriginalChanged => ProductionSigningError.FileUnavailable,
+            SdkSignToolFallbackError.VerifierDisagreement => ProductionSigningError.VerificationFailed,
+            SdkSignToolFallbackError.InvalidInput => ProductionSigningError.InvalidRequest,
+            _ => ProductionSigningError.NativeCallFailed
         };
         // Only Cancelled gets the cancelled HResult. Every other mapped error reports the generic
         // failure HResult.
@@ -768,14 +768,14 @@ public sealed class ProductionSigningExecutor
             : FailureHResult;
         // Fallback failure details stay on SdkFallbackResult; the receipt
         // carries only the mapped error.
-        if (mapped is ProductionSigningError.InvalidInput or
-            ProductionSigningError.OriginalChanged)
+        if (mapped is ProductionSigningError.InvalidRequest or
+            ProductionSigningError.FileUnavailable)
         {
             return Failure(mapped, hResult, originalHash);
         }
         // A synthetic native result is built so the diagnostic shows a VerifierDisagreement reason
         // code with a native origin.
-        if (mapped == ProductionSigningError.VerifierDisagreement)
+        if (mapped == ProductionSigningError.VerificationFailed)
         {
             return Failure(
                 mapped,
@@ -801,8 +801,8 @@ public sealed class ProductionSigningExecutor
             failedIndex,
             CreateLegFailureContext(
                 failedIndex == 0
-                    ? ProductionSigningPhase.FirstPassAuthenticodeExecute
-                    : ProductionSigningPhase.SignatureThenTimestampExecute,
+                    ? ProductionSigningPhase.Primary
+                    : ProductionSigningPhase.Secondary,
                 failedLeg,
                 NativeSigningResult.Failure(
                     NativeSigningReasonCode.NativeSigningFailed,
@@ -1043,7 +1043,7 @@ public sealed class ProductionSigningExecutor
             if (ReadIdentity(originalPath) != expectedIdentity)
             {
                 return Failure(
-                    ProductionSigningError.OriginalChanged,
+                    ProductionSigningError.FileUnavailable,
                     FailureHResult,
                     expectedHash);
             }
@@ -1052,7 +1052,7 @@ public sealed class ProductionSigningExecutor
             return expectedHash.Equals(currentHash, StringComparison.Ordinal)
                 ? null
                 : Failure(
-                    ProductionSigningError.OriginalChanged,
+                    ProductionSigningError.FileUnavailable,
                     FailureHResult,
                     expectedHash);
         }
@@ -1067,7 +1067,7 @@ public sealed class ProductionSigningExecutor
         {
             // If the original can no longer be opened or read, that is treated as a change.
             return Failure(
-                ProductionSigningError.OriginalChanged,
+                ProductionSigningError.FileUnavailable,
                 FailureHResult,
                 expectedHash);
         }
@@ -1093,9 +1093,9 @@ public sealed class ProductionSigningExecutor
         NativeSigningReasonCode.OperatorCancelled => ProductionSigningError.ProviderCancelled,
         NativeSigningReasonCode.TimestampUnavailable => ProductionSigningError.TimestampUnavailable,
         NativeSigningReasonCode.Cancelled => ProductionSigningError.Cancelled,
-        NativeSigningReasonCode.UnsupportedFileType => ProductionSigningError.UnsupportedFileType,
-        NativeSigningReasonCode.InvalidInput => ProductionSigningError.InvalidInput,
-        _ => ProductionSigningError.NativeSigningFailed
+        NativeSigningReasonCode.UnsupportedFileType => ProductionSigningError.UnsupportedSubject,
+        NativeSigningReasonCode.InvalidInput => ProductionSigningError.InvalidRequest,
+        _ => ProductionSigningError.NativeCallFailed
     };
 
     /// <summary>
@@ -1141,7 +1141,7 @@ public sealed class ProductionSigningExecutor
     private static ProductionSigningFailureContext CreateVerificationFailureContext(
         NativeSigningResult? nativeResult,
         ProductionHResultOrigin hResultOrigin) => new(
-        ProductionSigningPhase.Verifying,
+        ProductionSigningPhase.Verification,
         null,
         null,
         null,

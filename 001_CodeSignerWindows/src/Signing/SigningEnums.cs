@@ -12,7 +12,6 @@ public enum NativeApiAvailability
     LibraryUnavailable,
     SignerSignEx3Unavailable,
     SignerFreeSignerContextUnavailable,
-    Available = Usable,
 }
 
 public enum NativeDigestAlgorithm { Sha1, Sha256 }
@@ -43,9 +42,6 @@ public enum ProductionSigningPhase
     Primary,
     Secondary,
     Verification,
-    FirstPassAuthenticodeExecute = Primary,
-    SignatureThenTimestampExecute = Secondary,
-    Verifying = Verification,
 }
 
 public enum ProductionSigningError
@@ -65,13 +61,6 @@ public enum ProductionSigningError
     VerificationFailed,
     ProviderCancelled,
     Cancelled,
-
-    // The executor's names for the worker's: one value each.
-    InvalidInput = InvalidRequest,
-    UnsupportedFileType = UnsupportedSubject,
-    OriginalChanged = FileUnavailable,
-    NativeSigningFailed = NativeCallFailed,
-    VerifierDisagreement = VerificationFailed,
 }
 
 /// <summary>Whether a receipt's HRESULT came from a native call or from managed code.</summary>
@@ -95,11 +84,6 @@ public enum ExistingSignatureInspectionStatus
     Malformed,
     Corrupt,
     FamilyIncompatible,
-
-    // The inspector's names for the worker's: no signature lets signing go ahead, and one that
-    // matches the plan is skipped.
-    Unsigned = None,
-    NotOwned = Valid,
 }
 
 public enum WindowsSipSigningPhase { Signing, Validating }

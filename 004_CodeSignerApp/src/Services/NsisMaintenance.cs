@@ -176,7 +176,7 @@ internal sealed class NsisMaintenance : IDisposable
         // gate is not released, because it was never taken.
         if (!gate.Wait(0, CancellationToken.None))
         {
-            return new(WorkerRepairOutcome.InProgress, installation, null, null, null, false);
+            return new(WorkerRepairOutcome.Busy, installation, null, null, null, false);
         }
 
         bool started = false;
@@ -201,18 +201,18 @@ internal sealed class NsisMaintenance : IDisposable
             // Native error 1223 maps to UacDenied and any other launch error to LaunchFailed, with
             // the native code kept in the result.
             WorkerRepairOutcome outcome = exception.NativeErrorCode == 1223
-                ? WorkerRepairOutcome.UacDenied
+                ? WorkerRepairOutcome.UacCancelled
                 : WorkerRepairOutcome.LaunchFailed;
             return new(outcome, installation, null, null, exception.NativeErrorCode, false);
         }
         catch (FileNotFoundException)
         {
-            return new(WorkerRepairOutcome.WorkerUnavailable, installation, null, null, null, false);
+            return new(WorkerRepairOutcome.SourceUnavailable, installation, null, null, null, false);
         }
         catch (InvalidOperationException)
         {
             return new(
-                WorkerRepairOutcome.InstallationInvalid,
+                WorkerRepairOutcome.MalformedProduct,
                 installation,
                 null,
                 null,
@@ -222,7 +222,7 @@ internal sealed class NsisMaintenance : IDisposable
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or TimeoutException)
         {
-            return new(WorkerRepairOutcome.Failed, installation, null, null, null, started);
+            return new(WorkerRepairOutcome.Fatal, installation, null, null, null, started);
         }
         finally
         {
@@ -236,11 +236,11 @@ internal sealed class NsisMaintenance : IDisposable
     /// </summary>
     internal static WorkerRepairOutcome MapExitCode(int code) => code switch
     {
-        0 => WorkerRepairOutcome.Completed,
-        10 => WorkerRepairOutcome.InstallationNotFound,
-        20 => WorkerRepairOutcome.WorkerUnavailable,
-        30 => WorkerRepairOutcome.MaintenanceInProgress,
-        _ => WorkerRepairOutcome.Failed
+        0 => WorkerRepairOutcome.Succeeded,
+        10 => WorkerRepairOutcome.ProductNotInstalled,
+        20 => WorkerRepairOutcome.SourceUnavailable,
+        30 => WorkerRepairOutcome.InstallerBusy,
+        _ => WorkerRepairOutcome.Fatal
     };
 
     private static async Task<int> RunAsync(ProcessStartInfo start)

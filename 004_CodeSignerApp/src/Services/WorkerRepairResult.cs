@@ -1,7 +1,6 @@
 /*
  * The outcome of one worker repair through the installer's maintenance program, as the
- * maintenance runner reports it and the workbench formats it. The runner's names are aliases of
- * the workbench's where they mean the same thing.
+ * maintenance runner reports it and the workbench formats it.
  */
 using CodeSigner.Windows.Readiness;
 
@@ -25,15 +24,6 @@ public enum WorkerRepairOutcome
     WindowsInstallerUnavailable,
     Cancelled,
     LaunchFailed,
-
-    Completed = Succeeded,
-    InProgress = Busy,
-    UacDenied = UacCancelled,
-    WorkerUnavailable = SourceUnavailable,
-    MaintenanceInProgress = InstallerBusy,
-    Failed = Fatal,
-    InstallationNotFound = ProductNotInstalled,
-    InstallationInvalid = MalformedProduct,
 }
 
 /// <summary>One repair: its outcome, the installation it ran for and what the launch reported.</summary>

@@ -34,7 +34,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         {
             case QueuedSourceDetectionStatus.Supported when result.DetectedSource is not null:
                 return ("supported", null);
-            case QueuedSourceDetectionStatus.Unsupported:
+            case QueuedSourceDetectionStatus.Blocked:
                 return ("blocked", "unsupported-format");
             case QueuedSourceDetectionStatus.Unavailable:
                 return ("unavailable", "source-unavailable");
@@ -730,11 +730,11 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
     {
         return error switch
         {
-            QueuedSourceAdmissionError.NotFound => IntakeError.NotFound,
-            QueuedSourceAdmissionError.AccessDenied => IntakeError.AccessDenied,
-            QueuedSourceAdmissionError.InvalidPath => IntakeError.InvalidPath,
+            QueuedSourceAdmissionError.InputNotFound => IntakeError.InputNotFound,
+            QueuedSourceAdmissionError.InaccessibleInput => IntakeError.InaccessibleInput,
+            QueuedSourceAdmissionError.InvalidInput => IntakeError.InvalidInput,
             QueuedSourceAdmissionError.Unreadable => IntakeError.Unreadable,
-            QueuedSourceAdmissionError.ReparsePoint => IntakeError.ReparsePointPath,
+            QueuedSourceAdmissionError.ReparsePoint => IntakeError.ReparsePoint,
             _ => throw new ArgumentOutOfRangeException(nameof(error), error, "未知入队错误")
         };
     }

@@ -146,7 +146,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
             }
             // The row is marked before the check is logged, so the row reflects the missing file
             // even if the audit write then throws.
-            if (integrity.Status == QueuedSourceDetectionStatus.SourceUnavailable)
+            if (integrity.Status == QueuedSourceDetectionStatus.Unavailable)
             {
                 var issue = Issue(
                     QueueItemPreflightIssueCode.SourceUnavailable,
@@ -541,7 +541,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
     {
         if (file.Subject.PolicySubject.Capability == SigningCapability.PeImageDualCapable)
         {
-            return snapshot.NativeApi != NativeApiAvailability.Available
+            return snapshot.NativeApi != NativeApiAvailability.Usable
                 ? Issue(QueueItemPreflightIssueCode.SigningCapabilityUnavailable, "handler-unavailable", "Windows 签名 API 不可用", "ReadinessNativeApi", PreflightRecoveryAction.RefreshReadiness)
                 : null;
         }
@@ -596,7 +596,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
     {
         return exception.Error switch
         {
-            IntakeError.UnsupportedType or IntakeError.UnsafeLocation => Issue(
+            IntakeError.UnsupportedExtension or IntakeError.UnsafeLocation => Issue(
                 QueueItemPreflightIssueCode.UnsupportedFormat,
                 "unsupported-format",
                 FormatIntakeError(exception),
@@ -627,7 +627,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject
                 FormatIntakeError(exception),
                 row.AutomationId,
                 PreflightRecoveryAction.RemoveAndReAdd),
-            IntakeError.AccessDenied or IntakeError.SecurityFailed => Issue(
+            IntakeError.InaccessibleInput or IntakeError.SecurityFailed => Issue(
                 QueueItemPreflightIssueCode.SourceUnavailable,
                 "source-access-denied",
                 FormatIntakeError(exception),

@@ -221,7 +221,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
     /// On null, the ?? falls through to the real availability text.
     /// </summary>
     public string NativeApiStatus => PendingEnvironmentText("签名环境待检查", "正在检查签名环境") ??
-        $"PE 双重签名{(readiness?.NativeApi == NativeApiAvailability.Available ? "可用" : "不可用")}；" +
+        $"PE 双重签名{(readiness?.NativeApi == NativeApiAvailability.Usable ? "可用" : "不可用")}；" +
         $"Windows 单次签名{(readiness?.PowerShellBridge?.Status == WindowsPowerShellBridgeStatus.Available ? "可用" : "不可用")}";
     public string PowerShellBridgeStatus => PendingEnvironmentText("签名环境待检查", "正在检查签名环境") ??
         readiness?.PowerShellBridge?.Status switch

@@ -502,7 +502,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 
 		// A null PowerShellBridge counts as unavailable, because the null-conditional comparison
 		// is then true.
-		if (current.Capability == SigningCapability.PeImageDualCapable && readiness.NativeApi != NativeApiAvailability.Available)
+		if (current.Capability == SigningCapability.PeImageDualCapable && readiness.NativeApi != NativeApiAvailability.Usable)
 		{
 			return new BlockingReason("Windows 签名 API 不可用", "ReadinessNativeApi");
 		}
@@ -732,16 +732,16 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
 		string target = exception.Path is null ? string.Empty : "：" + SafeFileName(exception.Path);
 		return exception.Error switch
 		{
-			IntakeError.UnsupportedType => "不支持的签名文件类型" + target,
-			IntakeError.InvalidFormat => "文件内容不是可签名的受支持格式" + target,
-			IntakeError.ExistingDestination => "目标文件已存在，请选择其他输出目录" + target,
-			IntakeError.DuplicateDestination => "多个签名文件输入解析到同一目标路径" + target,
-			IntakeError.OutputRootConflict => "签名文件不能位于输出目录内" + target,
-			IntakeError.ReparsePointPath => "不接受重解析点的签名文件导入" + target,
-			IntakeError.AccessDenied => "签名文件无法访问" + target,
-			IntakeError.NotFound => "签名文件不存在" + target,
-			IntakeError.DirectoryHasNoCandidates => "文件夹中不包含可接受的签名文件",
-			IntakeError.ProcessingHandlerUnavailable => "Windows 签名处理程序不可用" + target,
+			IntakeError.UnsupportedExtension => "不支持的签名文件类型" + target,
+			IntakeError.NotSignableSubject => "文件内容不是可签名的受支持格式" + target,
+			IntakeError.DestinationExists => "目标文件已存在，请选择其他输出目录" + target,
+			IntakeError.DestinationCollision => "多个签名文件输入解析到同一目标路径" + target,
+			IntakeError.InputInsideOutputRoot => "签名文件不能位于输出目录内" + target,
+			IntakeError.ReparsePoint => "不接受重解析点的签名文件导入" + target,
+			IntakeError.InaccessibleInput => "签名文件无法访问" + target,
+			IntakeError.InputNotFound => "签名文件不存在" + target,
+			IntakeError.NoSignableInputs => "文件夹中不包含可接受的签名文件",
+			IntakeError.SipUnavailable => "Windows 签名处理程序不可用" + target,
 			_ => "签名文件输入无效" + target
 		};
 	}

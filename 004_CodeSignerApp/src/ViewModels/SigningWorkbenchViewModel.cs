@@ -723,7 +723,7 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
         if (!IsCurrentDetectionGeneration(row, generation)) return;
         switch (result.Status)
         {
-            case QueuedSourceDetectionStatus.Success:
+            case QueuedSourceDetectionStatus.Supported:
                 // A success that carries no detected source is treated as faulted rather than
                 // completed.
                 if (result.DetectedSource is null)
@@ -733,11 +733,11 @@ public sealed partial class SigningWorkbenchViewModel : ObservableObject, IAsync
                 }
                 row.CompleteDetection(result.DetectedSource, generation);
                 break;
-            case QueuedSourceDetectionStatus.SafetyBlock:
+            case QueuedSourceDetectionStatus.Blocked:
                 row.BlockDetection(generation);
                 break;
-            case QueuedSourceDetectionStatus.TerminalFailure:
-            case QueuedSourceDetectionStatus.Faulted:
+            case QueuedSourceDetectionStatus.Unavailable:
+            case QueuedSourceDetectionStatus.Changed:
                 row.FaultDetection(generation);
                 break;
             default:

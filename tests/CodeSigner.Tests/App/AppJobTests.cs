@@ -207,7 +207,7 @@ public sealed class AppJobTests : IAsyncDisposable
             return probe.Probe(timestampUri) with
             {
                 Workstation = new WorkstationReadiness(WorkstationSupportStatus.Supported, "supported"),
-                NativeApi = NativeApiAvailability.Available,
+                NativeApi = NativeApiAvailability.Usable,
                 CertificateCatalog = new CertificateCatalog(CertificateAvailabilityStatus.Available, [certificate], []),
             };
         }

@@ -202,9 +202,9 @@ public sealed class WindowsSigningTests : IDisposable
         var receipt = await ProductionSigningExecutor.CreateForCurrentSession().ExecuteAsync(original, staged, setup.Plan, CancellationToken.None);
 
         Assert.False(receipt.Succeeded);
-        Assert.Equal((ProductionSigningError.NativeSigningFailed, 0), (receipt.Error, receipt.FailedLegIndex));
+        Assert.Equal((ProductionSigningError.NativeCallFailed, 0), (receipt.Error, receipt.FailedLegIndex));
         Assert.True(receipt.HResult < 0);
-        Assert.Equal(ProductionSigningPhase.FirstPassAuthenticodeExecute, receipt.Diagnostic!.Phase);
+        Assert.Equal(ProductionSigningPhase.Primary, receipt.Diagnostic!.Phase);
         Assert.Equal(NativeSigningReasonCode.VerifierDisagreement, receipt.Diagnostic.NativeReasonCode);
         Assert.Equal(ProductionHResultOrigin.Native, receipt.Diagnostic.HResultOrigin);
         Assert.Equal(File.ReadAllBytes(original), File.ReadAllBytes(staged));
