@@ -15,7 +15,7 @@ using CodeSigner.Windows.Files;
 namespace CodeSigner.Windows.Batch;
 
 /// <summary>Drives one Worker over batch items in submission order.</summary>
-public sealed partial class SequentialBatchOrchestrator : IAsyncDisposable
+public sealed class SequentialBatchOrchestrator : IAsyncDisposable
 {
     private readonly IBatchWorkerSessionFactory workerFactory;
     private readonly TimeSpan perFileTimeout;
@@ -313,7 +313,7 @@ public sealed partial class SequentialBatchOrchestrator : IAsyncDisposable
                     && string.Equals(response.Code, "skipped_existing_signature", StringComparison.Ordinal)
                     && response.HResult is { } skipHResult
                     && skipHResult >= 0
-                    && response.ProtocolVersion == 4
+                    && response.ProtocolVersion == WorkerProtocol.ProtocolVersion
                     && contract.Matches(response)
                     && response.Outcome == WorkerSigningOutcome.FileSkipped
                     && response.Route == WorkerExecutionRoute.SkippedExistingSignature
@@ -334,7 +334,7 @@ public sealed partial class SequentialBatchOrchestrator : IAsyncDisposable
                 || hResult < 0
                 || !IsSha256(response.OriginalSha256)
                 || !IsSha256(response.StagedSha256)
-                || response.ProtocolVersion != 4
+                || response.ProtocolVersion != WorkerProtocol.ProtocolVersion
                 || !contract.Matches(response)
                 || item.State != BatchItemState.Verifying)
                 throw new BatchWorkerFailureException(result, response.Success || contract.Matches(response) is false);
@@ -366,8 +366,7 @@ public sealed partial class SequentialBatchOrchestrator : IAsyncDisposable
         private static async Task<string> HashAsync(string path, CancellationToken cancellationToken)
         {
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            var hashBytes = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
-            return Convert.ToHexString(hashBytes);
+            return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
         }
     }
 
@@ -540,7 +539,6 @@ public sealed partial class SequentialBatchOrchestrator : IAsyncDisposable
     private static async Task<string> HashFileAsync(string path, CancellationToken cancellationToken)
     {
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        var hashBytes = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
-        return Convert.ToHexString(hashBytes);
+        return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
     }
 }

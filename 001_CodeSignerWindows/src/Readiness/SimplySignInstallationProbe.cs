@@ -35,7 +35,7 @@ public sealed class SimplySignInstallationProbe
     /// verified uninstall registry entries.
     /// </summary>
     public SimplySignInstallationProbe()
-        : this(new SimplySignProductSource())
+        : this(new SimplySignInstallerProductSource())
     {
     }
 

@@ -5,7 +5,7 @@
  */
 namespace CodeSigner.Windows.Readiness;
 
-internal sealed partial class SimplySignProductSource
+internal sealed partial class SimplySignInstallerProductSource
 {
     private bool IsVerifiedExeRegistration(SimplySignExeRegistration registration)
     {

@@ -26,7 +26,7 @@ internal sealed record SimplySignExeRegistration(
 /// Combines the Windows Installer registrations with matching uninstall registry entries of the
 /// SimplySign Desktop application. Registry entries are added only when they pass verification.
 /// </summary>
-internal sealed partial class SimplySignProductSource : IWindowsInstallerProductSource
+internal sealed partial class SimplySignInstallerProductSource : IWindowsInstallerProductSource
 {
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
@@ -37,7 +37,7 @@ internal sealed partial class SimplySignProductSource : IWindowsInstallerProduct
     private readonly Func<RegistryHive, RegistryView, IReadOnlyList<SimplySignExeRegistration>> registrySource;
     private readonly ISdkSignToolExecutableInspector executableInspector;
 
-    public SimplySignProductSource()
+    public SimplySignInstallerProductSource()
         : this(
             new WindowsInstallerProductSource(),
             ReadRegistrations,
@@ -45,7 +45,7 @@ internal sealed partial class SimplySignProductSource : IWindowsInstallerProduct
     {
     }
 
-    internal SimplySignProductSource(
+    internal SimplySignInstallerProductSource(
         IWindowsInstallerProductSource msiSource,
         Func<RegistryHive, RegistryView, IReadOnlyList<SimplySignExeRegistration>> registrySource,
         ISdkSignToolExecutableInspector executableInspector)

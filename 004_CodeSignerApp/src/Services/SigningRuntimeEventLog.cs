@@ -14,7 +14,7 @@ using CodeSigner.Core.Worker;
 namespace CodeSigner.App.Services;
 
 /// <summary>Append-only one-line-per-event runtime log.</summary>
-public sealed partial class SigningRuntimeEventLog
+public sealed class SigningRuntimeEventLog
 {
     /// <summary>
     /// Every log file name starts with this prefix. The constructor appends a UTC timestamp, the

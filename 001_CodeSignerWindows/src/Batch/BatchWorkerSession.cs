@@ -112,7 +112,7 @@ public sealed class ProcessBatchWorkerSessionFactory : IBatchWorkerSessionFactor
 
     private sealed class ProcessBatchWorkerSession : IBatchWorkerSession
     {
-        private WorkerProcessSession session;
+        private readonly WorkerProcessSession session;
 
         public ProcessBatchWorkerSession(WorkerProcessSession session)
         {
@@ -186,7 +186,7 @@ public sealed class ProcessBatchWorkerSessionFactory : IBatchWorkerSessionFactor
             // later used to check each progress report.
             var contract = WorkerSigningContract.FromSigningPlanJson(signingPlanJson);
             var request = new WorkerRequest(
-                4,
+                WorkerProtocol.ProtocolVersion,
                 "sign_batch",
                 Path.GetFullPath(originalPath),
                 Path.GetFullPath(stagedPath),
